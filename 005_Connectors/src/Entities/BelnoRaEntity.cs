@@ -1,0 +1,9 @@
+using System;
+
+namespace ElbeDor.Connector.BelnoRa.Entities
+{
+	public class BelnoRaEntity
+	{
+		public DateTime? ChangedDateTime;
+	}
+}

@@ -1,0 +1,9 @@
+namespace ElbeDor.Connector.BelnoRa.Entities
+{
+	public class PaymentTerm : BelnoRaEntity
+	{
+		public long No;
+		public string Name;
+		public int Days;
+	}
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Configuration;
+using ElbeDor.Integration;
+
+namespace ElbeDor.Connector
+{
+    public abstract class GalbemexClient
+    {
+        private readonly AppSettingsFile _appSettings;
+
+        public GalbemexClient()
+        {
+            var appPath = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath;
+            _appSettings = new AppSettingsFile(appPath);
+        }
+
+        public GalbemexClient(AppSettingsFile appSettings)
+        {
+            if (appSettings == null)
+                throw new ArgumentNullException(nameof(appSettings));
+            this._appSettings = appSettings;
+        }
+
+        protected AppSettingsFile AppSettings => _appSettings;
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace ElbeDor.Connector.GalbemexGlobal.Entities
+{
+    public class ArtType
+    {
+        public int? ArtTypeNo;
+        public string Name;
+        public string UtilityBits;
+        public DateTime? LastUpdate;
+        public int? LastUpdatedBy;
+        public DateTime? Created;
+        public int? CreatedBy;
+        public string DalverenGUID;
+    }
+}

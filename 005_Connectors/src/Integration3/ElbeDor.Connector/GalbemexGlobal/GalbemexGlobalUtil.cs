@@ -1,0 +1,38 @@
+using System;
+using ElbeDor.Connector.GalbemexGlobal.Entities;
+
+namespace ElbeDor.Connector.GalbemexGlobal
+{
+    public static class GalbemexGlobalUtil
+    {
+        public static DateTime ToUtc(DateTime local)
+        {
+            var ticks = TimeZoneInfo.Local.GetUtcOffset(local).Ticks;
+            var utc = local.AddTicks(-ticks);
+            return utc;
+        }
+        public static DateTime ToLocal(DateTime utc)
+        {
+            var ticks = TimeZoneInfo.Local.GetUtcOffset(utc).Ticks;
+            var local = utc.AddTicks(ticks);
+            return local;
+        }
+
+        public static double? ToDouble(decimal? value)
+        {
+            return value.HasValue ? (double?)value.Value : null;
+        }
+        public static decimal? ToDecimal(double? value)
+        {
+            return value.HasValue ? (decimal?)value.Value : null;
+        }
+        public static double? ToDouble(int? value)
+        {
+            return value.HasValue ? (double?)value.Value : null;
+        }
+        public static int? ToInt(double? value)
+        {
+            return value.HasValue ? (int?)value.Value : null;
+        }
+    }
+}

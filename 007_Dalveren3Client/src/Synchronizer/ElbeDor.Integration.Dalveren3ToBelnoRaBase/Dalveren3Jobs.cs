@@ -1,0 +1,4 @@
+namespace ElbeDor.Integration
+{
+    internal delegate void Transfer(System.DateTime utc);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace ElbeDor.Integration
+{
+    internal delegate void Transfer(DateTime utc);
+}

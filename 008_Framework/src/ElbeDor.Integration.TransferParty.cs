@@ -1,0 +1,8 @@
+namespace ElbeDor.Integration
+{
+    public enum TransferParty
+    {
+        Dalveren3 = 0,
+        GalbemexGlobal = 1
+    }
+}
