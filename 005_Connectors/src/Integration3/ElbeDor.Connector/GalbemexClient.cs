@@ -4,17 +4,17 @@ using ElbeDor.Integration;
 
 namespace ElbeDor.Connector
 {
-    public abstract class GalbemexClient
+    public abstract class VismaClient
     {
         private readonly AppSettingsFile _appSettings;
 
-        public GalbemexClient()
+        public VismaClient()
         {
             var appPath = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath;
             _appSettings = new AppSettingsFile(appPath);
         }
 
-        public GalbemexClient(AppSettingsFile appSettings)
+        public VismaClient(AppSettingsFile appSettings)
         {
             if (appSettings == null)
                 throw new ArgumentNullException(nameof(appSettings));
