@@ -3,6 +3,6 @@ namespace ElbeDor.Integration
     public enum TransferParty
     {
         Dalveren3 = 0,
-        GalbemexGlobal = 1
+        VismaGlobal = 1
     }
 }

@@ -3,21 +3,21 @@ using System.Runtime.Serialization;
 
 namespace ElbeDor.Integration
 {
-    public class Dalveren3ToGalbemexGlobalException : System.Exception
+    public class Dalveren3ToVismaGlobalException : System.Exception
     {
-        public Dalveren3ToGalbemexGlobalException()
+        public Dalveren3ToVismaGlobalException()
         {
         }
 
-        public Dalveren3ToGalbemexGlobalException(string message) : base(message)
+        public Dalveren3ToVismaGlobalException(string message) : base(message)
         {
         }
 
-        public Dalveren3ToGalbemexGlobalException(string message, System.Exception innerException) : base(message, innerException)
+        public Dalveren3ToVismaGlobalException(string message, System.Exception innerException) : base(message, innerException)
         {
         }
 
-        public Dalveren3ToGalbemexGlobalException(SerializationInfo info, StreamingContext context) : base(info, context)
+        public Dalveren3ToVismaGlobalException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }

@@ -1,7 +1,6 @@
 namespace ElbeDor.Integration.Services
 {
     using System.ServiceProcess;
-    using ElbeDor.Integration;
 
     internal static class Program
     {

@@ -2,9 +2,9 @@ namespace ElbeDor.Connector.BelnoRa
 {
     using System.ServiceModel;
     using Visma.BusinessModel;
+    using C = Visma.BusinessModel.C;
     using Visma.BusinessServices.Generic;
     using Visma.BusinessServices.Wrapper;
-    using ElbeDor.Connector.VismaConnector;
     using ElbeDor.Connector.BelnoRa.Entities;
     using ElbeDor.Integration;
 

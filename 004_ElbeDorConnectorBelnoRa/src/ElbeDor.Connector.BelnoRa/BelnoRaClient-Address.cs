@@ -107,6 +107,10 @@ namespace ElbeDor.Connector.BelnoRa
             projection.AddColumn(Visma.BusinessModel.C.Address.Address_3);
             projection.AddColumn(Visma.BusinessModel.C.Address.Postal_Code);
             projection.AddColumn(Visma.BusinessModel.C.Address.Phone_No);
+            projection.AddColumn(Visma.BusinessModel.C.Associate.AddressLine4);
+            projection.AddColumn(Visma.BusinessModel.C.Associate.AddressCity);
+            projection.AddColumn(Visma.BusinessModel.C.Associate.CountryNo);
+            projection.AddColumn(Visma.BusinessModel.C.Associate.FaxNo1);
             projection.AddColumn(Visma.BusinessModel.C.Address.Timestamp_Changed_Date);
             projection.AddColumn(Visma.BusinessModel.C.Address.Timestamp_Changed_Time);
         }

@@ -1,9 +1,8 @@
-using ElbeDor.Connector.VismaConnector;
-
 namespace ElbeDor.Connector.BelnoRa
 {
     using System.ServiceModel;
     using Visma.BusinessModel;
+    using C = Visma.BusinessModel.C;
     using Visma.BusinessServices.Generic;
     using Visma.BusinessServices.Wrapper;
     using ElbeDor.Connector.BelnoRa.Entities;

@@ -1,5 +1,3 @@
-using ElbeDor.Connector.VismaConnector;
-
 namespace ElbeDor.Connector.BelnoRa
 {
     using System;

@@ -25,7 +25,7 @@ namespace ElbeDor.Connector.BelnoRa
                 AddCustomerFilter(selection, false);
                 // add filter for getting customers changed
                 selection.And();
-                selection.IntegerColumnValue((long)Associate.UpTimeDate, ComparisonOperator.GreaterThan, (int)BelnoRaUtil.ToLocalDateLong(fromUtc));
+                selection.IntegerColumnValue((long)Associate.UpTimeDate, ComparisonOperator.GreaterThanOrEqual, (int)BelnoRaUtil.ToLocalDateLong(fromUtc));
 
                 return GetChangesSince(visma, selection, fromUtc, AddCustomerResultColumns, NewCustomerFrom);
             }
@@ -143,7 +143,7 @@ namespace ElbeDor.Connector.BelnoRa
                 var selection = visma.UseTable(T.CustomerTransaction).SelectRows();
                 selection.StringColumnValue((long)CustomerTransaction.CompanyPayReference, ComparisonOperator.NotEqual, string.Empty);
                 selection.And();
-                selection.IntegerColumnValue((long)CustomerTransaction.UpTimeDate, ComparisonOperator.GreaterThan, (int)BelnoRaUtil.ToLocalDateLong(fromUtc));
+                selection.IntegerColumnValue((long)CustomerTransaction.UpTimeDate, ComparisonOperator.GreaterThanOrEqual, (int)BelnoRaUtil.ToLocalDateLong(fromUtc));
 
                 return GetChangesSince(visma, selection, fromUtc, AddCustomerTransactionResultColumns, NewCustomerTransactionFrom);
             }

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using Visma.BusinessServices.Wrapper;
 using Visma.BusinessModel;
 using Entities = ElbeDor.Connector.BelnoRa.Entities;
-using ElbeDor.Code.Generics;
 using ElbeDor.Connector.BelnoRa.Entities;
-using ElbeDor.Connector.VismaConnector;
-using ElbeDor.Tasks.Generics;
 using Visma.BusinessServices.Generic;
 
 namespace ElbeDor.Connector.BelnoRa

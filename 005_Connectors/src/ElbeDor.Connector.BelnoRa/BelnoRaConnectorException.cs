@@ -26,7 +26,7 @@ namespace ElbeDor.Connector.BelnoRa
 
     public static class BelnoRaUtil
     {
-        public static DateTime? ToDateTime(long date, long time)
+        public static DateTime? ToDateTime(this long date, long time = 0)
         {
             if (date == 0 && time == 0)
             {
@@ -49,7 +49,7 @@ namespace ElbeDor.Connector.BelnoRa
             }
         }
 
-        public static DateTime? ToUtc(long date, long time)
+        public static DateTime? ToUtc(this long date, long time)
         {
             var local = ToDateTime(date, time);
             if (local != null)
@@ -75,7 +75,7 @@ namespace ElbeDor.Connector.BelnoRa
                 return 10000 * date.Value.Year + 100 * date.Value.Month + date.Value.Day;
             return 0;
         }
-        public static long ToLocalDateLong(DateTime utc)
+        public static long ToLocalDateLong(this DateTime utc)
         {
             return ToDateLong(ToLocal(utc));
         }

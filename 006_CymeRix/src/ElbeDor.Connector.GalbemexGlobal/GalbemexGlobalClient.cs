@@ -2,30 +2,30 @@ using RG_SRVLib;
 
 using System;
 using System.Collections.Generic;
-using ElbeDor.Connector.GalbemexGlobal.Entities;
-using ElbeDor.Integrations.Configurations.GalbemexGlobal;
+using ElbeDor.Connector.VismaGlobal.Entities;
+using ElbeDor.Integrations.Configurations.VismaGlobal;
 
-namespace ElbeDor.Connector.GalbemexGlobal
+namespace ElbeDor.Connector.VismaGlobal
 {
-    public partial class GalbemexGlobalClient : ElbeDor.Connector.GalbemexClient, IDisposable
+    public partial class VismaGlobalClient : ElbeDor.Connector.VismaClient, IDisposable
     {
         #region Fields
 
-        private GalbemexGlobalConnection _connection;
+        private VismaGlobalConnection _connection;
 
 		#endregion
 
 		#region Constructor
-        public GalbemexGlobalClient(Configuration configuration)
+        public VismaGlobalClient(Configuration configuration)
         {
 			Configuration = configuration;
-            Connection = new GalbemexGlobalConnection(configuration);
+            Connection = new VismaGlobalConnection(configuration);
 		}
 
-        public GalbemexGlobalClient(Configuration configuration, ElbeDor.Integration.AppSettingsFile appSettings) : base(appSettings)
+        public VismaGlobalClient(Configuration configuration, ElbeDor.Integration.AppSettingsFile appSettings) : base(appSettings)
         {
             Configuration = configuration;
-            Connection = new GalbemexGlobalConnection(configuration);
+            Connection = new VismaGlobalConnection(configuration);
         }
 
 		#endregion
@@ -34,7 +34,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
 
         Configuration Configuration { get; set; }
 
-        GalbemexGlobalConnection Connection
+        VismaGlobalConnection Connection
         {
             get { return _connection; }
             set { _connection = value; }
@@ -119,7 +119,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
 			}
 		}
 
-		~GalbemexGlobalClient()
+		~VismaGlobalClient()
 		{
 			Dispose(false);
 		}
@@ -255,7 +255,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
             GetArticleVat(entity, searchCache);
         }
 
-        private void UpdateGalbemexArticle(GlobalComponent globalComponent, Article entity, bool updateAll)
+        private void UpdateVismaArticle(GlobalComponent globalComponent, Article entity, bool updateAll)
 		{
 			globalComponent.UpdateDouble(5604, entity.Volume ?? 0);
 			globalComponent.SetValueFromStr(1979, entity.ArticleNo);
@@ -520,7 +520,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                 {
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
-                    UpdateGalbemexArticle(globalComponent, article, true);
+                    UpdateVismaArticle(globalComponent, article, true);
                     globalComponent.AddNew();
                     ReadArticle(globalComponent, article);
                 }

@@ -5,7 +5,6 @@ using System.Globalization;
 using RG_SRVLib.Interop;
 
 using ElbeDor.Connector.VismaGlobal.Entities;
-using ElbeDor.Integration.Utility;
 
 namespace ElbeDor.Connector.VismaGlobal
 {

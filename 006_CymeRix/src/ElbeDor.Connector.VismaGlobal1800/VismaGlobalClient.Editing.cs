@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Globalpartner;
 using ElbeDor.Connector.VismaGlobal.Entities;
 
 namespace ElbeDor.Connector.VismaGlobal

@@ -1,10 +1,9 @@
 using RG_SRVLib.Interop;
 using System;
-using ElbeDor.Connector.GalbemexConnector;
 
-namespace ElbeDor.Connector.GalbemexGlobal
+namespace ElbeDor.Connector.VismaGlobal
 {
-    public partial class GalbemexGlobalClient : GalbemexClient, IDisposable
+    public partial class VismaGlobalClient : VismaClient, IDisposable
     {
         private void ReadCurrency(GlobalComponent globalComponent, Entities.Currency entity)
         {
@@ -254,7 +253,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
             entity.DalverenGUID = globalComponent.GetStr(9312);
 
         }
-        private void UpdateGalbemexCustomer(GlobalComponent globalComponent, Entities.Customer entity, bool updateAll)
+        private void UpdateVismaCustomer(GlobalComponent globalComponent, Entities.Customer entity, bool updateAll)
         {
             globalComponent.UpdateStr(1449, entity.Name);
             globalComponent.UpdateStr(2779, entity.NameContactNoInvoice);
@@ -512,7 +511,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
 
                     globalComponent.SetDefaultValuesActive(1);
                     
-                    UpdateGalbemexCustomer(globalComponent, customer, true);
+                    UpdateVismaCustomer(globalComponent, customer, true);
 
                     globalComponent.IncrementPrimaryKey();
 
@@ -540,7 +539,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
 
                 if (GetCustomer(globalComponent, customer, true))
                 {
-                    UpdateGalbemexCustomer(globalComponent, customer, false);
+                    UpdateVismaCustomer(globalComponent, customer, false);
 
                     globalComponent.SaveRecord();
                 }
@@ -549,7 +548,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
 
-                    UpdateGalbemexCustomer(globalComponent, customer, true);
+                    UpdateVismaCustomer(globalComponent, customer, true);
 
                     globalComponent.IncrementPrimaryKey();
 

@@ -407,10 +407,10 @@ namespace ElbeDor.Integration
 
         private ElbeDor.Connector.BelnoRa.Entities.Department TryEnsureDepartmentInBelnoRaByGuid(string guid, bool useCache = false)
         {
-            ElbeDor.Connector.BelnoRa.Entities.Department department = useCache ? CachedBusinessUnitDepartments.GetVismaObjectByGuid(guid, insertIfNotFound: true) : Visma.GetDepartmentByGuid(guid);
+            ElbeDor.Connector.BelnoRa.Entities.Department department = useCache ? CachedBusinessUnitDepartments.GetVismaObjectByGuid(guid, addIfNotExist: true) : Visma.GetDepartmentByGuid(guid);
             if (department == null)
             {
-                ElbeDor.Connector.Dalveren3.Dalveren3Api.BusinessUnit businessUnit = useCache ? CachedBusinessUnitDepartments.GetDalverenObjectByGuid(guid, insertIfNotFound: true) : Dalveren.GetBusinessUnitByGuid(guid);
+                ElbeDor.Connector.Dalveren3.Dalveren3Api.BusinessUnit businessUnit = useCache ? CachedBusinessUnitDepartments.GetDalverenObjectByGuid(guid, addIfNotExist: true) : Dalveren.GetBusinessUnitByGuid(guid);
                 if (businessUnit != null)
                     department = TransferBusinessUnitToBelnoRa(businessUnit);
             }
@@ -607,7 +607,7 @@ namespace ElbeDor.Integration
             if (CaseMaster == TransferParty.Dalveren3)
                 target.ShortName = source.InternalName;
             target.DepartmentNo = MapBusinessUnitGuidToDepartmentNo(source.BusinessUnitGUID);
-            target.ResponsibleEmployeeNo = MapUserGuidToEmployeeNo(source.CaseOwnerUserGUID, assertEmployeeExists: true);
+            target.ResponsibleEmployeeNo = MapUserGuidToEmployeeNo(source.CaseOwnerUserGUID, ensure: true);
             target.ContactNo = MapContactGuidToAssociateNo(source.ContactGUID);
             target.CurrencyNo = MapCurrencyIsoCodeToCurrencyNo(source.CurrencyShortform);
         }

@@ -2,16 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ElbeDor.Connector.BelnoRa.Entities;
-using ElbeDor.Integrations.Configurations.BelnoRa;
-using ElbeDor.Integration.Utility;
 using ElbeDor.Connector.Dalveren3.Dalveren3Api;
 using ElbeDor.Connector.Dalveren3;
-using ElbeDor.Connector.BelnoRa;
-using TimeRegistrationEntry = ElbeDor.Connector.BelnoRa.Entities.TimeRegistrationEntry;
 using Product = ElbeDor.Connector.BelnoRa.Entities.Product;
 using DalverenProduct = ElbeDor.Connector.Dalveren3.Dalveren3Api.Product;
 using ProductCategory = ElbeDor.Connector.Dalveren3.Dalveren3Api.ProductCategory;
-using ElbeDor.Integration.Utility.FileOperations;
 
 namespace ElbeDor.Integration
 {

@@ -53,7 +53,7 @@ namespace ElbeDor.Integration
 
 			LogAddingItem("customer", customer.Name, TransferParty.BelnoRa,
 				EventID.BusinessAdd_Customer);
-			var newCustomer = Galbemex.AddCustomer(customer);
+			var newCustomer = Visma.AddCustomer(customer);
 			// We need to update the account to guarantee that Galbemex Business customer is linked to it.
 			account = UpdateAccountInDalveren3(newCustomer, account, company);
 
@@ -70,7 +70,7 @@ namespace ElbeDor.Integration
 		{
 			MapAccountToCustomer(account, company, customer);
 			LogUpdatingItem("customer", customer.Name, TransferParty.BelnoRa, EventID.BusinessUpdate_Customer);
-			return Galbemex.UpdateCustomer(customer);
+			return Visma.UpdateCustomer(customer);
 		}
 
 		private Customer UpdateMissingGuidOfCustomerInBelnoRa(Customer customer, Account account)
@@ -83,7 +83,7 @@ namespace ElbeDor.Integration
 			customer.Guid = account.GUID;
 			LogUpdatingItem("guid of account", customer.Name, TransferParty.BelnoRa,
 				EventID.BusinessUpdate_Customer_AccountGUID);
-			return Galbemex.UpdateCustomer(customer);
+			return Visma.UpdateCustomer(customer);
 		}
 
 		private bool ContentEquals(Customer galbemexCustomer, Account dalverenAccount, Company dalverenCompany,
@@ -405,7 +405,7 @@ namespace ElbeDor.Integration
 		private Account TryEnsureAccountInDalveren3ByCustomerNo(long customerNo)
 		{
 			Account account = null;
-			var customer = Galbemex.GetCustomerByCustomerNo(customerNo);
+			var customer = Visma.GetCustomerByCustomerNo(customerNo);
 			if (customer != null)
 			{
 				account = TryEnsureAccountInDalveren3ByCustomer(customer);
@@ -422,8 +422,8 @@ namespace ElbeDor.Integration
 		private Customer TryEnsureCustomerInBelnoRaByGuid(string guid, bool useCache = false)
 		{
 			var customer = useCache
-				? CachedAccountCustomers.GetGalbemexObjectByGuid(guid, true)
-				: Galbemex.GetCustomerByGuid(guid);
+				? CachedAccountCustomers.GetVismaObjectByGuid(guid, true)
+				: Visma.GetCustomerByGuid(guid);
 			if (customer == null)
 			{
 				var account = useCache
@@ -439,12 +439,12 @@ namespace ElbeDor.Integration
 
 		private Customer MapAccountToCustomer(Account account)
 		{
-			var customer = Galbemex.GetCustomerByGuid(account.GUID);
+			var customer = Visma.GetCustomerByGuid(account.GUID);
 			if (customer == null)
 			{
 				if (account.Number.HasValue)
 				{
-					customer = Galbemex.GetCustomerByCustomerNo(account.Number.Value);
+					customer = Visma.GetCustomerByCustomerNo(account.Number.Value);
 				}
 			}
 			return customer;
@@ -564,7 +564,7 @@ namespace ElbeDor.Integration
 
 		private long MapAccountGroupToAccountSetNo(AccountGroup accountGroup)
 		{
-			var accountSet = Galbemex.GetAccountSetByName(accountGroup.Name);
+			var accountSet = Visma.GetAccountSetByName(accountGroup.Name);
 			if (accountSet == null)
 			{
 				throw new Dalveren3ToBelnoRaException(
@@ -576,7 +576,7 @@ namespace ElbeDor.Integration
 
 		private string MapAccountSetNoToAccountGroupGuid(long accountSetNo)
 		{
-			var accountSet = Galbemex.GetAccountSetByNo(accountSetNo);
+			var accountSet = Visma.GetAccountSetByNo(accountSetNo);
 			if (accountSet != null)
 			{
 				var accountGroup = AccountGroupsOfMainAccountGroup
@@ -597,7 +597,7 @@ namespace ElbeDor.Integration
 
 		private void TransferAddressesToDalveren3(DateTime fromUtc)
 		{
-			var addresses = Galbemex.GetAddressesChangedSince(null, fromUtc);
+			var addresses = Visma.GetAddressesChangedSince(null, fromUtc);
 			foreach (var address in addresses)
 			{
 				try
@@ -620,7 +620,7 @@ namespace ElbeDor.Integration
 			}
 
 			var since = new DateTime(1900, 1, 1);
-			var addresses = Galbemex.GetAddressesChangedSince(customerNo, since);
+			var addresses = Visma.GetAddressesChangedSince(customerNo, since);
 			foreach (var address in addresses)
 			{
 				TransferAddressToDalveren3(address);
@@ -646,7 +646,7 @@ namespace ElbeDor.Integration
 
 		private Address AddNewAddressToDalveren3(Entities.Address galbemexAddress)
 		{
-			var customer = Galbemex.GetCustomerByAssociateNo(galbemexAddress.CustomerAssociateNo);
+			var customer = Visma.GetCustomerByAssociateNo(galbemexAddress.CustomerAssociateNo);
 			if (customer != null)
 			{
 				var account = Dalveren.GetAccountByGuid(customer.Guid);
@@ -664,7 +664,7 @@ namespace ElbeDor.Integration
 					galbemexAddress.Guid = newAddress.GUID;
 					LogUpdatingItem("guid of address", dalverenAddress.Addressline, TransferParty.BelnoRa,
 						EventID.BusinessUpdate_AddressGUID);
-					Galbemex.UpdateAddress(galbemexAddress);
+					Visma.UpdateAddress(galbemexAddress);
 
 					return newAddress;
 				}

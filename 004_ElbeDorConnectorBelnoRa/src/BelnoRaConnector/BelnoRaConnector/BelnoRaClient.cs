@@ -6,9 +6,7 @@ using Visma.BusinessServices.Wrapper;
 using Visma.BusinessServices.Generic;
 using Visma.BusinessModel;
 using ElbeDor.Connector;
-using ElbeDor.Integration.Utility;
 using Product = ElbeDor.Connector.BelnoRa.Entities.Product;
-using ElbeDor.Connector.Utilities;
 
 namespace ElbeDor.Connector.BelnoRa
 {
@@ -621,7 +619,7 @@ namespace ElbeDor.Connector.BelnoRa
                 var selectedRow = connection.UseTable(T.Product).SelectRow()
                     .StringColumnValue((int)C.Product.No, ComparisonOperator.Equal, productNo);
 
-                AddProductFilters(selectedRow, filterByMasterRow: true);
+                AddProductFilters(selectedRow, includeDoNotTransfers: true);
 
                 return GetProductInternal(connection, selectedRow);
             }
@@ -637,7 +635,7 @@ namespace ElbeDor.Connector.BelnoRa
                 var selectedRow = connection.UseTable(ProductTable).SelectRow()
                     .StringColumnValue(this.ProductGuidColumnNumber, ComparisonOperator.Equal, productGuid);
 
-                AddProductFilters(selectedRow, filterByMasterRow: true);
+                AddProductFilters(selectedRow, includeDoNotTransfers: true);
 
                 return GetProductInternal(connection, selectedRow);
             }

@@ -3,8 +3,6 @@ using Visma.BusinessModel;
 using Visma.BusinessServices.Client;
 using Visma.BusinessServices.Generic;
 using Visma.BusinessServices.Wrapper;
-using ElbeDor.Code.Extensions;
-using ElbeDor.Connector.VismaConnector;
 using ElbeDor.Integrations.Configurations.BelnoRa;
 
 namespace ElbeDor.Connector.BelnoRa

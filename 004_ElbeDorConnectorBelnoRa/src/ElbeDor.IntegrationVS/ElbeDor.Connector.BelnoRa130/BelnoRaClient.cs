@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Visma.BusinessModel;
+using C = Visma.BusinessModel.C;
 using Visma.BusinessServices.Generic;
 using Visma.BusinessServices.Wrapper;
 using ElbeDor.Connector.BelnoRa.Entities;

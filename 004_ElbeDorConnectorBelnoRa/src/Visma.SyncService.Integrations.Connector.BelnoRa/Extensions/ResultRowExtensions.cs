@@ -3,7 +3,6 @@ using System.Linq;
 using Visma.BusinessModel;
 using Visma.BusinessModel.Meta;
 using Visma.BusinessServices.Generic;
-using ElbeDor.Code.Generics;
 
 namespace ElbeDor.Connector.BelnoRa
 {
@@ -18,6 +17,11 @@ namespace ElbeDor.Connector.BelnoRa
             time = resultRow.GetIntegerValue(timeColumn);
 
             return BelnoRaUtil.ToUtc(date, time);
+        }
+
+        public static DateTime? GetDateTimeUtc(this ResultRow resultRow, Enum dateColumn, Enum timeColumn)
+        {
+            return resultRow.GetDateTimeUtc(Convert.ToInt64(dateColumn), Convert.ToInt64(timeColumn));
         }
 
         public static DateTime? GetDateTime(this ResultRow resultRow, long dateColumn)

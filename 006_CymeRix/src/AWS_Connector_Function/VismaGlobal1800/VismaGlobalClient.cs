@@ -1,11 +1,5 @@
 using System;
-using ElbeDor.Connector.VismaConnector.CustomExceptions;
-using ElbeDor.Connector.VismaGlobal.Attributes;
 using ElbeDor.Connector.VismaGlobal.Entities;
-using ElbeDor.Connector.VismaGlobal.Exceptions;
-using ElbeDor.Connector.VismaGlobal.Extractor;
-using ElbeDor.Connector.VismaGlobal.Repositories;
-using ElbeDor.Integrations.Configurations.VismaGlobal.Models;
 
 namespace ElbeDor.Connector.VismaGlobal
 {

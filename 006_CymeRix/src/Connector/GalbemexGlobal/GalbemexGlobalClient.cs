@@ -1,8 +1,8 @@
 using System;
 
-namespace ElbeDor.Connector.GalbemexGlobal
+namespace ElbeDor.Connector.VismaGlobal
 {
-    public partial class GalbemexGlobalClient : GalbemexClient, IDisposable
+    public partial class VismaGlobalClient : VismaClient, IDisposable
     {
         private void ReadCustomerOrder(GlobalComponent globalComponent, Entities.CustomerOrder entity)
         {

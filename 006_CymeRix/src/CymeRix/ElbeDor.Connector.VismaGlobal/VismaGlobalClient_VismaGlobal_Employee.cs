@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using ElbeDor.Connector.VismaGlobal.Entities;
-using RG_DBLib;
 
 namespace ElbeDor.Connector.VismaGlobal
 {

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-using RG_BufLib;
 
-namespace ElbeDor.Connector.GalbemexGlobal
+namespace ElbeDor.Connector.VismaGlobal
 {
-    public partial class GalbemexGlobalClient
+    public partial class VismaGlobalClient
     {
-        private void UpdateGalbemexCustomerOrderCopy(GlobalComponent globalComponent, Entities.CustomerOrderCopy entity, bool updateAll)
+        private void UpdateVismaCustomerOrderCopy(GlobalComponent globalComponent, Entities.CustomerOrderCopy entity, bool updateAll)
         {
             globalComponent.UpdateDouble(5608, entity.TotalVolume.GetValueOrDefault());
             globalComponent.UpdateDouble(5609, entity.TotalVolumeDelivered.GetValueOrDefault());
@@ -351,7 +350,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                 throw new ArgumentNullException(nameof(customerOrderCopy));
             }
 
-            using (var globalComponent = new RG_BufLib.GlobalComponent(Server, 204))
+            using (var globalComponent = new GlobalComponent(Server, 204))
             {
                 globalComponent.EstablishData();
                 globalComponent.BindData();
@@ -369,7 +368,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
             var result = new Entities.CustomerOrderCopy();
             result.DalverenGUID = dalverenGUID;
 
-            using (var globalComponent = new RG_BufLib.GlobalComponent(Server, 204))
+            using (var globalComponent = new GlobalComponent(Server, 204))
             {
                 globalComponent.EstablishData();
                 globalComponent.BindData();
@@ -382,7 +381,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
             var result = new Entities.CustomerOrderCopy();
             result.InvoiceNo = invoiceNo;
 
-            using (var globalComponent = new RG_BufLib.GlobalComponent(Server, 204))
+            using (var globalComponent = new GlobalComponent(Server, 204))
             {
                 globalComponent.EstablishData();
                 globalComponent.BindData();
@@ -397,7 +396,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                 throw new ArgumentNullException(nameof(customerOrderCopy));
             }
 
-            using (var globalComponent = new RG_BufLib.GlobalComponent(Server, 204))
+            using (var globalComponent = new GlobalComponent(Server, 204))
             {
                 globalComponent.EstablishData();
                 globalComponent.BindData();
@@ -417,7 +416,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
 
                 globalComponent.InitData();
                 globalComponent.SetInitialValues();
-                UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, true);
+                UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, true);
                 globalComponent.IncrementPrimaryKey();
                 globalComponent.AddNew();
                 ReadCustomerOrderCopy(globalComponent, customerOrderCopy);
@@ -431,7 +430,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                 throw new ArgumentNullException(nameof(customerOrderCopy));
             }
 
-            using (var globalComponent = new RG_BufLib.GlobalComponent(Server, 204))
+            using (var globalComponent = new GlobalComponent(Server, 204))
             {
                 globalComponent.EstablishData();
                 globalComponent.BindData();
@@ -439,14 +438,14 @@ namespace ElbeDor.Connector.GalbemexGlobal
 
                 if (exists)
                 {
-                    UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, false);
+                    UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, false);
                     globalComponent.SaveRecord();
                     return;
                 }
 
                 globalComponent.InitData();
                 globalComponent.SetInitialValues();
-                UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, true);
+                UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, true);
                 globalComponent.IncrementPrimaryKey();
                 globalComponent.AddNew();
                 ReadCustomerOrderCopy(globalComponent, customerOrderCopy);
@@ -460,7 +459,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                 throw new ArgumentNullException(nameof(customerOrderCopy));
             }
 
-            using (var globalComponent = new RG_BufLib.GlobalComponent(Server, 204))
+            using (var globalComponent = new GlobalComponent(Server, 204))
             {
                 globalComponent.EstablishData();
                 globalComponent.BindData();
@@ -479,7 +478,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
         {
             fromUtc = TimeZoneInfo.ConvertTimeFromUtc(fromUtc, TimeZoneInfo.Local);
 
-            using (var globalComponent = new RG_BufLib.GlobalComponent(Server, 204))
+            using (var globalComponent = new GlobalComponent(Server, 204))
             {
                 globalComponent.EstablishData();
                 globalComponent.BindData();

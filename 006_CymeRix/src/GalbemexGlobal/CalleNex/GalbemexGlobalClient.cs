@@ -2,16 +2,16 @@ using RG_SRVLib.Interop;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using ElbeDor.Connector.GalbemexGlobal.Entities;
+using ElbeDor.Connector.VismaGlobal.Entities;
 
-namespace ElbeDor.Connector.GalbemexGlobal
+namespace ElbeDor.Connector.VismaGlobal
 {
-    public partial class GalbemexGlobalClient : GalbemexClient, IDisposable
+    public partial class VismaGlobalClient : VismaClient, IDisposable
 
     {
         #region Customer Code
 
-        public void UpdateCustomerGUID(ElbeDor.Connector.GalbemexGlobal.Entities.Customer customer)
+        public void UpdateCustomerGUID(ElbeDor.Connector.VismaGlobal.Entities.Customer customer)
         {
             if (customer == null)
             {
@@ -114,7 +114,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
             entity.DalverenGUID = globalComponent.GetStr(9313);
         }
 
-        private void UpdateGalbemexCustomerDeliveryAddress(GlobalComponent globalComponent, CustomerDeliveryAddress entity, bool updateAll)
+        private void UpdateVismaCustomerDeliveryAddress(GlobalComponent globalComponent, CustomerDeliveryAddress entity, bool updateAll)
         {
             globalComponent.UpdateStr(2929, entity.DeliveryName);
             globalComponent.UpdateStr(2926, entity.DeliveryAddress1);
@@ -270,7 +270,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                         globalComponent.UpdateInt(2930, customerDeliveryAddress.CustomerNo.Value);
                     }
                     globalComponent.SetInitialValues();
-                    UpdateGalbemexCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true);
+                    UpdateVismaCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true);
                     globalComponent.IncrementPrimaryKey();
                     globalComponent.AddNew();
                     ReadCustomerDeliveryAddress(globalComponent, customerDeliveryAddress);
@@ -292,7 +292,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
 
                 if (GetCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true))
                 {
-                    UpdateGalbemexCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, false);
+                    UpdateVismaCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, false);
 
                     globalComponent.SaveRecord();
                 }
@@ -301,7 +301,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
 
-                    UpdateGalbemexCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true);
+                    UpdateVismaCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true);
                     globalComponent.IncrementPrimaryKey();
                     globalComponent.AddNew();
                     ReadCustomerDeliveryAddress(globalComponent, customerDeliveryAddress);
@@ -434,7 +434,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
             entity.DalverenGUID = globalComponent.GetStr(9314);
         }
 
-        private void UpdateGalbemexCustomerInvoiceAddress(GlobalComponent globalComponent, CustomerInvoiceAddress entity, bool updateAll)
+        private void UpdateVismaCustomerInvoiceAddress(GlobalComponent globalComponent, CustomerInvoiceAddress entity, bool updateAll)
         {
             globalComponent.UpdateStr(6210, entity.InvoiceAdressName);
             globalComponent.UpdateStr(6204, entity.InvoiceAdress1);
@@ -640,7 +640,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                     }
                     globalComponent.SetInitialValues();
 
-                    UpdateGalbemexCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true);
+                    UpdateVismaCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true);
                     globalComponent.IncrementPrimaryKey();
                     globalComponent.AddNew();
                     ReadCustomerInvoiceAddress(globalComponent, customerInvoiceAddress);
@@ -662,7 +662,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
 
                 if (GetCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true))
                 {
-                    UpdateGalbemexCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, false);
+                    UpdateVismaCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, false);
                     
                     globalComponent.SaveRecord();
                 }
@@ -671,7 +671,7 @@ namespace ElbeDor.Connector.GalbemexGlobal
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
 
-                    UpdateGalbemexCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true);
+                    UpdateVismaCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true);
 
                     globalComponent.IncrementPrimaryKey();
                     globalComponent.AddNew();

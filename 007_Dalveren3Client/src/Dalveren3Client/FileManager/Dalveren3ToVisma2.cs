@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ElbeDor.ModuleUtility;
-using ElbeDor.Connector.Dalveren3;
 using ElbeDor.Connector.Dalveren3.Dalveren3Api;
-using ElbeDor.Connector.BelnoRa;
-using ElbeDor.Connector.BelnoRa.Api;
 using ElbeDor.Connector.BelnoRa.Entities;
 
 namespace ElbeDor.Integration

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ElbeDor.Connector.Dalveren3;
-using ElbeDor.Connector.BelnoRa;
 using ElbeDor.Connector.BelnoRa.Entities;
-using ElbeDor.Integrations.Configurations.BelnoRa;
 using ElbeDor.Integrations.Configurations.BelnoRa.Models;
 using Dalveren3Api = ElbeDor.Connector.Dalveren3.Dalveren3Api;
 using Entities = ElbeDor.Connector.BelnoRa.Entities;
@@ -304,7 +301,7 @@ namespace ElbeDor.Integration
             if (mu == null)
             {
                 // Not found, try from Galbemex
-                mu = Galbemex.GetMeasurementUnitByName(unitName);
+                mu = Visma.GetMeasurementUnitByName(unitName);
                 if (mu == null)
                     return 0; // cannot do anything
                 // Cache it
@@ -322,7 +319,7 @@ namespace ElbeDor.Integration
             if (mu == null)
             {
                 // Not found, try from Galbemex
-                mu = Galbemex.GetMeasurementUnitByNo(measurementUnitNo);
+                mu = Visma.GetMeasurementUnitByNo(measurementUnitNo);
                 if (mu == null)
                     return string.Empty; // cannot do anything
                 // Cache it
@@ -347,7 +344,7 @@ namespace ElbeDor.Integration
                 {
                     continue;
                 }
-                var belnoRaPeriodKey = Galbemex.GetPeriodKeyByPeriodKeyNo(belnoRaPeriodKeyNo);
+                var belnoRaPeriodKey = Visma.GetPeriodKeyByPeriodKeyNo(belnoRaPeriodKeyNo);
                 _periodKeyMappingCache.Add(dalverenFrequency, belnoRaPeriodKey);
             }
         }
@@ -382,7 +379,7 @@ namespace ElbeDor.Integration
                 {
                     continue;
                 }
-                var belnoRaPeriodKey = Galbemex.GetPaymentTermByNo(belnoRaPeriodKeyNo);
+                var belnoRaPeriodKey = Visma.GetPaymentTermByNo(belnoRaPeriodKeyNo);
                 if (belnoRaPeriodKey != null)
                 {
                     _paymentTermCache.Add(belnoRaPeriodKey);
@@ -416,7 +413,7 @@ namespace ElbeDor.Integration
                 if (paymentTerm == null)
                 {
                     // Not found, try from Galbemex
-                    paymentTerm = Galbemex.GetPaymentTermByDays(days.Value);
+                    paymentTerm = Visma.GetPaymentTermByDays(days.Value);
                     if (paymentTerm == null)
                     {
                         throw new Dalveren3ToBelnoRaException(string.Format("Payment terms with {0} days could not be found from Business.", days.Value));
@@ -438,7 +435,7 @@ namespace ElbeDor.Integration
             if (paymentTerm == null)
             {
                 // Not found, try from Galbemex
-                paymentTerm = Galbemex.GetPaymentTermByNo(paymentTermNo);
+                paymentTerm = Visma.GetPaymentTermByNo(paymentTermNo);
                 if (paymentTerm == null)
                     throw new Dalveren3ToBelnoRaException(string.Format("Payment terms number {0} could not be found from Business.", paymentTermNo)); // cannot do anything
                 // Cache it
@@ -474,7 +471,7 @@ namespace ElbeDor.Integration
         {
             if (useCache && _OrdersForHoursCache.ContainsKey(invoiceGuid))
                 return _OrdersForHoursCache[invoiceGuid];
-            var order = Galbemex.GetOrderByGuid(invoiceGuid);
+            var order = Visma.GetOrderByGuid(invoiceGuid);
             _OrdersForHoursCache[invoiceGuid] = order;
             return order;
         }
@@ -552,7 +549,7 @@ namespace ElbeDor.Integration
         private Entities.Workhour TransferApprovedWorkhourToBelnoRa(Dalveren3Api.HourEntry dalverenHour)
         {
             // Does the hour exist in Business?
-            var galbemexHour = Galbemex.GetWorkhourByGuid(dalverenHour.GUID);
+            var galbemexHour = Visma.GetWorkhourByGuid(dalverenHour.GUID);
 
             if (galbemexHour == null) // hour does not exist yet
             {
@@ -586,7 +583,7 @@ namespace ElbeDor.Integration
                 EventID.BusinessAdd_Workhour);
 
             //Save new Workhour into GALBEMEX Business
-            return Galbemex.AddWorkhour(galbemexHour);
+            return Visma.AddWorkhour(galbemexHour);
         }
 
         private Entities.Workhour UpdateWorkhourInBelnoRa(Dalveren3Api.HourEntry dalverenHour, Entities.Workhour galbemexHour, Dalveren3Api.Invoice invoice)
@@ -597,7 +594,7 @@ namespace ElbeDor.Integration
         private Entities.Workhour UpdateWorkhourInBelnoRa(Workhour galbemexHour)
         {
             LogUpdatingItem("work hour", BuildLogTextForWorkhour(galbemexHour), TransferParty.BelnoRa, EventID.BusinessUpdate_Workhour);
-            return Galbemex.UpdateWorkhour(galbemexHour);
+            return Visma.UpdateWorkhour(galbemexHour);
         }
 
         private string BuildLogTextForWorkhour(Entities.Workhour workhour)
@@ -622,7 +619,7 @@ namespace ElbeDor.Integration
             target.DepartmentNo = MapBusinessUnitGuidToDepartmentNo(dalverenHourUser.BusinessUnitGUID, true);
             target.ProjectNo = MapCaseGuidToProjectNo(source.CaseGUID, true);
             var project = TryEnsureProjectInBelnoRaByGuid(source.CaseGUID, true);
-            target.ProjectNo = project != null ? project.No : Galbemex.ProjectNoNull;
+            target.ProjectNo = project != null ? project.No : Visma.ProjectNoNull;
 
             if (project != null && target.CustomerNo == 0L)
                 target.CustomerNo = project.CustomerNo;
@@ -670,7 +667,7 @@ namespace ElbeDor.Integration
 
         private void TransferProductsToDalveren3(DateTime fromUtc)
         {
-            var products = Galbemex.GetProductsChangedSince(fromUtc);
+            var products = Visma.GetProductsChangedSince(fromUtc);
             foreach (var product in products)
             {
                 try

@@ -1,35 +1,35 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace ElbeDor.Connector.GalbemexGlobal
+namespace ElbeDor.Connector.VismaGlobal
 {
-    public class GalbemexGlobalClientException : Exception
+    public class VismaGlobalClientException : Exception
     {
         public readonly int? GlobalErrorNumber;
 
-        public GalbemexGlobalClientException()
+        public VismaGlobalClientException()
         {
         }
 
-        public GalbemexGlobalClientException(int globalErrorNumber)
-        {
-            GlobalErrorNumber = globalErrorNumber;
-        }
-
-        public GalbemexGlobalClientException(string message) : base(message)
-        {
-        }
-
-        public GalbemexGlobalClientException(int globalErrorNumber, string message) : base(message)
+        public VismaGlobalClientException(int globalErrorNumber)
         {
             GlobalErrorNumber = globalErrorNumber;
         }
 
-        public GalbemexGlobalClientException(string message, Exception innerException) : base(message, innerException)
+        public VismaGlobalClientException(string message) : base(message)
         {
         }
 
-        public GalbemexGlobalClientException(SerializationInfo info, StreamingContext context) : base(info, context)
+        public VismaGlobalClientException(int globalErrorNumber, string message) : base(message)
+        {
+            GlobalErrorNumber = globalErrorNumber;
+        }
+
+        public VismaGlobalClientException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+
+        public VismaGlobalClientException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
 

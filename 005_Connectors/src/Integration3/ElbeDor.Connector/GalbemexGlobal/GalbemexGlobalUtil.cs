@@ -1,9 +1,9 @@
 using System;
-using ElbeDor.Connector.GalbemexGlobal.Entities;
+using ElbeDor.Connector.VismaGlobal.Entities;
 
-namespace ElbeDor.Connector.GalbemexGlobal
+namespace ElbeDor.Connector.VismaGlobal
 {
-    public static class GalbemexGlobalUtil
+    public static class VismaGlobalUtil
     {
         public static DateTime ToUtc(DateTime local)
         {

@@ -7,8 +7,6 @@ using System.Net.Configuration;
 using System.Linq;
 
 using ElbeDor.Connector.VismaGlobal.Entities;
-using ElbeDor.Connector.VismaGlobal.Misc;
-using static ElbeDor.Connector.VismaGlobal.Misc.VismaGlobalAttachmentFlags2;
 using RG_SRVLib.Interop;
 using static RG_SRVLib.Interop.BisComConst;
 

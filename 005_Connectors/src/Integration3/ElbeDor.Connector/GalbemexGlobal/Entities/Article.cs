@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace ElbeDor.Connector.GalbemexGlobal.Entities
+namespace ElbeDor.Connector.VismaGlobal.Entities
 {
     public class Article
     {
@@ -69,6 +69,7 @@ namespace ElbeDor.Connector.GalbemexGlobal.Entities
         public int? NumberOfFreightDays;
         public int? NumberOfPackages;
         public double? OfferPrice;
+        public int? OutputTaxClassNo;
         public double? PackingWeight;
         public string PLUNo;
         public int? PostingTemplateNo;

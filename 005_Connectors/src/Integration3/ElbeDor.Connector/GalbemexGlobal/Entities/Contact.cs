@@ -1,6 +1,6 @@
 using System;
 
-namespace ElbeDor.Connector.GalbemexGlobal.Entities
+namespace ElbeDor.Connector.VismaGlobal.Entities
 {
     public class Contact
     {

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using ElbeDor.Connector.GalbemexGlobal.Entities;
+using ElbeDor.Connector.VismaGlobal.Entities;
 using ElbeDor.Integration;
 
-namespace ElbeDor.Connector.GalbemexGlobal
+namespace ElbeDor.Connector.VismaGlobal
 {
-    public partial class GalbemexGlobalClient : GalbemexClient, IDisposable
+    public partial class VismaGlobalClient : VismaClient, IDisposable
     {
         public ICollection<CustomerOrderCopy> GetCustomerOrderCopiesInvoicedSince(DateTime fromUtc)
         {

@@ -1,4 +1,0 @@
-namespace ElbeDor.Integration
-{
-    internal delegate void Transfer(System.DateTime utc);
-}
