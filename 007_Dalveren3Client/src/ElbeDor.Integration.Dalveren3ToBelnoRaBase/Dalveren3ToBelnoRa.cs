@@ -320,7 +320,7 @@ namespace ElbeDor.Integration
             for (; index < items.Length; ++index)
             {
                 var item = items[index];
-                if (item != null && item.No == parentNo)
+                if (item != null && Equals(item.No, parentNo))
                 {
                     if (item.HasParent)
                         MoveParentBusinessUnit(item.ParentNo, items, index + 1, list);
