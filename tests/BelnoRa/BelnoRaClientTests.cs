@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using ElbeDor.Integration.Tests.Support;
 using ElbeDor.Connector.BelnoRa;
 using ElbeDor.Connector.BelnoRa.Entities;
 using BelnoRaConfiguration = ElbeDor.Integrations.Configurations.BelnoRa.Configuration;
@@ -10,15 +11,7 @@ using Xunit;
 
 namespace ElbeDor.Integration.Tests.BelnoRa
 {
-    /// <summary>Tests that point the Visma Business stand-in (app setting VismaBusinessDataFile of the test host) at their data file.</summary>
-    [CollectionDefinition(Name)]
-    public class VismaBusinessDataFileCollection
-    {
-        public const string Name = "Visma Business data file";
-    }
-
     /// <summary>BelnoRaClient against the Visma Business stand-in, on a fresh copy of its sample data per test.</summary>
-    [Collection(VismaBusinessDataFileCollection.Name)]
     public class BelnoRaClientTests : IDisposable
     {
         private readonly string _dataFile = Path.GetTempFileName();
@@ -28,20 +21,11 @@ namespace ElbeDor.Integration.Tests.BelnoRa
         public BelnoRaClientTests()
         {
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "visma-business-sample.json"), _dataFile, true);
-            UseDataFile(_dataFile);
+            VismaBusinessDataFile.Use(_dataFile);
             _client = new BelnoRaClient(Config());
         }
 
         public void Dispose() => File.Delete(_dataFile);
-
-        /// <summary>Points the stand-in at a data file through the test host's .config, as a host program's App.config does.</summary>
-        public static void UseDataFile(string path)
-        {
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove("VismaBusinessDataFile");
-            config.AppSettings.Settings.Add("VismaBusinessDataFile", path);
-            config.Save(ConfigurationSaveMode.Modified);
-        }
 
         public static BelnoRaConfiguration Config() => new BelnoRaConfiguration
         {

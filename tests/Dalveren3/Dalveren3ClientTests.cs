@@ -25,9 +25,7 @@ namespace ElbeDor.Integration.Tests.Dalveren3
         private Dalveren3Client Client(string apiKey = Dalveren3TestServer.ApiKey)
         {
             var path = Path.Combine(_dir, apiKey + ".config");
-            File.WriteAllText(path, "<?xml version=\"1.0\"?><configuration><appSettings>" +
-                $"<add key=\"Dalveren3ApiUrl\" value=\"{_server.Url}\" /><add key=\"Dalveren3ApiKey\" value=\"{apiKey}\" />" +
-                "</appSettings></configuration>");
+            _server.WriteIntegrationConfig(path, apiKey: apiKey);
             return new Dalveren3Client(new AppSettingsFile(path).AppSettings);
         }
 

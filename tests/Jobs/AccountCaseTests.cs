@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using ElbeDor.Connector.BelnoRa;
 using ElbeDor.Connector.Dalveren3;
-using ElbeDor.Integration.Tests.BelnoRa;
 using ElbeDor.Integration.Tests.Support;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -19,7 +18,6 @@ namespace ElbeDor.Integration.Tests.Jobs
     /// The BelnoRa jobs accounts ↔ customers and cases ↔ projects through TransferAll against the stand-ins, then the rules
     /// they rest on (address lines, content comparison, account groups ↔ account sets, masters) on the transferrer itself.
     /// </summary>
-    [Collection(VismaBusinessDataFileCollection.Name)]
     public class AccountCaseTests
     {
         // Sample data of the Dalveren 3 stand-in.
@@ -392,10 +390,9 @@ namespace ElbeDor.Integration.Tests.Jobs
             {
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(_dir, "eventlog"));
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "visma-business-sample.json"), VismaDataFile);
-                BelnoRaClientTests.UseDataFile(VismaDataFile);
+                VismaBusinessDataFile.Use(VismaDataFile);
                 var file = Path.Combine(_dir, "integration.config");
-                File.WriteAllText(file, "<?xml version=\"1.0\"?><configuration><appSettings>" +
-                    $"<add key=\"Dalveren3ApiUrl\" value=\"{_server.Url}\" /><add key=\"Dalveren3ApiKey\" value=\"{Dalveren3TestServer.ApiKey}\" /></appSettings></configuration>");
+                _server.WriteIntegrationConfig(file);
                 var appSettings = new AppSettingsFile(file);
                 Configuration = new global::ElbeDor.Integration.Configuration.BelnoRa.Client.ConfigurationService(new global::ElbeDor.Integration.Configuration.Client.ConfigurationService(_server.Url)).Get(Dalveren3TestServer.ApiKey);
                 Configuration.LogFilePath = Path.Combine(_dir, "logs", "dalveren3-belnora.log");

@@ -61,27 +61,16 @@ namespace ElbeDor.Integration.Tests.Support
         /// <summary>Runs TransferAll in an AppDomain whose config file holds the program's settings; returns what it threw.</summary>
         public Exception TransferAll(string dalveren3ApiUrl = null)
         {
-            File.WriteAllText(Path.Combine(ConfigFolder, "integration.config"), "<?xml version=\"1.0\"?><configuration><appSettings>" +
-                $"<add key=\"Dalveren3ApiUrl\" value=\"{dalveren3ApiUrl ?? Server.Url}\" /><add key=\"Dalveren3ApiKey\" value=\"{Dalveren3TestServer.ApiKey}\" />" +
-                "</appSettings></configuration>");
-            var programConfig = Path.Combine(_dir, "service.exe.config");
-            File.WriteAllText(programConfig, "<?xml version=\"1.0\"?><configuration><appSettings>" +
-                $"<add key=\"ConfigFolder\" value=\"{ConfigFolder}\" /><add key=\"Configuration Url\" value=\"{Server.Url}\" />" +
-                $"<add key=\"VismaBusinessDataFile\" value=\"{VismaDataFile}\" /></appSettings></configuration>");
-            var domain = AppDomain.CreateDomain("Dalveren3ToBelnoRa", null,
-                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = programConfig });
+            Server.WriteIntegrationConfig(Path.Combine(ConfigFolder, "integration.config"), dalveren3ApiUrl);
             try
             {
-                domain.DoCallBack(Dalveren3ToBelnoRaImpl.TransferAll);
+                Dalveren3TestServer.RunAsProgram(Path.Combine(_dir, "service.exe.config"), Dalveren3ToBelnoRaImpl.TransferAll,
+                    ("ConfigFolder", ConfigFolder), ("Configuration Url", Server.Url), ("VismaBusinessDataFile", VismaDataFile));
                 return null;
             }
             catch (Exception e)
             {
                 return e;
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
             }
         }
 
