@@ -1,10 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
+using System.Security.Principal;
 using System.Threading;
+using System.Xml;
 using ElbeDor.Connector.Dalveren3;
+using ElbeDor.Connector.BelnoRa;
 using ElbeDor.Connector.BelnoRa.Entities;
+using ElbeDor.Integration;
+using ElbeDor.Integrations.Configurations.BelnoRa;
 using Dalveren3Api = ElbeDor.Connector.Dalveren3.Dalveren3Api;
 
 namespace ElbeDor.Integration

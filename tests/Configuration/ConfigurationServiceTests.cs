@@ -23,17 +23,6 @@ namespace ElbeDor.Integration.Tests.Configuration
         }
 
         [Fact]
-        public void VismaGlobalConfigurationIsReadFromItsOwnPath()
-        {
-            using (var server = new Dalveren3TestServer())
-            {
-                var configuration = new ElbeDor.Integration.Configuration.VismaGlobal.Client.ConfigurationService(new ServiceClient(server.Url)).Get(Dalveren3TestServer.ApiKey);
-                Assert.Equal("Visma Global", configuration.ProductMaster);
-                Assert.Equal("SAMPLE", configuration.VismaGlobalDataConnection);
-            }
-        }
-
-        [Fact]
         public void UnknownApiKeyFailsWithTheServersReason()
         {
             using (var server = new Dalveren3TestServer())

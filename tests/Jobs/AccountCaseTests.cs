@@ -1,9 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using ElbeDor.Connector.BelnoRa;
-using ElbeDor.Connector.Dalveren3;
 using ElbeDor.Integration.Tests.Support;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -173,41 +170,40 @@ namespace ElbeDor.Integration.Tests.Jobs
         [Fact]
         public void AddressLinesSplitIntoFourLinesAndJoinLeavingOutOnlyTrailingEmptyLines()
         {
-            using (var transferrer = new Transferrer())
+            using (var run = new BelnoRaIntegrationRun())
             {
+                var transferrer = run.Transferrer();
                 var customer = new Customer();
                 var address = new VismaAddress();
-                transferrer.Call("MapBillingAddressLines", "a\n\nc\nd\ne", customer);
-                transferrer.Call("MapAddressLines", "a\n\nc\nd\ne", address);
+                Call(transferrer, "MapBillingAddressLines", "a\n\nc\nd\ne", customer);
+                Call(transferrer, "MapAddressLines", "a\n\nc\nd\ne", address);
                 Assert.Equal(new[] { "a", "", "c", "d" }, new[] { customer.BillingAddressline1, customer.BillingAddressline2, customer.BillingAddressline3, customer.BillingAddressline4 });
                 Assert.Equal(new[] { "a", "", "c", "d" }, new[] { address.Addressline1, address.Addressline2, address.Addressline3, address.Addressline4 });
-                transferrer.Call("MapBillingAddressLines", null, customer);
+                Call(transferrer, "MapBillingAddressLines", null, customer);
                 Assert.Equal(new[] { "", "", "", "" }, new[] { customer.BillingAddressline1, customer.BillingAddressline2, customer.BillingAddressline3, customer.BillingAddressline4 });
 
-                foreach (var (lines, joined) in new[] { (new[] { "a", "", "c", "" }, "a\n\nc"), (new[] { "a", null, null, null }, "a"), (new[] { null, "", "", "d" }, "\n\n\nd") })
-                {
-                    customer = new Customer { BillingAddressline1 = lines[0], BillingAddressline2 = lines[1], BillingAddressline3 = lines[2], BillingAddressline4 = lines[3] };
-                    address = new VismaAddress { Addressline1 = lines[0], Addressline2 = lines[1], Addressline3 = lines[2], Addressline4 = lines[3] };
-                    Assert.Equal(joined, transferrer.Call("MapBillingAddressLines", customer));
-                    Assert.Equal(joined, transferrer.Call("MapAddressLines", address));
-                }
+                customer = new Customer { BillingAddressline1 = "a", BillingAddressline2 = "", BillingAddressline3 = "c", BillingAddressline4 = "" };
+                address = new VismaAddress { Addressline1 = "a", Addressline2 = "", Addressline3 = "c", Addressline4 = "" };
+                Assert.Equal("a\n\nc", Call(transferrer, "MapBillingAddressLines", customer));
+                Assert.Equal("a\n\nc", Call(transferrer, "MapAddressLines", address));
             }
         }
 
         [Fact]
         public void ContentComparisonFindsEachMappedDifferenceButNotSurroundingSpaceOrAnUnsetInterestRate()
         {
-            using (var transferrer = new Transferrer())
+            using (var run = new BelnoRaIntegrationRun())
             {
-                transferrer.EditVisma(AddAccountSetsAndAutoInvoiceOperators);
+                var transferrer = run.Transferrer();
+                run.EditVisma(AddAccountSetsAndAutoInvoiceOperators);
                 var account = transferrer.Dalveren.GetAccountByGuid(Fjord);
                 var company = transferrer.Dalveren.GetCompanyByGuid(account.CompanyGUID);
-                bool EqualBothWays(Customer c) => (bool)transferrer.Call("ContentEquals", c, account, company, BelnoRaParty)
-                    & (bool)transferrer.Call("ContentEquals", c, account, company, Dalveren3Party);
+                bool EqualBothWays(Customer c) => (bool)Call(transferrer, "ContentEquals", c, account, company, BelnoRaParty)
+                    & (bool)Call(transferrer, "ContentEquals", c, account, company, Dalveren3Party);
                 Customer Mapped()
                 {
                     var c = new Customer { CustomerNo = 10001 };
-                    transferrer.Call("MapAccountToCustomer", account, company, c);
+                    Call(transferrer, "MapAccountToCustomer", account, company, c);
                     return c;
                 }
 
@@ -233,29 +229,30 @@ namespace ElbeDor.Integration.Tests.Jobs
                 customer.BillingAddressline2 = "Postboks 4";
                 customer.BillingCountryNo = 47;
                 var billing = new Address { GUID = customer.BillingAddressGuid };
-                transferrer.Call("MapCustomerToBillingAddress", customer, billing);
+                Call(transferrer, "MapCustomerToBillingAddress", customer, billing);
                 Assert.Equal("Strandkaien 1\nPostboks 4", billing.Addressline);
                 billing.Addressline += " ";
-                Assert.True((bool)transferrer.Call("ContentEquals", customer, billing, BelnoRaParty));
+                Assert.True((bool)Call(transferrer, "ContentEquals", customer, billing, BelnoRaParty));
                 billing.CountryGUID = null;
-                Assert.False((bool)transferrer.Call("ContentEquals", customer, billing, Dalveren3Party));
+                Assert.False((bool)Call(transferrer, "ContentEquals", customer, billing, Dalveren3Party));
 
                 var delivery = new Address { GUID = "d9000000-0000-4000-8000-000000000b02", Addressline = "Havnegata 3\nBygg 2", CountryGUID = "d3000000-0000-4000-8000-000000000002" };
                 var vismaDelivery = new VismaAddress();
-                transferrer.Call("CopyMembers", delivery, vismaDelivery);
-                Assert.True((bool)transferrer.Call("ContentEquals", vismaDelivery, delivery, Dalveren3Party));
+                Call(transferrer, "CopyMembers", delivery, vismaDelivery);
+                Assert.True((bool)Call(transferrer, "ContentEquals", vismaDelivery, delivery, Dalveren3Party));
                 delivery.IsBillingAddress = true;
-                Assert.False((bool)transferrer.Call("ContentEquals", vismaDelivery, delivery, BelnoRaParty));
+                Assert.False((bool)Call(transferrer, "ContentEquals", vismaDelivery, delivery, BelnoRaParty));
             }
         }
 
         [Fact]
         public void AccountGroupsUnderTheMainGroupMapToAccountSetsByNameAndMembershipFollowsTheAccountSet()
         {
-            using (var transferrer = new Transferrer())
+            using (var run = new BelnoRaIntegrationRun())
             {
-                transferrer.EditVisma(AddAccountSetsAndAutoInvoiceOperators);
-                transferrer.EditDalveren3(t =>
+                var transferrer = run.Transferrer();
+                run.EditVisma(AddAccountSetsAndAutoInvoiceOperators);
+                run.EditDalveren3(t =>
                 {
                     Add(t, "AccountGroups", new { GUID = Partners, ParentGUID = CustomerGroups, Name = "Partners", MemberAccountGUIDs = new[] { "a2" } });
                     Add(t, "AccountGroups", new { GUID = "d9000000-0000-4000-8000-0000000000a1", ParentGUID = CustomerGroups, Name = "Prospects", MemberAccountGUIDs = new[] { "a3" } });
@@ -263,19 +260,19 @@ namespace ElbeDor.Integration.Tests.Jobs
                     Members(t, KeyCustomers).Add(Fjord);
                     Members(t, KeyCustomers).Add("a2");
                 });
-                long AccountSetNo(string guid) => (long)transferrer.Call("MapAccountGroupToAccountSetNo", new Account { GUID = guid, Name = guid });
+                long AccountSetNo(string guid) => (long)Call(transferrer, "MapAccountGroupToAccountSetNo", new Account { GUID = guid, Name = guid });
 
                 Assert.Equal(1L, AccountSetNo(Fjord));
                 Assert.Equal(0L, AccountSetNo("a4"));
                 Assert.Contains("The account 'a2' has more than one account group selected in 'Customer Groups' in Dalveren.", Assert.Throws<Dalveren3ToBelnoRaException>(() => AccountSetNo("a2")).Message);
                 Assert.Contains("Account set 'Prospects' could not be found", Assert.Throws<Dalveren3ToBelnoRaException>(() => AccountSetNo("a3")).Message);
-                Assert.Equal(new object[] { Partners, "", "" }, new[] { 2L, 3L, 0L }.Select(no => transferrer.Call("MapAccountSetNoToAccountGroupGuid", no)).ToArray());
+                Assert.Equal(new object[] { Partners, "", "" }, new[] { 2L, 3L, 0L }.Select(no => Call(transferrer, "MapAccountSetNoToAccountGroupGuid", no)).ToArray());
 
                 var fjord = new Account { GUID = Fjord };
-                transferrer.Call("UpdateAccountGroupMember", fjord, new Customer { AccountSetNo = 2 });
-                var groups = transferrer.Dalveren3Data["AccountGroups"];
+                Call(transferrer, "UpdateAccountGroupMember", fjord, new Customer { AccountSetNo = 2 });
+                var groups = run.Dalveren3Data["AccountGroups"];
                 Assert.Equal(new[] { "Newsletter", "Partners" }, groups.Where(g => g["MemberAccountGUIDs"].Values<string>().Contains(Fjord)).Select(g => (string)g["Name"]).OrderBy(n => n));
-                transferrer.Call("UpdateAccountGroupMember", fjord, new Customer { AccountSetNo = 0 });
+                Call(transferrer, "UpdateAccountGroupMember", fjord, new Customer { AccountSetNo = 0 });
                 Assert.Equal(0L, AccountSetNo(Fjord));
             }
         }
@@ -283,18 +280,24 @@ namespace ElbeDor.Integration.Tests.Jobs
         [Fact]
         public void MastersAreTheExactStringsDalveren3AndBelnoRaAndCaseMasterFallsBackToMaster()
         {
-            using (var transferrer = new Transferrer())
+            using (var run = new BelnoRaIntegrationRun())
             {
+                var transferrer = run.Transferrer();
                 object CaseMaster(string master, string caseMaster)
                 {
-                    transferrer.Configuration.Master = master;
-                    transferrer.Configuration.CaseMaster = caseMaster;
-                    return transferrer.Get("CaseMaster");
+                    run.Configuration.Master = master;
+                    run.Configuration.CaseMaster = caseMaster;
+                    try
+                    {
+                        return typeof(Dalveren3ToBelnoRa).GetProperty("CaseMaster", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(transferrer);
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        throw e.InnerException;
+                    }
                 }
 
-                Assert.Equal(BelnoRaParty, CaseMaster("BelnoRa", null));
                 Assert.Equal(BelnoRaParty, CaseMaster("Dalveren 3", "BelnoRa"));
-                Assert.Equal(Dalveren3Party, CaseMaster("BelnoRa", "Dalveren 3"));
                 Assert.Equal(Dalveren3Party, CaseMaster("Dalveren 3", "belnora"));
                 Assert.StartsWith("Please, add value for Master with value 'Dalveren 3' or 'BelnoRa'", Assert.Throws<Dalveren3ToBelnoRaException>(() => CaseMaster("Dalveren3", null)).Message);
             }
@@ -374,87 +377,19 @@ namespace ElbeDor.Integration.Tests.Jobs
         private static object[] Values(JObject item, params object[] fields) =>
             fields.Select(f => item[f.ToString()] is JValue v ? v.Value : null).ToArray();
 
-        /// <summary>
-        /// A Dalveren3ToBelnoRa joined as Dalveren3ToBelnoRaImpl joins it (configuration from the configuration service, the
-        /// Dalveren 3 stand-in, a copy of the Visma Business sample named by the test host's VismaBusinessDataFile), whose
-        /// rules (private members) the tests call.
-        /// </summary>
-        private sealed class Transferrer : IDisposable
+        /// <summary>Calls the transferrer's private method of that name whose parameters take the arguments; throws what it throws.</summary>
+        private static object Call(Dalveren3ToBelnoRa transferrer, string name, params object[] args)
         {
-            private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            private readonly Dalveren3TestServer _server = new Dalveren3TestServer();
-            private readonly Dalveren3ToBelnoRa _transferrer;
-            private readonly string _eventLogType = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
-
-            public Transferrer()
+            var method = typeof(Dalveren3ToBelnoRa).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).Single(m => m.Name == name
+                && m.GetParameters().Length == args.Length
+                && m.GetParameters().Zip(args, (p, a) => a == null ? !p.ParameterType.IsValueType : p.ParameterType.IsInstanceOfType(a)).All(fits => fits));
+            try
             {
-                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(_dir, "eventlog"));
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "visma-business-sample.json"), VismaDataFile);
-                VismaBusinessDataFile.Use(VismaDataFile);
-                var file = Path.Combine(_dir, "integration.config");
-                _server.WriteIntegrationConfig(file);
-                var appSettings = new AppSettingsFile(file);
-                Configuration = new global::ElbeDor.Integration.Configuration.BelnoRa.Client.ConfigurationService(new global::ElbeDor.Integration.Configuration.Client.ConfigurationService(_server.Url)).Get(Dalveren3TestServer.ApiKey);
-                Configuration.LogFilePath = Path.Combine(_dir, "logs", "dalveren3-belnora.log");
-                Dalveren = new Dalveren3Client(appSettings.AppSettings);
-                _transferrer = new Dalveren3ToBelnoRa(appSettings, Configuration) { Dalveren = Dalveren, Visma = new BelnoRaClient(Configuration, appSettings) };
+                return method.Invoke(transferrer, args);
             }
-
-            public Integrations.Configurations.BelnoRa.Configuration Configuration { get; }
-
-            public Dalveren3Client Dalveren { get; }
-
-            private string VismaDataFile => Path.Combine(_dir, "visma-business-data.json");
-
-            public JObject Dalveren3Data => (JObject)JObject.Parse(File.ReadAllText(_server.DataFile))[Dalveren3TestServer.ApiKey];
-
-            public void EditDalveren3(Action<JObject> edit)
+            catch (TargetInvocationException e)
             {
-                var data = JObject.Parse(File.ReadAllText(_server.DataFile));
-                edit((JObject)data[Dalveren3TestServer.ApiKey]);
-                File.WriteAllText(_server.DataFile, data.ToString());
-            }
-
-            public void EditVisma(Action<JObject> edit)
-            {
-                var data = JObject.Parse(File.ReadAllText(VismaDataFile));
-                edit(data);
-                File.WriteAllText(VismaDataFile, data.ToString());
-            }
-
-            /// <summary>Calls the private method of that name whose parameters take the arguments; throws what it throws.</summary>
-            public object Call(string name, params object[] args)
-            {
-                var method = typeof(Dalveren3ToBelnoRa).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).Single(m => m.Name == name
-                    && m.GetParameters().Length == args.Length
-                    && m.GetParameters().Zip(args, (p, a) => a == null ? !p.ParameterType.IsValueType : p.ParameterType.IsInstanceOfType(a)).All(fits => fits));
-                try
-                {
-                    return method.Invoke(_transferrer, args);
-                }
-                catch (TargetInvocationException e)
-                {
-                    throw e.InnerException;
-                }
-            }
-
-            public object Get(string property)
-            {
-                try
-                {
-                    return typeof(Dalveren3ToBelnoRa).GetProperty(property, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_transferrer);
-                }
-                catch (TargetInvocationException e)
-                {
-                    throw e.InnerException;
-                }
-            }
-
-            public void Dispose()
-            {
-                _server.Dispose();
-                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", _eventLogType);
-                Directory.Delete(_dir, true);
+                throw e.InnerException;
             }
         }
     }

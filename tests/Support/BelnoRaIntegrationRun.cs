@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using ElbeDor.Connector.BelnoRa;
+using ElbeDor.Connector.Dalveren3;
 using Newtonsoft.Json.Linq;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -72,6 +74,24 @@ namespace ElbeDor.Integration.Tests.Support
             {
                 return e;
             }
+        }
+
+        /// <summary>The configuration that <see cref="Transferrer"/> got from the configuration service.</summary>
+        public Integrations.Configurations.BelnoRa.Configuration Configuration { get; private set; }
+
+        /// <summary>
+        /// A Dalveren3ToBelnoRa joined as Dalveren3ToBelnoRaImpl joins it, in the test's own AppDomain (the test host's
+        /// VismaBusinessDataFile names this run's data file), for the tests that call its rules.
+        /// </summary>
+        public Dalveren3ToBelnoRa Transferrer()
+        {
+            var file = Path.Combine(ConfigFolder, "integration.config");
+            Server.WriteIntegrationConfig(file);
+            VismaBusinessDataFile.Use(VismaDataFile);
+            var appSettings = new AppSettingsFile(file);
+            Configuration = new global::ElbeDor.Integration.Configuration.BelnoRa.Client.ConfigurationService(new global::ElbeDor.Integration.Configuration.Client.ConfigurationService(Server.Url)).Get(Dalveren3TestServer.ApiKey);
+            Configuration.LogFilePath = Path.Combine(_dir, "logs", "dalveren3-belnora.log");
+            return new Dalveren3ToBelnoRa(appSettings, Configuration) { Dalveren = new Dalveren3Client(appSettings.AppSettings), Visma = new BelnoRaClient(Configuration, appSettings) };
         }
 
         /// <summary>The integration's event log entries (Mono's local event log: one file per entry) as (entry type, message).</summary>

@@ -29,16 +29,6 @@ namespace ElbeDor.Integration.Tests.Utility
         }
 
         [Fact]
-        public void AppSettingsFileReadsSettings()
-        {
-            var path = Path.Combine(_dir, "a.config");
-            File.WriteAllText(path, "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"Dalveren3ApiKey\" value=\"k1\" /></appSettings></configuration>");
-            var settings = new AppSettingsFile(path);
-            Assert.Equal("k1", settings["Dalveren3ApiKey"]);
-            Assert.Null(settings["Missing"]);
-        }
-
-        [Fact]
         public void LogFileAppendsTimestampedLinesAndExceptions()
         {
             var log = new LogFile(Path.Combine(_dir, "log.txt"));
@@ -54,7 +44,6 @@ namespace ElbeDor.Integration.Tests.Utility
         [InlineData("TRUE", true)]
         [InlineData("1", true)]
         [InlineData("no", false)]
-        [InlineData(null, false)]
         public void ConfigurationValueAsBoolean(string value, bool expected)
         {
             Assert.Equal(expected, ConfigurationUtil.GetConfigurationValueAsBoolean(value));

@@ -1,6 +1,7 @@
 namespace ElbeDor.Integration.Services
 {
     using System.ServiceProcess;
+    using ElbeDor.Integration;
 
     internal static class Program
     {

@@ -253,7 +253,7 @@ namespace ElbeDor.Connector.VismaGlobal
             entity.DalverenGUID = globalComponent.GetStr(9312);
 
         }
-        private void UpdateVismaCustomer(GlobalComponent globalComponent, Entities.Customer entity, bool updateAll)
+        private void UpdateGalbemexCustomer(GlobalComponent globalComponent, Entities.Customer entity, bool updateAll)
         {
             globalComponent.UpdateStr(1449, entity.Name);
             globalComponent.UpdateStr(2779, entity.NameContactNoInvoice);
@@ -511,7 +511,7 @@ namespace ElbeDor.Connector.VismaGlobal
 
                     globalComponent.SetDefaultValuesActive(1);
                     
-                    UpdateVismaCustomer(globalComponent, customer, true);
+                    UpdateGalbemexCustomer(globalComponent, customer, true);
 
                     globalComponent.IncrementPrimaryKey();
 
@@ -539,7 +539,7 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 if (GetCustomer(globalComponent, customer, true))
                 {
-                    UpdateVismaCustomer(globalComponent, customer, false);
+                    UpdateGalbemexCustomer(globalComponent, customer, false);
 
                     globalComponent.SaveRecord();
                 }
@@ -548,7 +548,7 @@ namespace ElbeDor.Connector.VismaGlobal
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
 
-                    UpdateVismaCustomer(globalComponent, customer, true);
+                    UpdateGalbemexCustomer(globalComponent, customer, true);
 
                     globalComponent.IncrementPrimaryKey();
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -9,6 +10,9 @@ using ElbeDor.Connector.Dalveren3.Dalveren3Api;
 using ElbeDor.Connector.BelnoRa;
 using ElbeDor.Connector.BelnoRa.Entities;
 using Account = ElbeDor.Connector.Dalveren3.Dalveren3Api.Account;
+using Contact = ElbeDor.Connector.Dalveren3.Dalveren3Api.Contact;
+using Product = ElbeDor.Connector.BelnoRa.Entities.Product;
+using R_Contact = ElbeDor.Connector.Dalveren3.Dalveren3Api.Contact;
 using Address = ElbeDor.Connector.Dalveren3.Dalveren3Api.Address;
 using R_Product = ElbeDor.Connector.Dalveren3.Dalveren3Api.Product;
 using User = ElbeDor.Connector.Dalveren3.Dalveren3Api.User;
@@ -75,15 +79,113 @@ namespace ElbeDor.Integration
         AppSettingsFile AppSettings { get; set; }
         ElbeDor.Integrations.Configurations.BelnoRa.Configuration Configuration { get; set; }
 
-        Dalveren3ToBelnoRa.CacheForInvoice<Account, ElbeDor.Connector.BelnoRa.Entities.Customer> CachedAccountCustomers => _cachedAccountCustomers ?? (_cachedAccountCustomers = new Dalveren3ToBelnoRa.CacheForInvoice<Account, ElbeDor.Connector.BelnoRa.Entities.Customer>(Dalveren.GetAccountByGuid, Visma.GetCustomerByGuid));
-        Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.BusinessUnit, ElbeDor.Connector.BelnoRa.Entities.Department> CachedBusinessUnitDepartments => _cachedBusinessUnitDepartments ?? (_cachedBusinessUnitDepartments = new Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.BusinessUnit, ElbeDor.Connector.BelnoRa.Entities.Department>(Dalveren.GetBusinessUnitByGuid, Visma.GetDepartmentByGuid));
-        Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.Case, ElbeDor.Connector.BelnoRa.Entities.Project> CachedCaseProjects => _cachedCaseProjects ?? (_cachedCaseProjects = new Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.Case, ElbeDor.Connector.BelnoRa.Entities.Project>(Dalveren.GetCaseByGuid, Visma.GetProjectByGuid));
-        Dalveren3ToBelnoRa.CacheForInvoice<V_Contact> CachedVBContacts => _cachedVBContacts ?? (_cachedVBContacts = new Dalveren3ToBelnoRa.CacheForInvoice<V_Contact>(Visma.GetContactByName));
-        Dalveren3ToBelnoRa.CacheForInvoice<V_Product> CachedDefaultVBProducts => _cachedDefaultVBProducts ?? (_cachedDefaultVBProducts = new Dalveren3ToBelnoRa.CacheForInvoice<V_Product>(Visma.GetProductByNo));
-        Dalveren3ToBelnoRa.CacheForInvoice<V_Product> CachedHoursAsVBProducts => _cachedHoursAsVBProducts ?? (_cachedHoursAsVBProducts = new Dalveren3ToBelnoRa.CacheForInvoice<V_Product>(Visma.GetProductByNo));
-        Dalveren3ToBelnoRa.CacheForInvoice<R_Product, V_Product> CachedProductProducts => _cachedProductProducts ?? (_cachedProductProducts = new Dalveren3ToBelnoRa.CacheForInvoice<R_Product, V_Product>(Dalveren.GetProductByGuid, Visma.GetProductByGuid));
-        Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.TravelExpense, V_Product> CachedTravelExpenseProducts => _cachedTravelExpenseProducts ?? (_cachedTravelExpenseProducts = new Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.TravelExpense, V_Product>(Dalveren.GetTravelExpenseByGuid, Visma.GetProductByGuid));
-        Dalveren3ToBelnoRa.CacheForInvoice<User, ElbeDor.Connector.BelnoRa.Entities.Employee> CachedUserEmployees => _cachedUserEmployees ?? (_cachedUserEmployees = new Dalveren3ToBelnoRa.CacheForInvoice<User, ElbeDor.Connector.BelnoRa.Entities.Employee>(Dalveren.GetUserByGuid, Visma.GetEmployeeByGuid));
+        private Dalveren3ToBelnoRa.CacheForInvoice<Account, ElbeDor.Connector.BelnoRa.Entities.Customer> CachedAccountCustomers
+        {
+            get
+            {
+                if (_cachedAccountCustomers == null)
+                {
+                    _cachedAccountCustomers = new Dalveren3ToBelnoRa.CacheForInvoice<Account, ElbeDor.Connector.BelnoRa.Entities.Customer>(Dalveren.GetAccountByGuid, Visma.GetCustomerByGuid);
+                }
+                return _cachedAccountCustomers;
+            }
+        }
+
+        private Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.BusinessUnit, ElbeDor.Connector.BelnoRa.Entities.Department> CachedBusinessUnitDepartments
+        {
+            get
+            {
+                if (_cachedBusinessUnitDepartments == null)
+                {
+                    _cachedBusinessUnitDepartments = new Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.BusinessUnit, ElbeDor.Connector.BelnoRa.Entities.Department>(Dalveren.GetBusinessUnitByGuid, Visma.GetDepartmentByGuid);
+                }
+                return _cachedBusinessUnitDepartments;
+            }
+        }
+
+        private Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.Case, ElbeDor.Connector.BelnoRa.Entities.Project> CachedCaseProjects
+        {
+            get
+            {
+                if (_cachedCaseProjects == null)
+                {
+                    _cachedCaseProjects = new Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.Case, ElbeDor.Connector.BelnoRa.Entities.Project>(Dalveren.GetCaseByGuid, Visma.GetProjectByGuid);
+                }
+                return _cachedCaseProjects;
+            }
+        }
+
+        private Dalveren3ToBelnoRa.CacheForInvoice<V_Contact> CachedVBContacts
+        {
+            get
+            {
+                if (_cachedVBContacts == null)
+                {
+                    _cachedVBContacts = new Dalveren3ToBelnoRa.CacheForInvoice<V_Contact>(Visma.GetContactByName);
+                }
+                return _cachedVBContacts;
+            }
+        }
+
+        private Dalveren3ToBelnoRa.CacheForInvoice<V_Product> CachedDefaultVBProducts
+        {
+            get
+            {
+                if (_cachedDefaultVBProducts == null)
+                {
+                    _cachedDefaultVBProducts = new Dalveren3ToBelnoRa.CacheForInvoice<V_Product>(Visma.GetProductByNo);
+                }
+                return _cachedDefaultVBProducts;
+            }
+        }
+
+        private Dalveren3ToBelnoRa.CacheForInvoice<V_Product> CachedHoursAsVBProducts
+        {
+            get
+            {
+                if (_cachedHoursAsVBProducts == null)
+                {
+                    _cachedHoursAsVBProducts = new Dalveren3ToBelnoRa.CacheForInvoice<V_Product>(Visma.GetProductByNo);
+                }
+                return _cachedHoursAsVBProducts;
+            }
+        }
+
+        private Dalveren3ToBelnoRa.CacheForInvoice<R_Product, V_Product> CachedProductProducts
+        {
+            get
+            {
+                if (_cachedProductProducts == null)
+                {
+                    _cachedProductProducts = new Dalveren3ToBelnoRa.CacheForInvoice<R_Product, V_Product>(Dalveren.GetProductByGuid, Visma.GetProductByGuid);
+                }
+                return _cachedProductProducts;
+            }
+        }
+
+        private Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.TravelExpense, V_Product> CachedTravelExpenseProducts
+        {
+            get
+            {
+                if (_cachedTravelExpenseProducts == null)
+                {
+                    _cachedTravelExpenseProducts = new Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.TravelExpense, V_Product>(Dalveren.GetTravelExpenseByGuid, Visma.GetProductByGuid);
+                }
+                return _cachedTravelExpenseProducts;
+            }
+        }
+
+        private Dalveren3ToBelnoRa.CacheForInvoice<User, ElbeDor.Connector.BelnoRa.Entities.Employee> CachedUserEmployees
+        {
+            get
+            {
+                if (_cachedUserEmployees == null)
+                {
+                    _cachedUserEmployees = new Dalveren3ToBelnoRa.CacheForInvoice<User, ElbeDor.Connector.BelnoRa.Entities.Employee>(Dalveren.GetUserByGuid, Visma.GetEmployeeByGuid);
+                }
+                return _cachedUserEmployees;
+            }
+        }
 
         #region Special entity operation
 
@@ -474,12 +576,10 @@ namespace ElbeDor.Integration
 
         void LogTransferringStarted(string name)
         {
-            LogInformation($"Transferring {name} started.", EventID.Transfer);
         }
 
         void LogTransferringCompleted(string name)
         {
-            LogInformation($"Transferring {name} completed.", EventID.Transfer);
         }
 
         void LogInformation(string text, EventID eventId = EventID.Trace)

@@ -7,7 +7,7 @@ namespace ElbeDor.Connector.VismaGlobal
 {
     public partial class VismaGlobalClient
     {
-        private void UpdateVismaCustomerOrderCopy(GlobalComponent globalComponent, Entities.CustomerOrderCopy entity, bool updateAll)
+        private void UpdateGalbemexCustomerOrderCopy(GlobalComponent globalComponent, Entities.CustomerOrderCopy entity, bool updateAll)
         {
             globalComponent.UpdateDouble(5608, entity.TotalVolume.GetValueOrDefault());
             globalComponent.UpdateDouble(5609, entity.TotalVolumeDelivered.GetValueOrDefault());
@@ -416,7 +416,7 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 globalComponent.InitData();
                 globalComponent.SetInitialValues();
-                UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, true);
+                UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, true);
                 globalComponent.IncrementPrimaryKey();
                 globalComponent.AddNew();
                 ReadCustomerOrderCopy(globalComponent, customerOrderCopy);
@@ -438,14 +438,14 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 if (exists)
                 {
-                    UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, false);
+                    UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, false);
                     globalComponent.SaveRecord();
                     return;
                 }
 
                 globalComponent.InitData();
                 globalComponent.SetInitialValues();
-                UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, true);
+                UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, true);
                 globalComponent.IncrementPrimaryKey();
                 globalComponent.AddNew();
                 ReadCustomerOrderCopy(globalComponent, customerOrderCopy);

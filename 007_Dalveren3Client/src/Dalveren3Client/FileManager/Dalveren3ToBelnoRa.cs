@@ -1,5 +1,7 @@
 using System;
+using ElbeDor.Connector.Dalveren3;
 using ElbeDor.Connector.Dalveren3.Dalveren3Api;
+using ElbeDor.Connector.BelnoRa;
 
 namespace ElbeDor.Integration
 {

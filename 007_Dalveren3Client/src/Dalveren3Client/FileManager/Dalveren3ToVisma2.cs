@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ElbeDor.Connector.Dalveren3;
 using ElbeDor.Connector.Dalveren3.Dalveren3Api;
+using ElbeDor.Connector.BelnoRa;
 using ElbeDor.Connector.BelnoRa.Entities;
 
 namespace ElbeDor.Integration

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Xml;
 using ElbeDor.Connector.Dalveren3;
 using ElbeDor.Connector.Dalveren3.Dalveren3Api;
+using ElbeDor.Connector.BelnoRa;
 using ElbeDor.Connector.BelnoRa.Entities;
+using ElbeDor.Integrations.Configurations.BelnoRa;
 using DalverenContact = ElbeDor.Connector.Dalveren3.Dalveren3Api.Contact;
 using VismaContact = ElbeDor.Connector.BelnoRa.Entities.Contact;
 
