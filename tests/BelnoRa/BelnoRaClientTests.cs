@@ -42,18 +42,13 @@ namespace ElbeDor.Integration.Tests.BelnoRa
             BelnoRaApiWorkHoursTable = "FreeInformation1", TransferInvoiceNotes = "true", ProductNoForInvoiceNotes = "100", TransferInvoiceRowCost = "true"
         };
 
-        /// <summary>Sets cells of a table's rows in the data file (rows matched by one cell), or adds the rows when nothing matches.</summary>
+        /// <summary>Sets cells of a table's rows in the data file (rows matched by one cell).</summary>
         private void SetRows(string table, string matchColumn, string rows)
         {
             var data = JObject.Parse(File.ReadAllText(_dataFile));
-            var tables = (JObject)data["companies"][0]["tables"];
-            var list = (JArray)(tables[table] ?? (tables[table] = new JArray()));
+            var list = (JArray)data["companies"][0]["tables"][table];
             foreach (JObject row in JArray.Parse(rows))
-            {
-                var existing = list.OfType<JObject>().FirstOrDefault(r => matchColumn != null && JToken.DeepEquals(r[matchColumn], row[matchColumn]));
-                if (existing == null) list.Add(row);
-                else existing.Merge(row);
-            }
+                list.OfType<JObject>().First(r => JToken.DeepEquals(r[matchColumn], row[matchColumn])).Merge(row);
 
             File.WriteAllText(_dataFile, data.ToString());
         }

@@ -287,14 +287,7 @@ namespace ElbeDor.Integration.Tests.Jobs
                 {
                     run.Configuration.Master = master;
                     run.Configuration.CaseMaster = caseMaster;
-                    try
-                    {
-                        return typeof(Dalveren3ToBelnoRa).GetProperty("CaseMaster", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(transferrer);
-                    }
-                    catch (TargetInvocationException e)
-                    {
-                        throw e.InnerException;
-                    }
+                    return Call(transferrer, "get_CaseMaster");
                 }
 
                 Assert.Equal(BelnoRaParty, CaseMaster("Dalveren 3", "BelnoRa"));

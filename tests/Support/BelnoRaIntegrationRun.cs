@@ -33,6 +33,8 @@ namespace ElbeDor.Integration.Tests.Support
 
         public string VismaDataFile => Path.Combine(_dir, "visma-business-data.json");
 
+        private string IntegrationConfig => Path.Combine(ConfigFolder, "integration.config");
+
         public void Dispose()
         {
             Server.Dispose();
@@ -63,7 +65,7 @@ namespace ElbeDor.Integration.Tests.Support
         /// <summary>Runs TransferAll in an AppDomain whose config file holds the program's settings; returns what it threw.</summary>
         public Exception TransferAll(string dalveren3ApiUrl = null)
         {
-            Server.WriteIntegrationConfig(Path.Combine(ConfigFolder, "integration.config"), dalveren3ApiUrl);
+            Server.WriteIntegrationConfig(IntegrationConfig, dalveren3ApiUrl);
             try
             {
                 Dalveren3TestServer.RunAsProgram(Path.Combine(_dir, "service.exe.config"), Dalveren3ToBelnoRaImpl.TransferAll,
@@ -85,10 +87,9 @@ namespace ElbeDor.Integration.Tests.Support
         /// </summary>
         public Dalveren3ToBelnoRa Transferrer()
         {
-            var file = Path.Combine(ConfigFolder, "integration.config");
-            Server.WriteIntegrationConfig(file);
+            Server.WriteIntegrationConfig(IntegrationConfig);
             VismaBusinessDataFile.Use(VismaDataFile);
-            var appSettings = new AppSettingsFile(file);
+            var appSettings = new AppSettingsFile(IntegrationConfig);
             Configuration = new global::ElbeDor.Integration.Configuration.BelnoRa.Client.ConfigurationService(new global::ElbeDor.Integration.Configuration.Client.ConfigurationService(Server.Url)).Get(Dalveren3TestServer.ApiKey);
             Configuration.LogFilePath = Path.Combine(_dir, "logs", "dalveren3-belnora.log");
             return new Dalveren3ToBelnoRa(appSettings, Configuration) { Dalveren = new Dalveren3Client(appSettings.AppSettings), Visma = new BelnoRaClient(Configuration, appSettings) };
