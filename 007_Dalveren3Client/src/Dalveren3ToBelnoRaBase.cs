@@ -42,7 +42,7 @@ namespace ElbeDor.Integration
             target.IsBillable = target.UnitPrice != 0;
 
             target.UnitCost = source.AmountExcludingVatInBaseCurrency;
-            target.UnitPriceInBaseCurrency = source.AmountInBaseCurrency * SalesValuePercentage / 100;
+            target.UnitPriceInBaseCurrency = source.AmountExcludingVatInBaseCurrency * SalesValuePercentage / 100;
 
             target.EventDate = source.VoucherDate;
             target.VAT = source.CreditAccountNo != 0 ? source.CreditVATRate : source.DebitVATRate;
@@ -62,8 +62,9 @@ namespace ElbeDor.Integration
                 target.Name = product.Name;
                 target.ProductCode = product.Code;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogError(ex, "in getting product by code " + productCode);
             }
         }
 
@@ -114,8 +115,9 @@ namespace ElbeDor.Integration
                 target.Name = product.Name;
                 target.ProductCode = product.Code;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogError(ex, "in getting product by code " + productCode);
             }
         }
 
@@ -581,7 +583,7 @@ namespace ElbeDor.Integration
         /// </returns>
         private int TransferSentInvoiceToDalveren3(Order order, string sentStatus, bool addToPendingWhenException)
         {
-            if (string.IsNullOrEmpty(order.Cid))
+            if (order == null || string.IsNullOrEmpty(order.Cid))
             {
                 return 0;
             }
@@ -714,7 +716,7 @@ namespace ElbeDor.Integration
                     {
                         Dalveren.SetInvoiceStatus(invoice.GUID, toStatus);
                     }
-                    if (ShouldTransferApprovedWorkhours)
+                    if (ShouldTransferApprovedWorkhours && order != null)
                     {
                         UpdateWorkhoursFromOrder(invoice, order);
                     }

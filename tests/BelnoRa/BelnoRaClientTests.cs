@@ -63,6 +63,17 @@ namespace ElbeDor.Integration.Tests.BelnoRa
         }
 
         [Fact]
+        public void PeriodKeysAndAddedWorkhoursAreReadBackColumnForColumn()
+        {
+            SetRows("107", "600", "[{'600':1,'603':1500,'604':3000}]");
+            var periodKey = _client.GetPeriodKeyByPeriodKeyNo(1);
+            Assert.Equal((1500L, 3000L), (periodKey.DebitAccountNo, periodKey.CreditAccountNo));
+
+            var workhour = _client.AddWorkhour(new Workhour { Guid = "hour-1", Description = "Analysis", InvoiceDescription = "Analysis, phase 1", OvertimeName = "Evening", Quantity = 2, EventDate = new DateTime(2024, 3, 4) });
+            Assert.Equal(("Analysis, phase 1", "Evening"), (workhour.InvoiceDescription, workhour.OvertimeName));
+        }
+
+        [Fact]
         public void ConfiguredDoNotTransferAndInactiveFiltersLeaveRowsOut()
         {
             var start = new DateTime(2024, 1, 1);

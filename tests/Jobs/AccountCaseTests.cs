@@ -21,7 +21,7 @@ namespace ElbeDor.Integration.Tests.Jobs
         private const string Fjord = "d3000000-0000-4000-8000-000000000010", Kari = "d3000000-0000-4000-8000-000000000006",
             Bergen = "d3000000-0000-4000-8000-000000000005", Won = "d3000000-0000-4000-8000-000000000015",
             English = "d3000000-0000-4000-8000-000000000004", CustomerGroups = "d3000000-0000-4000-8000-000000000011",
-            KeyCustomers = "d3000000-0000-4000-8000-000000000012";
+            KeyCustomers = "d3000000-0000-4000-8000-000000000012", Ola = "d3000000-0000-4000-8000-000000000014";
 
         private const string Partners = "d9000000-0000-4000-8000-0000000000a0", Oslo = "d9000000-0000-4000-8000-000000000f01";
 
@@ -120,6 +120,8 @@ namespace ElbeDor.Integration.Tests.Jobs
                     Add(t, "BusinessUnits", new { GUID = Oslo, Code = "2", Name = "Oslo", IsActive = true, CurrencyCode = "NOK" });
                     Add(t, "SalesProcesses", new { GUID = "d9000000-0000-4000-8000-000000000f03", Name = "Lead", IsWon = false });
                     AddCase(t, "d9000000-0000-4000-8000-000000000d02", 5002, "Wind farm monitoring", Oslo, Won, new { InternalName = "WFM" });
+                    // An internal case that fails (a currency Visma Business does not have) holds up neither the next one nor the projects.
+                    AddCase(t, "d9000000-0000-4000-8000-000000000d06", 5006, "Internal pilot", Bergen, "d9000000-0000-4000-8000-000000000f03", new { IsInternal = true, CurrencyShortform = "SEK" });
                     AddCase(t, "d9000000-0000-4000-8000-000000000d03", 5003, "Internal tooling", Bergen, "d9000000-0000-4000-8000-000000000f03", new { IsInternal = true });
                     AddCase(t, "d9000000-0000-4000-8000-000000000d04", 5004, "Maybe next year", Bergen, "d9000000-0000-4000-8000-000000000f03", null);
                     AddCase(t, "d9000000-0000-4000-8000-000000000d05", 5005, "Swedish pilot", Bergen, Won, new { CurrencyShortform = "SEK" });
@@ -135,6 +137,8 @@ namespace ElbeDor.Integration.Tests.Jobs
                 Assert.Null(Row(visma, "132", 20200, 5004));
                 Assert.Null(Row(visma, "132", 20200, 5005));
                 Assert.Contains(run.Errors(), e => e.Contains("Could not transfer case (Number:'5005' Name:'Swedish pilot') to Business: Currency SEK could not be found from Business."));
+                Assert.Contains(run.Errors(), e => e.Contains("Could not transfer case (Number:'5006' Name:'Internal pilot') to Business: Currency SEK could not be found from Business."));
+                Assert.Contains("case", run.LastTransfers());
 
                 // Master "BelnoRa" without CaseMaster: new projects, a changed one, one without Guid whose case exists and one in an unknown currency.
                 run.Configure("Master", "BelnoRa");
@@ -164,6 +168,26 @@ namespace ElbeDor.Integration.Tests.Jobs
                 Assert.Equal("Maybe in 2027", (string)Find(dalveren, "Cases", "CaseNumber", 5004)["Name"]);
                 Assert.Null(Find(dalveren, "Cases", "CaseNumber", 6003));
                 Assert.Contains(run.Errors(), e => e.Contains("Could not transfer project (Number:'6003' Name:'Bad currency') to Dalveren: Currency 99 could not be found from Business."));
+            }
+        }
+
+        [Fact]
+        public void AContactWhoseEmailChangesInBelnoRaHasTheNewEmailInPlaceOfTheOldInDalveren3()
+        {
+            using (var run = new BelnoRaIntegrationRun())
+            {
+                Assert.Null(run.TransferAll());
+                run.EditVisma(v => Stamp(Row(v, "101", 4081, Ola), 4127)["4039"] = "ola@fjordshipping.example.com");
+
+                Assert.Null(run.TransferAll());
+                Assert.Null(run.TransferAll());
+
+                Assert.Empty(run.Errors());
+                var methods = Find(run.Dalveren3Data, "Contacts", "GUID", Ola)["CommunicationMethods"];
+                Assert.Equal(new[] { "EmailAddress|ola@fjordshipping.example.com", "Phone|+47 55 00 00 02" }, methods.Select(m => $"{m["Type"]}|{m["Value"]}").OrderBy(m => m));
+                // The next transfer finds both sides equal: nothing goes back to BelnoRa.
+                Assert.DoesNotContain(run.Events(), e => e.Message == "Updating contact 'Ola Hansen' in BelnoRa.");
+                Assert.Equal("ola@fjordshipping.example.com", (string)Row(run.VismaData, "101", 4081, Ola)["4039"]);
             }
         }
 

@@ -130,6 +130,33 @@ namespace ElbeDor.Integration.Tests.Jobs
         }
 
         [Fact]
+        public void AnEmployeeWhoIsHisOwnSuperiorGoesToDalveren3AndBackAsTheUsersOwnSuperior()
+        {
+            using (var run = new BelnoRaIntegrationRun())
+            {
+                Assert.Null(run.TransferAll());
+                run.EditVisma(v =>
+                {
+                    var employee = ((JArray)v["companies"][0]["tables"]["101"]).OfType<JObject>().Single(r => (int?)r["4047"] == 1);
+                    employee["6476"] = employee["4028"];
+                    employee["4048"] = "Manager";
+                    Touch(employee, "4127", "4128");
+                });
+
+                // The employee sort, then on the next transfer the user sort, meet the reference to itself.
+                Assert.Null(run.TransferAll());
+                Assert.Null(run.TransferAll());
+
+                Assert.Empty(run.Errors());
+                var kari = Entity(run, "Users", "Code", "1");
+                Assert.Equal("Manager", (string)kari["Title"]);
+                Assert.Equal((string)kari["GUID"], (string)kari["SuperiorUserGUID"]);
+                var kariEmployee = Row(run, "101", "4047", 1);
+                Assert.Equal((int)kariEmployee["4028"], (int)kariEmployee["6476"]);
+            }
+        }
+
+        [Fact]
         public void ProductCategoriesGoBothWaysOnlyWhenTheConfigurationTurnsThemOn()
         {
             using (var run = new BelnoRaIntegrationRun())

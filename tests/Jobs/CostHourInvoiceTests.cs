@@ -51,8 +51,8 @@ namespace ElbeDor.Integration.Tests.Jobs
                 var expected = new[]
                 {
                     "Nordic Supplies AS, F-90, Licences 2023|1|400|800|400|2023-12-01",
-                    "Nordic Supplies AS, F-100, Server hardware|1|500|1000|625|2024-03-10",
-                    "Nordic Supplies AS, K-7, Returned cable|-1|100|200|125|2024-03-12"
+                    "Nordic Supplies AS, F-100, Server hardware|1|500|1000|500|2024-03-10",
+                    "Nordic Supplies AS, K-7, Returned cable|-1|100|200|100|2024-03-12"
                 };
                 Assert.Equal(expected, CostItems(run));
                 // Approved workhours are turned off.
@@ -106,6 +106,21 @@ namespace ElbeDor.Integration.Tests.Jobs
         }
 
         [Fact]
+        public void AWorkhourOnACreditNoteGetsNegativeQuantityTotalPriceAndTotalCost()
+        {
+            using (var run = new BelnoRaIntegrationRun())
+            {
+                run.EditDalveren3(t => t["Invoices"][0]["IsCreditNote"] = true);
+
+                Assert.Null(run.TransferAll());
+
+                Assert.Empty(run.Errors());
+                var hour = run.VismaData["companies"][0]["tables"]["121"].Single();
+                Assert.Equal("-7.5|1200|-9000|-4500", $"{Num(hour["30110"])}|{Num(hour["30111"])}|{Num(hour["30112"])}|{Num(hour["30114"])}");
+            }
+        }
+
+        [Fact]
         public void InvoicesJobTransfersInvoicesInTheTransferStatusAsOrdersAndBringsInvoiceNumbersAndPaymentsBack()
         {
             using (var run = new BelnoRaIntegrationRun())
@@ -125,7 +140,8 @@ namespace ElbeDor.Integration.Tests.Jobs
                     invoice2["InvoiceRows"] = new JArray(
                         InvoiceRow(new[] { G(104) }, null, null, "Hours", "Support subscription", 1, 5000),
                         InvoiceRow(null, null, G(102), "h", text, 3, 1200),
-                        InvoiceRow(null, new[] { G(199) }, null, "Hours", "Product unknown to both systems", 1, 300));
+                        InvoiceRow(null, new[] { G(199) }, null, "Hours", "Product unknown to both systems", 1, 300),
+                        InvoiceRow(null, null, null, "Hours", "Fleet data migration with cleansing, mapping and post-processing of logs", 1, 900));
                     var draft = (JObject)invoices[0].DeepClone();
                     draft["GUID"] = G(114);
                     draft["InvoiceStatus"] = "Draft";
@@ -146,7 +162,10 @@ namespace ElbeDor.Integration.Tests.Jobs
                     "100|Support subscription|1|1|1",
                     "100|Design workshop with the fleet operations team covering|0|0|2",
                     "|routing, maintenance planning and monthly reporting|||",
-                    "100|Product unknown to both systems|0|1|1"
+                    "100|Product unknown to both systems|0|1|1",
+                    // split after the hyphen, the last break before the column length 60, which stays with the first part
+                    "100|Fleet data migration with cleansing, mapping and post-|0|1|1",
+                    "|processing of logs|||"
                 }, tables["504"].Where(l => (int)l["3000"] == 2).Select(l => $"{l["3002"]}|{l["3003"]}|{l["3005"]}|{l["3006"]}|{l["3020"]}"));
 
                 // BelnoRa invoices both orders; the first is paid in full, the second in part.
@@ -192,12 +211,15 @@ namespace ElbeDor.Integration.Tests.Jobs
                 Assert.Contains(run.Errors(), e => e.Contains("Could not update invoice number to 7001, reference number to 70011 and/or status to Sent"));
                 Assert.Equal("Transferred", (string)run.Dalveren3Data["Invoices"][0]["InvoiceStatus"]);
                 Assert.Contains(Invoice1, File.ReadAllText(pending));
+                // Before it, an invoice whose order is no longer in BelnoRa: it leaves the pending list and holds up no other.
+                File.WriteAllText(pending, File.ReadAllText(pending).Replace("<PendingSentInvoice>", $"<PendingSentInvoice><value>{G(199)}</value>"));
 
                 Assert.Null(run.TransferAll());
 
                 var invoice = run.Dalveren3Data["Invoices"][0];
                 Assert.Equal("Sent|7001|70011", $"{invoice["InvoiceStatus"]}|{invoice["Number"]}|{invoice["ReferenceNumber"]}");
                 Assert.DoesNotContain(Invoice1, File.ReadAllText(pending));
+                Assert.DoesNotContain(G(199), File.ReadAllText(pending));
             }
         }
 
@@ -229,6 +251,41 @@ namespace ElbeDor.Integration.Tests.Jobs
                 // does not have, so sending fails and that failure is logged in turn.
                 Assert.Equal("STARTTLS", smtp.Received.ElementAtOrDefault(1));
                 Assert.Contains(run.Errors(), e => e.Contains("in sending e-mail") && e.Contains("Server does not support secure connections."));
+            }
+        }
+
+        [Fact]
+        public void WhenBelnoRaCannotBeReachedDuringATransferEachStepLogsItsErrorWithTheCompanyReadAtTheStart()
+        {
+            using (var run = new BelnoRaIntegrationRun())
+            using (var proxy = new RefusingProxy(run.Server.Url, null, () => File.WriteAllText(run.VismaDataFile, File.ReadAllText(run.VismaDataFile).Replace("sample-password", "changed-password"))))
+            {
+                Assert.Null(run.TransferAll());
+                // From the first call to Dalveren 3 in the next transfer on, Visma Business denies access.
+                Assert.Null(run.TransferAll(proxy.Url));
+
+                Assert.Contains(run.Errors(), e => e.StartsWith("EXCEPTION Company 1 (Sample Company AS):  in transferring of business units:") && e.Contains("Access denied"));
+                Assert.StartsWith("Transferring completed, Company 1 (Sample Company AS).", run.Events().Last().Message);
+            }
+        }
+
+        [Fact]
+        public void ALogFilePathWithoutAFolderIsAFileInTheWorkingDirectory()
+        {
+            using (var run = new BelnoRaIntegrationRun())
+            {
+                var log = Guid.NewGuid() + ".log";
+                run.Configure("LogFilePath", log);
+                try
+                {
+                    Assert.Null(run.TransferAll());
+
+                    Assert.Contains("Transferring completed, Company 1 (Sample Company AS).", File.ReadAllText(log));
+                }
+                finally
+                {
+                    File.Delete(log);
+                }
             }
         }
 
@@ -296,12 +353,15 @@ namespace ElbeDor.Integration.Tests.Jobs
             run.Dalveren3Data["Items"].Where(i => (string)i["ProductCode"] == "COST" && (string)i["Name"] == "Project cost" && (string)i["CaseGUID"] == Case)
                 .Select(i => $"{i["Description"]}|{Num(i["Quantity"])}|{Num(i["UnitPrice"])}|{Num(i["UnitCost"])}|{Num(i["UnitPriceInBaseCurrency"])}|{(DateTime)i["EventDate"]:yyyy-MM-dd}").ToArray();
 
-        /// <summary>Passes the Dalveren 3 API on to the stand-in but answers one method with 400, as a Dalveren 3 that refuses it.</summary>
+        /// <summary>
+        /// Passes the Dalveren 3 API on to the stand-in but answers one method with 400, as a Dalveren 3 that refuses it;
+        /// runs <paramref name="onCall"/> before each call it passes on.
+        /// </summary>
         private sealed class RefusingProxy : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
 
-            public RefusingProxy(string target, string refusedMethod)
+            public RefusingProxy(string target, string refusedMethod, Action onCall = null)
             {
                 Url = $"http://127.0.0.1:{FreePort()}/";
                 _listener.Prefixes.Add(Url);
@@ -323,6 +383,7 @@ namespace ElbeDor.Integration.Tests.Jobs
                             var answer = System.Text.Encoding.UTF8.GetBytes("Invoice is locked by another user");
                             if (context.Request.Url.AbsolutePath.Trim('/') != refusedMethod)
                             {
+                                onCall?.Invoke();
                                 using (var client = new WebClient())
                                 {
                                     client.Headers["ApiKey"] = context.Request.Headers["ApiKey"];

@@ -29,6 +29,15 @@ namespace ElbeDor.Integration.Tests.Utility
         }
 
         [Fact]
+        public void ValueRepositoryLeavesAFileItCannotReadAsItIs()
+        {
+            var path = Path.Combine(_dir, "values.xml");
+            File.WriteAllText(path, "<root><Invoices><value>1</value>");
+            Assert.ThrowsAny<System.Xml.XmlException>(() => new ValueRepository(path).Add("Invoices", "2"));
+            Assert.Equal("<root><Invoices><value>1</value>", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void LogFileAppendsTimestampedLinesAndExceptions()
         {
             var log = new LogFile(Path.Combine(_dir, "log.txt"));

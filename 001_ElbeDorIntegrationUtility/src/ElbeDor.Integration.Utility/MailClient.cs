@@ -10,7 +10,7 @@ namespace ElbeDor.Integration {
 				throw new Exception("smtp port could not be parsed from dalveren configuration");
 			}
 
-			var client = new SmtpClient(mailSettings.MailHost, port);
+			using var client = new SmtpClient(mailSettings.MailHost, port);
 
 			client.UseDefaultCredentials = false;
 			client.Credentials = new NetworkCredential(mailSettings.MailUsername, mailSettings.MailPassword);

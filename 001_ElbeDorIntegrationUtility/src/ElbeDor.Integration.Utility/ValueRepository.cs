@@ -45,7 +45,7 @@ namespace ElbeDor.Integration
             {
                 doc.Load(_filePath);
             }
-            catch
+            catch when (!System.IO.File.Exists(_filePath))
             {
                 var decl = doc.CreateXmlDeclaration("1.0", "utf-8", null);
                 doc.InsertBefore(decl, doc.DocumentElement);

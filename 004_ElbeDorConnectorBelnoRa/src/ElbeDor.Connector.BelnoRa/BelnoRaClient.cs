@@ -359,7 +359,7 @@ namespace ElbeDor.Connector.BelnoRa
                     if (char.IsWhiteSpace(inputOutputString[i]) || char.IsPunctuation(inputOutputString[i]))
                     {
                         remainingString = inputOutputString.Substring(i + 1);
-                        inputOutputString = inputOutputString.Substring(0, i);
+                        inputOutputString = inputOutputString.Substring(0, char.IsPunctuation(inputOutputString[i]) ? i + 1 : i);
                         return;
                     }
                 }

@@ -58,6 +58,8 @@ namespace ElbeDor.Connector.BelnoRa
             projectColumns.AddColumn(WorkhourNoColumnNumber);
             projectColumns.AddColumn(WorkhourGuidColumnNumber);
             projectColumns.AddColumn(WorkhourDescriptionColumnNumber);
+            projectColumns.AddColumn(WorkhourInvoiceDescriptionColumnNumber);
+            projectColumns.AddColumn(WorkhourOvertimeNameColumnNumber);
             projectColumns.AddColumn(WorkhourDepartmentNoColumnNumber);
             projectColumns.AddColumn(WorkhourProjectNoColumnNumber);
             projectColumns.AddColumn(WorkhourCustomerNoColumnNumber);

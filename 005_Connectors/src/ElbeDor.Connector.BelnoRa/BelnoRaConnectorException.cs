@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using System.Threading;
 
 namespace ElbeDor.Connector.BelnoRa
 {
@@ -34,7 +33,7 @@ namespace ElbeDor.Connector.BelnoRa
             }
 
             DateTime result;
-            if (DateTime.TryParseExact(date.ToString(), "yyyyMMdd", Thread.CurrentThread.CurrentCulture, System.Globalization.DateTimeStyles.None, out result))
+            if (DateTime.TryParseExact(date.ToString(), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result))
             {
                 // We have to take the hours and minues from time, which is on the format hhmm
                 var hours = Math.Truncate((double)time / 100);

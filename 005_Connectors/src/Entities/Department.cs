@@ -23,7 +23,7 @@ namespace ElbeDor.Connector.BelnoRa.Entities
 				var s = ParentNo as string;
 				if (s != null)
 					return s.Length > 0;
-				return (ParentNo is long || ParentNo is int) && Convert.ToInt32(ParentNo) != 0;
+				return (ParentNo is long || ParentNo is int) && Convert.ToInt64(ParentNo) != 0;
 			}
 		}
 

@@ -54,7 +54,7 @@ namespace ElbeDor.Connector.BelnoRa.Entities
 					return (string)this.DepartmentId;
 				if (this.DepartmentId is int || this.DepartmentId is long)
 				{
-					if (System.Convert.ToInt32(this.DepartmentId) != 0)
+					if (System.Convert.ToInt64(this.DepartmentId) != 0)
 						return (this.DepartmentId.ToString());
 					else
 						return null;
@@ -70,7 +70,7 @@ namespace ElbeDor.Connector.BelnoRa.Entities
 				if (this.DepartmentId is string)
 					return 0;
 				if (this.DepartmentId is int || this.DepartmentId is long)
-					return System.Convert.ToInt32(this.DepartmentId);
+					return System.Convert.ToInt64(this.DepartmentId);
 				return 0;
 			}
 		}

@@ -63,7 +63,7 @@ namespace ElbeDor.Connector.VismaGlobal
                         {
                             globalComponent.EstablishData();
                             globalComponent.BindData();
-                            var filterQuery = string.Format(" {0} = {1} ", globalComponent.GetTableObjectName(7527), row.UnitTypeNo);
+                            var filterQuery = string.Format(" {0} = {1} ", globalComponent.GetTableObjectName(4150), row.UnitTypeNo);
                             globalComponent.SetFilterRequeryStr(filterQuery);
                             if (globalComponent.FetchFirst(true))
                             {
@@ -162,8 +162,8 @@ namespace ElbeDor.Connector.VismaGlobal
                         )
                     )
                     and (IsNull({5}, '') <> '' or ({6} = 0 and IsNull({7}, '') <> '')) ", // {5} = DalverenGUID och {6} = NOT InActiveYesNo och {7} = ArticleNumber
-                        globalComponent.GetTableObjectName(4109), // {0} = CreatedDayTime
-                        globalComponent.GetTableObjectName(4698), // {1} = UpdatedDayTime
+                        globalComponent.GetTableObjectName(4109), // {0} = UpdatedDayTime
+                        globalComponent.GetTableObjectName(4698), // {1} = CreatedDayTime
                         fromUtc, // {2} = dt
                         globalComponent.GetTableObjectName(2540), // {3} = TaxClassNo
                         globalComponent.GetTableName(187), // {4} = TaxBasis

@@ -61,7 +61,7 @@ namespace ElbeDor.Connector.VismaGlobal
                     if (char.IsWhiteSpace(inputOutputString[i]) || char.IsPunctuation(inputOutputString[i]))
                     {
                         remainingString = inputOutputString.Substring(i + 1);
-                        inputOutputString = inputOutputString.Substring(0, i);
+                        inputOutputString = inputOutputString.Substring(0, char.IsPunctuation(inputOutputString[i]) ? i + 1 : i);
                         return;
                     }
                 }
@@ -370,6 +370,8 @@ namespace ElbeDor.Connector.VismaGlobal
             globalComponent.UpdateStr(9186, entity.MemoFilePath);                   // MEMOFILEPATH
             globalComponent.UpdateStr(9188, entity.POSArticleInfo);                 // POSARTICLEINFO     
             globalComponent.UpdateStr(9310, entity.DalverenGUID);                 // SEVERAGUID
+            if (entity.OutputTaxClassNo != null)
+                globalComponent.UpdateInt(2540, entity.OutputTaxClassNo.Value);        // OUTPUTTAXCLASSNO
 		}
 
 		private bool GetArticle(GlobalComponent globalComponent, Article article, bool forEdit)

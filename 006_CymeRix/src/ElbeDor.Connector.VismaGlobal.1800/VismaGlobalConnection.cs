@@ -19,7 +19,9 @@ namespace ElbeDor.Connector.VismaGlobal
             string vismaGlobalServerLanguage = Configuration.VismaGlobalServerLanguage;
             if (!String.IsNullOrEmpty(vismaGlobalServerLanguage))
             {
-                Int32.TryParse(vismaGlobalServerLanguage, out serverLanguage);
+                int language;
+                if (Int32.TryParse(vismaGlobalServerLanguage, out language))
+                    serverLanguage = language;
             }
             _Server.bcChangeServerLanguage(serverLanguage);
             var result = _Server.bcLogon(DataConnection, UserName, Password, LicenceKey);

@@ -88,7 +88,7 @@ namespace ElbeDor.Connector.VismaGlobal
                             global.CheckReturnValue(vismaNavigate.bcDeleteLine(iDel));
                         }
                         
-                        vismaNavigate.bcSaveAndFinish();
+                        global.CheckReturnValue(vismaNavigate.bcSaveAndFinish());
                     }
                     catch (Exception)
                     {
@@ -119,7 +119,7 @@ namespace ElbeDor.Connector.VismaGlobal
                             ++i;
                         }
 
-                        vismaNavigate.bcSaveAndFinish();
+                        global.CheckReturnValue(vismaNavigate.bcSaveAndFinish());
                     }
                     catch (Exception)
                     {
@@ -180,7 +180,7 @@ namespace ElbeDor.Connector.VismaGlobal
             var wrappingNeeded = false;
             foreach (var cOL in customerOrderLines)
             {
-                if (cOL.Name.Length > 100)
+                if ((cOL.Name ?? string.Empty).Length > 100)
                 {
                     wrappingNeeded = true;
                 }
@@ -222,7 +222,8 @@ namespace ElbeDor.Connector.VismaGlobal
                 sqlFilter = global.GetTableObjectName(2113);
                 sqlFilter += " = '" + (orderNo ?? string.Empty).Replace("'", "''") + "'";
                 global.SetFilterRequeryStr(sqlFilter);
-                global.FetchFirst(false);
+                if (!global.FetchFirst(false))
+                    throw new VismaGlobalClientException(string.Format("Customer order {0} not found", orderNo));
                 noteTableId = global.GetNoteTableID();
                 keyValue = global.GetNoteKeyStr();
             }

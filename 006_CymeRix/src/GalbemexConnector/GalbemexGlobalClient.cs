@@ -503,6 +503,7 @@ namespace ElbeDor.Connector.VismaGlobal
                         globalComponent.UpdateStr(9312, customer.DalverenGUID);
                         globalComponent.SaveRecord();
                     }
+                    ReadCustomer(globalComponent, customer);
                 }
                 else
                 {

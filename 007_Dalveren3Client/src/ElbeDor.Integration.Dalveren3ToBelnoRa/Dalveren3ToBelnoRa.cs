@@ -25,6 +25,7 @@ namespace ElbeDor.Integration
     {
         private readonly IPendingSentInvoiceService _pendingSentInvoiceService;
         private readonly MailSettings _mailSettings;
+        private ElbeDor.Connector.BelnoRa.Entities.CompanyProperties _companyProperties;
 
         private Dalveren3ToBelnoRa.CacheForInvoice<Account, ElbeDor.Connector.BelnoRa.Entities.Customer> _cachedAccountCustomers;
         private Dalveren3ToBelnoRa.CacheForInvoice<ElbeDor.Connector.Dalveren3.Dalveren3Api.BusinessUnit, ElbeDor.Connector.BelnoRa.Entities.Department> _cachedBusinessUnitDepartments;
@@ -281,7 +282,7 @@ namespace ElbeDor.Integration
         /// </summary>
         public void Transfer()
         {
-            ElbeDor.Connector.BelnoRa.Entities.CompanyProperties cp = Visma.GetCompanyProperties();
+            ElbeDor.Connector.BelnoRa.Entities.CompanyProperties cp = _companyProperties = Visma.GetCompanyProperties();
             LogInformation(string.Format("Transferring started, Company {0} ({1}).", cp.CompanyNo, cp.CompanyName), EventID.TransferStarted);
 
             if (!TestConnections())
@@ -525,7 +526,7 @@ namespace ElbeDor.Integration
                 if (_oldLogFile == null)
                 {
                     string path = Configuration.LogFilePath;
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                     BackupTooBigLogFile(path);
                     _oldLogFile = new LogFile(path);
                 }
@@ -610,7 +611,7 @@ namespace ElbeDor.Integration
             if (message.Length > 0)
                 message = " " + message;
 
-            ElbeDor.Connector.BelnoRa.Entities.CompanyProperties cp = Visma.GetCompanyProperties();
+            ElbeDor.Connector.BelnoRa.Entities.CompanyProperties cp = _companyProperties ?? Visma.GetCompanyProperties();
             string logText = string.Format("EXCEPTION Company {3} ({4}): {1}: {0}\n\n{2}", e.Message, message, e.ToString(), cp.CompanyNo, cp.CompanyName);
 
             EventLog.Log(EventLog.EventLogEntryType.Error, logText, (int)eventId, 0);

@@ -530,7 +530,16 @@ namespace ElbeDor.Integration
                 if (CaseMaster != TransferParty.Dalveren3)
                     option |= ElbeDor.Connector.Dalveren3.CaseGetOptions.ExcludeIfProjectNumberExists;
                 foreach (var cse in Dalveren.GetCasesChangedSince(fromUtc, option))
-                    TransferCaseToBelnoRa(cse);
+                {
+                    try
+                    {
+                        TransferCaseToBelnoRa(cse);
+                    }
+                    catch (Exception ex)
+                    {
+                        HandleException(ex, String.Format("Could not transfer case (Number:'{0}' Name:'{1}') to Business", cse.CaseNumber, cse.Name));
+                    }
+                }
             }
         }
 

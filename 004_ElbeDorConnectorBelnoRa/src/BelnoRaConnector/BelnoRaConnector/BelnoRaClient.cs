@@ -503,8 +503,8 @@ namespace ElbeDor.Connector.BelnoRa
                 KeyNo = resultRow.GetIntegerValue(C.PeriodKey.Key),
                 NoOfPeriods = resultRow.GetIntegerValue(C.PeriodKey.NumberOfPeriods),
                 Description = resultRow.GetStringValue(C.PeriodKey.Description),
-                DebitAccountNo = resultRow.GetIntegerValue(C.PeriodKey.KeyNoCredit),
-                CreditAccountNo = resultRow.GetIntegerValue(C.PeriodKey.KeyNoDebit),
+                DebitAccountNo = resultRow.GetIntegerValue(C.PeriodKey.KeyNoDebit),
+                CreditAccountNo = resultRow.GetIntegerValue(C.PeriodKey.KeyNoCredit),
                 TimeToStart = resultRow.GetIntegerValue(C.PeriodKey.KeyMonthsFirstPeriod),
                 ChangedDateTime = resultRow.GetDateTimeUtc(C.PeriodKey.ExportDate, C.PeriodKey.ExportTime)
             };

@@ -42,15 +42,16 @@ namespace ElbeDor.Connector.BelnoRa
 
             Configuration = configuration;
 
-            ServiceClient = new GenericServiceClient();
             VismaLicenseCredentials credentials = new VismaLicenseCredentials(_solutionGuid, Site, UserName, Password);
+            int companyNumber = CompanyNumber;
+            ServiceClient = new GenericServiceClient();
             credentials.Apply(ServiceClient.ClientCredentials);
 
             Request = new RequestBuilder();
             Context = Request.AddContext();
             Context.SiteId = credentials.SiteId;
             Context.UserName = credentials.UserName;
-            Context.CompanyNo = CompanyNumber;
+            Context.CompanyNo = companyNumber;
         }
 
         #endregion

@@ -103,7 +103,10 @@ namespace ElbeDor.Connector.VismaGlobal
             globalComponent.UpdateInt(EmployeeProductNoField, entity.ProductNo.GetValueOrDefault());
             globalComponent.UpdateStr(FieldConstants.EMP_ADDRESS3, entity.Address3);
             globalComponent.UpdateStr(FieldConstants.EMP_ADDRESS2, entity.Address2);
-            globalComponent.SetTimeStamp(FieldConstants.EMP_LASTUPDATE, entity.LastUpdate.GetValueOrDefault());
+            if (updateAll)
+            {
+                globalComponent.SetTimeStamp(FieldConstants.EMP_LASTUPDATE, entity.LastUpdate.GetValueOrDefault());
+            }
             globalComponent.UpdateStr(FieldConstants.EMP_NICKNAME, entity.NickName);
             globalComponent.UpdateStr(FieldConstants.EMP_BUSYREASON, entity.BusyReason);
             globalComponent.UpdateInt(FieldConstants.EMP_BUSYSTATUS, entity.BusyStatus.GetValueOrDefault());
@@ -117,9 +120,12 @@ namespace ElbeDor.Connector.VismaGlobal
             globalComponent.UpdateStr(FieldConstants.EMP_FAMILY_NAME, entity.FamilyName);
             globalComponent.UpdateStr(FieldConstants.EMP_PARENTFAMILYNAME, entity.ParentFamilyName);
             globalComponent.UpdateStr(FieldConstants.EMP_PARENTNAME, entity.ParentName);
-            globalComponent.UpdateInt(FieldConstants.EMP_LASTUPDATEDBY, entity.LastUpdatedBy.GetValueOrDefault());
-            globalComponent.SetTimeStamp(FieldConstants.EMP_CREATEDDATE, entity.Created.GetValueOrDefault());
-            globalComponent.UpdateInt(FieldConstants.EMP_CREATEDBY, entity.CreatedBy.GetValueOrDefault());
+            if (updateAll)
+            {
+                globalComponent.UpdateInt(FieldConstants.EMP_LASTUPDATEDBY, entity.LastUpdatedBy.GetValueOrDefault());
+                globalComponent.SetTimeStamp(FieldConstants.EMP_CREATEDDATE, entity.Created.GetValueOrDefault());
+                globalComponent.UpdateInt(FieldConstants.EMP_CREATEDBY, entity.CreatedBy.GetValueOrDefault());
+            }
             globalComponent.UpdateInt(FieldConstants.EMP_EBUSINESSTYPE, entity.EbusinessType.GetValueOrDefault());
             globalComponent.UpdateStr(FieldConstants.EMP_PASSWORD, entity.Password);
             globalComponent.UpdateInt(FieldConstants.EMP_PLUSER, entity.PLUser.GetValueOrDefault());

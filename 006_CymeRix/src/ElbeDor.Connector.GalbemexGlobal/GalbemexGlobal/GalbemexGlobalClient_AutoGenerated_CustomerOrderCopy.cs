@@ -9,6 +9,11 @@ namespace ElbeDor.Connector.VismaGlobal
     {
         private void UpdateGalbemexCustomerOrderCopy(GlobalComponent globalComponent, Entities.CustomerOrderCopy entity, bool updateAll)
         {
+            if (!updateAll)
+            {
+                globalComponent.UpdateStr(9325, entity.DalverenGUID);
+                return;
+            }
             globalComponent.UpdateDouble(5608, entity.TotalVolume.GetValueOrDefault());
             globalComponent.UpdateDouble(5609, entity.TotalVolumeDelivered.GetValueOrDefault());
             globalComponent.UpdateInt(2184, entity.InvoiceNo.GetValueOrDefault());

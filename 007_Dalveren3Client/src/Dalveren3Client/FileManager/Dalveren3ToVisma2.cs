@@ -509,12 +509,12 @@ namespace ElbeDor.Integration
                     continue;
                 }
 
+                unsorted[i] = null;
                 if (employee.MainAssociateNo != 0)
                 {
                     SortByHierarchy(unsorted, sorted, employee.MainAssociateNo);
                 }
                 sorted.Add(employee);
-                unsorted[i] = null;
             }
         }
         private List<User> SortForTransfer(List<User> users)
@@ -547,12 +547,12 @@ namespace ElbeDor.Integration
                     continue;
                 }
 
+                unsorted[i] = null;
                 if (!String.IsNullOrEmpty(user.SuperiorUserGUID))
                 {
                     SortByHierarchy(unsorted, sorted, user.SuperiorUserGUID);
                 }
                 sorted.Add(user);
-                unsorted[i] = null;
             }
         }
 

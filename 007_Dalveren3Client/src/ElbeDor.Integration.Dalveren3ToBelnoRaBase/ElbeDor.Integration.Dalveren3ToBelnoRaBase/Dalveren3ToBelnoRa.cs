@@ -635,7 +635,6 @@ namespace ElbeDor.Integration
 
             decimal quantity = source.Quantity;
             target.UnitPrice = source.UnitPriceInBaseCurrency;           
-            target.TotalPrice = target.UnitPrice * quantity;
 
             #region Mapping for Dalveren invoice fields
 
@@ -652,6 +651,7 @@ namespace ElbeDor.Integration
             #endregion
 
             target.Quantity = quantity;
+            target.TotalPrice = target.UnitPrice * quantity;
             target.UnitCost = source.UnitCost;
             target.TotalCost = source.UnitCost * quantity;
         }

@@ -1582,6 +1582,10 @@ namespace ElbeDor.Integration
 							//
 							// Add Visma Global delivery address:
 							var vismaCustomer = GetVismaCustomerByCompanyGUID(dalverenAddress.CompanyGUID);
+							if (vismaCustomer == null)
+							{
+								continue;
+							}
 							vismaDeliveryAddress.CustomerNo = vismaCustomer.CustomerNo;
 							vismaDeliveryAddress.DeliveryName = vismaCustomer.Name;
 							if (SetVismaDeliveryAddressValues(dalverenAddress, vismaDeliveryAddress, true))
@@ -2298,7 +2302,7 @@ namespace ElbeDor.Integration
 
 			dalverenCase.GUID = vismaProject.DalverenGUID;
 			dalverenCase.StartDate = vismaProject.StartTime.GetValueOrDefault();
-			dalverenCase.IsClosed = (vismaProject.InActiveYesNo == 0) ? false : true;
+			dalverenCase.IsClosed = ((vismaProject.InActiveYesNo ?? 0) == 0) ? false : true;
 			if (string.IsNullOrEmpty(dalverenCase.GUID))
 			{
 				dalverenCase.UseDefaultProductsInWorkTimeEntry = true;
@@ -2698,6 +2702,7 @@ namespace ElbeDor.Integration
 				communicationMethod.Type = type;
 				communicationMethod.Value = value;
 				var items = new List<Dalveren3Api.Contact.CommunicationMethod>(dalverenContact.CommunicationMethods ?? new Dalveren3Api.Contact.CommunicationMethod[0]);
+				items.RemoveAll(item => item.Type == type);
 				items.Add(communicationMethod);
 				dalverenContact.CommunicationMethods = items.ToArray();
 			}
@@ -2750,7 +2755,7 @@ namespace ElbeDor.Integration
 					dalverenContact.LastName = fullName.Substring(pos + 1);
 				}
 			}
-			dalverenContact.IsActive = vismaContact.InActiveYesNo == 0;
+			dalverenContact.IsActive = (vismaContact.InActiveYesNo ?? 0) == 0;
 			dalverenContact.JobTitle = vismaContact.Titel;
 			Dalveren3Api.Country dalverenCountry = null;
 			if (string.IsNullOrEmpty(dalverenContact.LanguageGUID) || string.IsNullOrEmpty(dalverenContact.TimeZoneGUID))
@@ -3445,7 +3450,7 @@ namespace ElbeDor.Integration
 
 		private int TransferSentInvoiceToDalveren3(CustomerOrderCopy vismaCustomerOrderCopy, string sentStatus, bool addToPendingWhenException)
 		{
-			if (vismaCustomerOrderCopy.InvoiceNo == null || vismaCustomerOrderCopy.InvoiceNo == 0)
+			if (vismaCustomerOrderCopy == null || vismaCustomerOrderCopy.InvoiceNo == null || vismaCustomerOrderCopy.InvoiceNo == 0)
 			{
 				return 0;
 			}
@@ -3508,11 +3513,11 @@ namespace ElbeDor.Integration
 				}
 				if ((debLTransaction.VoucherTypeNo ?? 0) != 0)
 				{
-					if (vismaCustomerOrderCopy == null)
+					if (vismaCustomerOrderCopy == null && debLTransaction.ContraEntryNo != null)
 					{
 						vismaCustomerOrderCopy = Visma.GetCustomerOrderCopyByInvoiceNo(debLTransaction.ContraEntryNo.Value);
 					}
-					if (vismaCustomerOrderCopy == null)
+					if (vismaCustomerOrderCopy == null && debLTransaction.VoucherNo != null)
 					{
 						vismaCustomerOrderCopy = Visma.GetCustomerOrderCopyByInvoiceNo(debLTransaction.VoucherNo.Value);
 					}
@@ -4598,7 +4603,7 @@ namespace ElbeDor.Integration
 			}
 			dalverenUser.IsActive = vismaEmployee.IsActive;
 			dalverenUser.Title = vismaEmployee.Titel;
-			var businessUnitGuid = MapDepartmentNoToBusinessUnitGuid(vismaEmployee.DepNo.Value, true);
+			var businessUnitGuid = (vismaEmployee.DepNo ?? 0) != 0 ? MapDepartmentNoToBusinessUnitGuid(vismaEmployee.DepNo.Value, true) : null;
 			if (!string.IsNullOrEmpty(businessUnitGuid))
 			{
 				dalverenUser.BusinessUnitGUID = businessUnitGuid;

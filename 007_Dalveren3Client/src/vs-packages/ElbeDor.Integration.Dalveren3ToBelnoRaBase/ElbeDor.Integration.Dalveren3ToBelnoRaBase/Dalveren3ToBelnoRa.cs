@@ -260,6 +260,8 @@ namespace ElbeDor.Integration
                     // We have a match, get items for case
                     List<Item> caseItems = GetExistingDalverenItemsForCase( generalLedger.ProjectGuid );
                     bool costAlreadyExists = caseItems.Exists( i => i.Name == generalLedger.UniqueId );
+                    if( costAlreadyExists )
+                        continue;
 
                     var item = new Item();
                     CopyMembers( generalLedger, item, productCode );
@@ -577,6 +579,7 @@ namespace ElbeDor.Integration
                 method.Type = type.ToString();
                 method.Value = value;
                 List<DalverenContact.CommunicationMethod> methods = new List<DalverenContact.CommunicationMethod>( dalverenContact.CommunicationMethods ?? new DalverenContact.CommunicationMethod[ 0 ] );
+                methods.RemoveAll( m => AreEqual( m.Type, type ) );
                 methods.Add( method );
                 dalverenContact.CommunicationMethods = methods.ToArray();
             }
