@@ -8,10 +8,10 @@ namespace ElbeDor.Integration
 
         public AppSettingsFile(string path)
         {
-            ExeConfigurationFileMap _fileMap = new ExeConfigurationFileMap();
-			_fileMap.ExeConfigFilename = path;
-			_fileMap.LocalUserConfigFilename = path;
-			_config = ConfigurationManager.OpenMappedExeConfiguration(_fileMap, ConfigurationUserLevel.None);
+            ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap();
+			fileMap.ExeConfigFilename = path;
+			fileMap.LocalUserConfigFilename = path;
+			_config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 			if (!_config.HasFile) {
 				throw new ElbeDorIntegrationUtilityException(string.Format("Configuration file {0} could not be loaded.", path));
 			}

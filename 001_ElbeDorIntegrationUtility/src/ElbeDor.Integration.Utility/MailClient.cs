@@ -20,8 +20,7 @@ namespace ElbeDor.Integration {
 			}
 			switch (client.DeliveryMethod) {
 				case SmtpDeliveryMethod.Network:
-					var clientPort = client.Port;
-					if (clientPort == 25) {
+					if (client.Port == 25) {
 						client.EnableSsl = false;
 					} else {
 						if (client.Credentials == null) {
