@@ -109,7 +109,7 @@ namespace ElbeDor.Integration.Services
                 {
                     // Log exception and continue running (until next interval)
                     var message = $"Unexpected exception occurred in the Integration Service: {exception.Message}\n\n{exception.ToString()}";
-                    ElbeDor.Integration.EventLog.Log(ElbeDor.Integration.EventLog.EventLogEntryType.Error, message, 5206, 0);
+                    ElbeDor.Integration.EventLog.Log(ElbeDor.Integration.EventLog.EventLogEntryType.Error, message, (int)EventID.IntegrationError, 0);
                 }
             }
             while (this._stopThreadEvent.WaitOne(this.TransferInterval) == false);
