@@ -6,9 +6,9 @@ namespace ElbeDor.Integration
     /// <summary>
     /// Represents a facility for managing pending invoices. The invoice is considered pending after it has
     /// been marked "sent" in Dalveren 3 until the VIA_Temp_Update (VIA1830) process has updated the invoice status
-    /// to sent (1) in the Galbemex Micro Setup Database. We do not mark the invoice as transferred (2) in Dalveren 3
-    /// as the Galbemex 1800 VIA_Temp_Transfer (VIA1800) process may miss the invoice otherwise.  Galbemex Global does not
-    /// allow updates to the status of an invoice in the Galbemex Global Setup database.
+    /// to sent (1) in the Visma Micro Setup Database. We do not mark the invoice as transferred (2) in Dalveren 3
+    /// as the Visma 1800 VIA_Temp_Transfer (VIA1800) process may miss the invoice otherwise.  Visma Global does not
+    /// allow updates to the status of an invoice in the Visma Global Setup database.
     /// </summary>
     public interface IPendingSentInvoiceService
     {
