@@ -47,9 +47,9 @@ namespace ElbeDor.Integration
 		private Customer _lastUsedVismaCustomer;
 		private CacheForInvoice<BusinessUnit, Department> _cachedBusinessUnitDepartments;
 		private CacheForInvoice<Case, Project> _cachedCaseProjects;
-		private CacheForInvoice<Entities.Country> _cachedBelnoRaCountries;
-		private CacheForInvoice<Entities.Currency> _cachedBelnoRaCurrencies;
-		private CacheForInvoice<Entities.Language> _cachedBelnoRaLanguages;
+		private CacheForInvoice<Entities.Country> _cachedVismaGlobalCountries;
+		private CacheForInvoice<Entities.Currency> _cachedVismaGlobalCurrencies;
+		private CacheForInvoice<Entities.Language> _cachedVismaGlobalLanguages;
 		private CacheForInvoice<Article> _cachedVismaGlobalDefaultArticles;
 		private CacheForInvoice<Article> _cachedHoursAsVismaGlobalArticles;
 		private CacheForInvoice<Product, Article> _cachedProductArticles;
@@ -3119,21 +3119,21 @@ namespace ElbeDor.Integration
 
 		#region Private invoice sync methods
 
-		private CacheForInvoice<Entities.Country> CachedBelnoRaCountries
+		private CacheForInvoice<Entities.Country> CachedVismaGlobalCountries
 		{
 			get
 			{
-				if (_cachedBelnoRaCountries == null)
+				if (_cachedVismaGlobalCountries == null)
 				{
-					_cachedBelnoRaCountries = new CacheForInvoice<Entities.Country>(Visma.GetCountryByName);
+					_cachedVismaGlobalCountries = new CacheForInvoice<Entities.Country>(Visma.GetCountryByName);
 				}
-				return _cachedBelnoRaCountries;
+				return _cachedVismaGlobalCountries;
 			}
 		}
 
 		private int? MapCountryNameToCountryNo(string countryName, bool useCache = false)
 		{
-			var value = useCache ? CachedBelnoRaCountries.GetObject(countryName) : Visma.GetCountryByName(countryName);
+			var value = useCache ? CachedVismaGlobalCountries.GetObject(countryName) : Visma.GetCountryByName(countryName);
 			if (value == null)
 			{
 				return null;
@@ -3143,30 +3143,30 @@ namespace ElbeDor.Integration
 
 		private int? MapCountryCode2ToCountryNo(string countryCode2)
 		{
-			Entities.Country belnoRaCountry = Visma.GetCountryByCode2(countryCode2);
-			if (belnoRaCountry == null)
+			Entities.Country vismaCountry = Visma.GetCountryByCode2(countryCode2);
+			if (vismaCountry == null)
 			{
 				return null;
 			}
 
-			return belnoRaCountry.CountryNo;
+			return vismaCountry.CountryNo;
 		}
 
-		private CacheForInvoice<Entities.Currency> CachedBelnoRaCurrencies
+		private CacheForInvoice<Entities.Currency> CachedVismaGlobalCurrencies
 		{
 			get
 			{
-				if (_cachedBelnoRaCurrencies == null)
+				if (_cachedVismaGlobalCurrencies == null)
 				{
-					_cachedBelnoRaCurrencies = new CacheForInvoice<Entities.Currency>(Visma.GetCurrencyByCode);
+					_cachedVismaGlobalCurrencies = new CacheForInvoice<Entities.Currency>(Visma.GetCurrencyByCode);
 				}
-				return _cachedBelnoRaCurrencies;
+				return _cachedVismaGlobalCurrencies;
 			}
 		}
 
 		private int? MapCurrencyIsoCodeToCurrencyNo(string currencyShortForm, bool useCache = false)
 		{
-			var value = useCache ? CachedBelnoRaCurrencies.GetObject(currencyShortForm) : Visma.GetCurrencyByCode(currencyShortForm);
+			var value = useCache ? CachedVismaGlobalCurrencies.GetObject(currencyShortForm) : Visma.GetCurrencyByCode(currencyShortForm);
 			if (value == null)
 			{
 				return null;
@@ -3576,21 +3576,21 @@ namespace ElbeDor.Integration
 			#endregion // Dalveren3 Invoice transfer
 		}
 
-		private CacheForInvoice<Entities.Language> CachedBelnoRaLanguages
+		private CacheForInvoice<Entities.Language> CachedVismaGlobalLanguages
 		{
 			get
 			{
-				if (_cachedBelnoRaLanguages == null)
+				if (_cachedVismaGlobalLanguages == null)
 				{
-					_cachedBelnoRaLanguages = new CacheForInvoice<Entities.Language>(Visma.GetLanguageByLanguageCode);
+					_cachedVismaGlobalLanguages = new CacheForInvoice<Entities.Language>(Visma.GetLanguageByLanguageCode);
 				}
-				return _cachedBelnoRaLanguages;
+				return _cachedVismaGlobalLanguages;
 			}
 		}
 
 		private int? MapLanguageIsoCodeToLanguageNo(string languageCode, bool useCache = false)
 		{
-			var value = useCache ? CachedBelnoRaLanguages.GetObject(languageCode) : Visma.GetLanguageByLanguageCode(languageCode);
+			var value = useCache ? CachedVismaGlobalLanguages.GetObject(languageCode) : Visma.GetLanguageByLanguageCode(languageCode);
 			if (value == null)
 			{
 				return null;
