@@ -685,11 +685,11 @@ namespace ElbeDor.Integration
 		{
 			get
 			{
-				var nova = Configuration.TransferrableCustomerTypeNos;
+				var value = Configuration.TransferrableCustomerTypeNos;
 				var result = new List<long>();
-				if (nova != null)
+				if (value != null)
 				{
-					foreach (var customerTypeNo in nova.Split(','))
+					foreach (var customerTypeNo in value.Split(','))
 					{
 						if (!string.IsNullOrEmpty(customerTypeNo))
 						{
@@ -2066,11 +2066,11 @@ namespace ElbeDor.Integration
 		{
 			get
 			{
-				var nova = Configuration.TransferrableProjectTypeNos;
+				var value = Configuration.TransferrableProjectTypeNos;
 				var result = new List<long>();
-				if (nova != null)
+				if (value != null)
 				{
-					foreach (var projectTypeNo in nova.Split(','))
+					foreach (var projectTypeNo in value.Split(','))
 					{
 						if (!string.IsNullOrEmpty(projectTypeNo))
 						{
@@ -2928,9 +2928,9 @@ namespace ElbeDor.Integration
 		{
 			get
 			{
-				var nova = Configuration.CostSalesValuePercentage;
+				var value = Configuration.CostSalesValuePercentage;
 				decimal result;
-				if (nova != null && decimal.TryParse(nova, out result))
+				if (value != null && decimal.TryParse(value, out result))
 				{
 					return result;
 				}
@@ -3604,11 +3604,11 @@ namespace ElbeDor.Integration
 		{
 			get
 			{
-				var nova = Configuration.TransferrableArticleTypeNos;
+				var value = Configuration.TransferrableArticleTypeNos;
 				var result = new List<long>();
-				if (nova != null)
+				if (value != null)
 				{
-					foreach (var articleTypeNo in nova.Split(','))
+					foreach (var articleTypeNo in value.Split(','))
 					{
 						if (!string.IsNullOrEmpty(articleTypeNo))
 						{
@@ -4399,15 +4399,15 @@ namespace ElbeDor.Integration
 		{
 			get
 			{
-				var nova = Configuration.TransferrableEmployeeCatNos;
+				var value = Configuration.TransferrableEmployeeCatNos;
 				var result = new List<long>();
-				if (nova != null)
+				if (value != null)
 				{
-					foreach (var projectTypeNo in nova.Split(','))
+					foreach (var employeeCatNo in value.Split(','))
 					{
-						if (!string.IsNullOrEmpty(projectTypeNo))
+						if (!string.IsNullOrEmpty(employeeCatNo))
 						{
-							result.Add(long.Parse(projectTypeNo));
+							result.Add(long.Parse(employeeCatNo));
 						}
 					}
 				}
@@ -4673,25 +4673,25 @@ namespace ElbeDor.Integration
 
 				try
 				{
-					var Employee = new Employee();
+					var vismaEmployee = new Employee();
 					if (!string.IsNullOrEmpty(dalverenUser.Code))
 					{
 						int employeeNo;
 						if (int.TryParse(dalverenUser.Code, out employeeNo))
 						{
-							Employee.EmployeeNo = employeeNo;
+							vismaEmployee.EmployeeNo = employeeNo;
 						}
 					}
-					Employee.DalverenGUID = dalverenUser.GUID;
-					if (Visma.GetEmployee(Employee))
+					vismaEmployee.DalverenGUID = dalverenUser.GUID;
+					if (Visma.GetEmployee(vismaEmployee))
 					{
 						//
 						// Update one way only:
 						if (UserMaster == TransferParty.Dalveren3)
 						{
-							SetVismaEmployeeValues(dalverenUser, Employee, false);
-							LogUpdatingItem("employee", Employee.Name, TransferParty.VismaGlobal, EventID.GlobalUpdate_Employee);
-							Visma.UpdateEmployee(Employee);
+							SetVismaEmployeeValues(dalverenUser, vismaEmployee, false);
+							LogUpdatingItem("employee", vismaEmployee.Name, TransferParty.VismaGlobal, EventID.GlobalUpdate_Employee);
+							Visma.UpdateEmployee(vismaEmployee);
 						}
 					}
 					else
@@ -4703,12 +4703,12 @@ namespace ElbeDor.Integration
 							// Users in Dalveren that are inactive are not added to Global.
 							continue;
 						}
-						SetVismaEmployeeValues(dalverenUser, Employee, true);
-						LogAddingItem("employee", Employee.Name, TransferParty.VismaGlobal, EventID.GlobalAdd_Employee);
-						Visma.AddEmployee(Employee);
-						if (dalverenUser.Code == null || dalverenUser.Code != Employee.EmployeeNo.ToString())
+						SetVismaEmployeeValues(dalverenUser, vismaEmployee, true);
+						LogAddingItem("employee", vismaEmployee.Name, TransferParty.VismaGlobal, EventID.GlobalAdd_Employee);
+						Visma.AddEmployee(vismaEmployee);
+						if (dalverenUser.Code == null || dalverenUser.Code != vismaEmployee.EmployeeNo.ToString())
 						{
-							dalverenUser.Code = Employee.EmployeeNo.ToString();
+							dalverenUser.Code = vismaEmployee.EmployeeNo.ToString();
 							LogUpdatingItem("code of user", dalverenUser.FirstName + " " + dalverenUser.LastName, TransferParty.Dalveren3, EventID.DalverenUpdate_User_Code);
 							Dalveren.UpdateUser(dalverenUser);
 						}
@@ -4728,8 +4728,8 @@ namespace ElbeDor.Integration
 		{
 			//
 			// Transfer Global Employees with LastModified from given @fromUtc
-			var Employees = Visma.GetEmployeesChangedSince(fromUtc, UserMaster == TransferParty.VismaGlobal);
-			foreach (var vismaEmployee in Employees)
+			var vismaEmployees = Visma.GetEmployeesChangedSince(fromUtc, UserMaster == TransferParty.VismaGlobal);
+			foreach (var vismaEmployee in vismaEmployees)
 			{
 				if (!CanTransferVismaEmployee(vismaEmployee))
 				{
