@@ -2283,7 +2283,7 @@ namespace ElbeDor.Integration
 					}
 				}
 			}
-			dalverenCase.CaseNumber = (long?)vismaProject.ProjectNo;
+			dalverenCase.CaseNumber = vismaProject.ProjectNo;
 			if (vismaProject.CustomerNo == 0 || vismaProject.CustomerNo == null)
 			{
 				//
@@ -3220,8 +3220,8 @@ namespace ElbeDor.Integration
 				vismaCustomerOrder.EmployeeNo = null;
 			}
 
-			vismaCustomerOrder.OrderDate = new DateTime?(dalverenInvoice.Date);
-			vismaCustomerOrder.DeliveryDate = new DateTime?(dalverenInvoice.Date);
+			vismaCustomerOrder.OrderDate = dalverenInvoice.Date;
+			vismaCustomerOrder.DeliveryDate = dalverenInvoice.Date;
 			vismaCustomerOrder.TermsOfPayCustNo = MapPaymentTermDaysToTermsOfPayCustNo(dalverenInvoice.PaymentTerm, true);
 			vismaCustomerOrder.OurRef = dalverenInvoice.OurReference;
 			vismaCustomerOrder.NameContactNoInvoice = dalverenInvoice.YourReference;
