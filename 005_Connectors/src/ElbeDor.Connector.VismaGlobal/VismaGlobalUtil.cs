@@ -8,14 +8,12 @@ namespace ElbeDor.Connector.VismaGlobal
         public static DateTime ToUtc(DateTime local)
         {
             var ticks = TimeZoneInfo.Local.GetUtcOffset(local).Ticks;
-            var utc = local.AddTicks(-ticks);
-            return utc;
+            return local.AddTicks(-ticks);
         }
         public static DateTime ToLocal(DateTime utc)
         {
             var ticks = TimeZoneInfo.Local.GetUtcOffset(utc).Ticks;
-            var local = utc.AddTicks(ticks);
-            return local;
+            return utc.AddTicks(ticks);
         }
 
         public static double? ToDouble(decimal? value)
