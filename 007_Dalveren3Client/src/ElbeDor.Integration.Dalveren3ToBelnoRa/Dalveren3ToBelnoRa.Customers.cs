@@ -54,7 +54,7 @@ namespace ElbeDor.Integration
 			LogAddingItem("customer", customer.Name, TransferParty.BelnoRa,
 				EventID.BusinessAdd_Customer);
 			var newCustomer = Visma.AddCustomer(customer);
-			// We need to update the account to guarantee that Galbemex Business customer is linked to it.
+			// We need to update the account to guarantee that Visma Business customer is linked to it.
 			account = UpdateAccountInDalveren3(newCustomer, account, company);
 
 			// Add billing address
@@ -86,24 +86,24 @@ namespace ElbeDor.Integration
 			return Visma.UpdateCustomer(customer);
 		}
 
-		private bool ContentEquals(Customer galbemexCustomer, Account dalverenAccount, Company dalverenCompany,
+		private bool ContentEquals(Customer vismaCustomer, Account dalverenAccount, Company dalverenCompany,
 			TransferParty targetSystem)
 		{
-			var equal = galbemexCustomer.Guid == dalverenAccount.GUID &&
-						galbemexCustomer.CustomerNo == dalverenAccount.Number.GetValueOrDefault() &&
-						(galbemexCustomer.Name?.Trim() ?? "") == (dalverenAccount.Name?.Trim() ?? "") &&
-						galbemexCustomer.Inactive != dalverenAccount.IsActive &&
-						(galbemexCustomer.EMailAddress?.Trim() ?? "") == (dalverenCompany.Email?.Trim() ?? "") &&
-						(galbemexCustomer.BusinessNo?.Trim() ?? "") == (dalverenCompany.VatNumber?.Trim() ?? "") &&
-						(galbemexCustomer.Website?.Trim() ?? "") == (dalverenCompany.Website?.Trim() ?? "") &&
-						(galbemexCustomer.EanLocationCode?.Trim() ?? "") == (dalverenAccount.eInvoiceAddress?.Trim() ?? "") &&
-						ToVirtualOverdueInterest(galbemexCustomer) == ToVirtualOverdueInterest(dalverenAccount);
+			var equal = vismaCustomer.Guid == dalverenAccount.GUID &&
+						vismaCustomer.CustomerNo == dalverenAccount.Number.GetValueOrDefault() &&
+						(vismaCustomer.Name?.Trim() ?? "") == (dalverenAccount.Name?.Trim() ?? "") &&
+						vismaCustomer.Inactive != dalverenAccount.IsActive &&
+						(vismaCustomer.EMailAddress?.Trim() ?? "") == (dalverenCompany.Email?.Trim() ?? "") &&
+						(vismaCustomer.BusinessNo?.Trim() ?? "") == (dalverenCompany.VatNumber?.Trim() ?? "") &&
+						(vismaCustomer.Website?.Trim() ?? "") == (dalverenCompany.Website?.Trim() ?? "") &&
+						(vismaCustomer.EanLocationCode?.Trim() ?? "") == (dalverenAccount.eInvoiceAddress?.Trim() ?? "") &&
+						ToVirtualOverdueInterest(vismaCustomer) == ToVirtualOverdueInterest(dalverenAccount);
 
 			if (equal)
 			{
 				try
 				{
-					if ((int)galbemexCustomer.Turnover != dalverenCompany.AnnualRevenue.GetValueOrDefault())
+					if ((int)vismaCustomer.Turnover != dalverenCompany.AnnualRevenue.GetValueOrDefault())
 					{
 						return false;
 					}
@@ -114,7 +114,7 @@ namespace ElbeDor.Integration
 				}
 				try
 				{
-					if ((int)galbemexCustomer.NumberOfEmployees != dalverenCompany.Employees.GetValueOrDefault())
+					if ((int)vismaCustomer.NumberOfEmployees != dalverenCompany.Employees.GetValueOrDefault())
 					{
 						return false;
 					}
@@ -126,9 +126,9 @@ namespace ElbeDor.Integration
 
 				if (targetSystem == TransferParty.BelnoRa)
 				{
-					if (galbemexCustomer.ResponsibleEmployeeNo != 0)
+					if (vismaCustomer.ResponsibleEmployeeNo != 0)
 					{
-						var user = MapEmployeeNoToUser(galbemexCustomer.ResponsibleEmployeeNo, true);
+						var user = MapEmployeeNoToUser(vismaCustomer.ResponsibleEmployeeNo, true);
 						if (user != null)
 						{
 							if (user.GUID != (dalverenAccount.AccountOwnerUserGUID ?? ""))
@@ -146,26 +146,26 @@ namespace ElbeDor.Integration
 					}
 
 
-					if (dalverenAccount.CurrencyCode != MapCurrencyNoToIsoCode(galbemexCustomer.CurrencyNo))
+					if (dalverenAccount.CurrencyCode != MapCurrencyNoToIsoCode(vismaCustomer.CurrencyNo))
 					{
 						return false;
 					}
 
-					if (dalverenAccount.LanguageGUID != MapLanguageNoToGuid(galbemexCustomer.LanguageNo))
+					if (dalverenAccount.LanguageGUID != MapLanguageNoToGuid(vismaCustomer.LanguageNo))
 					{
 						return false;
 					}
 
 					if (dalverenAccount.PaymentTerm !=
-						MapPaymentTermNoToPaymentTermDays(galbemexCustomer.PaymentTermNo))
+						MapPaymentTermNoToPaymentTermDays(vismaCustomer.PaymentTermNo))
 					{
 						return false;
 					}
 
 					var dalverenAutoInvoiceOperator = dalverenAccount.eInvoiceOperator
 						?? string.Empty;
-					var galbemexOperator = MapAutoInvoiceOperatorNoToEInvoiceOperator(galbemexCustomer.AutoInvoiceOperatorNo);
-					if (dalverenAutoInvoiceOperator != galbemexOperator)
+					var vismaOperator = MapAutoInvoiceOperatorNoToEInvoiceOperator(vismaCustomer.AutoInvoiceOperatorNo);
+					if (dalverenAutoInvoiceOperator != vismaOperator)
 					{
 						return false;
 					}
@@ -174,39 +174,39 @@ namespace ElbeDor.Integration
 				{
 					if (!string.IsNullOrEmpty(dalverenAccount.AccountOwnerUserGUID))
 					{
-						var galbemexUser = MapUserGuidToEmployee(dalverenAccount.AccountOwnerUserGUID, true, false);
-						if (galbemexUser != null && galbemexUser.EmployeeNo != galbemexCustomer.ResponsibleEmployeeNo)
+						var vismaEmployee = MapUserGuidToEmployee(dalverenAccount.AccountOwnerUserGUID, true, false);
+						if (vismaEmployee != null && vismaEmployee.EmployeeNo != vismaCustomer.ResponsibleEmployeeNo)
 						{
 							return false;
 						}
 					}
 					else
 					{
-						if (galbemexCustomer.ResponsibleEmployeeNo != 0)
+						if (vismaCustomer.ResponsibleEmployeeNo != 0)
 						{
 							return false;
 						}
 					}
 
-					if (galbemexCustomer.CurrencyNo != 
+					if (vismaCustomer.CurrencyNo != 
 						MapCurrencyIsoCodeToCurrencyNo(dalverenAccount.CurrencyCode))
 					{
 						return false;
 					}
 
-					if (galbemexCustomer.LanguageNo !=
+					if (vismaCustomer.LanguageNo !=
 						MapLanguageGuidToLanguageNo(dalverenAccount.LanguageGUID))
 					{
 						return false;
 					}
 
-					if (galbemexCustomer.PaymentTermNo !=
+					if (vismaCustomer.PaymentTermNo !=
 						MapPaymentTermDaysToPaymentTermNo(dalverenAccount.PaymentTerm))
 					{
 						return false;
 					}
 
-					if (galbemexCustomer.AutoInvoiceOperatorNo !=
+					if (vismaCustomer.AutoInvoiceOperatorNo !=
 						MapEInvoiceOperatorToAutoInvoiceOperatorNo(dalverenAccount.eInvoiceOperator))
 					{
 						return false;
@@ -214,7 +214,7 @@ namespace ElbeDor.Integration
 				}
 
 				if (ShouldTransferAccountSet &&
-					MapAccountGroupToAccountSetNo(dalverenAccount) != galbemexCustomer.AccountSetNo)
+					MapAccountGroupToAccountSetNo(dalverenAccount) != vismaCustomer.AccountSetNo)
 				{
 					return false;
 				}
@@ -305,27 +305,27 @@ namespace ElbeDor.Integration
 			return interestRate ?? DefaultOverdueInterestRate;
 		}
 
-		private bool ContentEquals(Customer galbemexCustomer, Address dalverenAddress, TransferParty targetSystem)
+		private bool ContentEquals(Customer vismaCustomer, Address dalverenAddress, TransferParty targetSystem)
 		{
-			var equal = galbemexCustomer.BillingAddressGuid == dalverenAddress.GUID &&
-						MapBillingAddressLines(galbemexCustomer).Trim() == (dalverenAddress.Addressline?.Trim() ?? "") &&
-						(galbemexCustomer.BillingPostalCode?.Trim() ?? "") == (dalverenAddress.PostalCode?.Trim() ?? "") &&
-						(galbemexCustomer.BillingCity?.Trim() ?? "") == (dalverenAddress.City?.Trim() ?? "") &&
-						(galbemexCustomer.BillingPhone?.Trim() ?? "") == (dalverenAddress.Phone?.Trim() ?? "") &&
-						(galbemexCustomer.BillingFax?.Trim() ?? "") == (dalverenAddress.Fax?.Trim() ?? "");
+			var equal = vismaCustomer.BillingAddressGuid == dalverenAddress.GUID &&
+						MapBillingAddressLines(vismaCustomer).Trim() == (dalverenAddress.Addressline?.Trim() ?? "") &&
+						(vismaCustomer.BillingPostalCode?.Trim() ?? "") == (dalverenAddress.PostalCode?.Trim() ?? "") &&
+						(vismaCustomer.BillingCity?.Trim() ?? "") == (dalverenAddress.City?.Trim() ?? "") &&
+						(vismaCustomer.BillingPhone?.Trim() ?? "") == (dalverenAddress.Phone?.Trim() ?? "") &&
+						(vismaCustomer.BillingFax?.Trim() ?? "") == (dalverenAddress.Fax?.Trim() ?? "");
 
 			if (equal)
 			{
 				if (targetSystem == TransferParty.BelnoRa)
 				{
-					if (dalverenAddress.CountryGUID != MapCountryNoToGuid(galbemexCustomer.BillingCountryNo))
+					if (dalverenAddress.CountryGUID != MapCountryNoToGuid(vismaCustomer.BillingCountryNo))
 					{
 						return false;
 					}
 				}
 				else
 				{
-					if (galbemexCustomer.BillingCountryNo != MapCountryGuidToCountryNo(dalverenAddress.CountryGUID))
+					if (vismaCustomer.BillingCountryNo != MapCountryGuidToCountryNo(dalverenAddress.CountryGUID))
 					{
 						return false;
 					}
@@ -627,26 +627,26 @@ namespace ElbeDor.Integration
 			}
 		}
 
-		private Address TransferAddressToDalveren3(Entities.Address galbemexAddress)
+		private Address TransferAddressToDalveren3(Entities.Address vismaAddress)
 		{
-			var dalverenAddress = Dalveren.GetAddressByGuid(galbemexAddress.Guid);
+			var dalverenAddress = Dalveren.GetAddressByGuid(vismaAddress.Guid);
 			if (dalverenAddress == null)
 			{
-				dalverenAddress = AddNewAddressToDalveren3(galbemexAddress);
+				dalverenAddress = AddNewAddressToDalveren3(vismaAddress);
 			}
 			else
 			{
-				if (!ContentEquals(galbemexAddress, dalverenAddress, TransferParty.Dalveren3))
+				if (!ContentEquals(vismaAddress, dalverenAddress, TransferParty.Dalveren3))
 				{
-					dalverenAddress = UpdateAddressInDalveren3(galbemexAddress, dalverenAddress);
+					dalverenAddress = UpdateAddressInDalveren3(vismaAddress, dalverenAddress);
 				}
 			}
 			return dalverenAddress;
 		}
 
-		private Address AddNewAddressToDalveren3(Entities.Address galbemexAddress)
+		private Address AddNewAddressToDalveren3(Entities.Address vismaAddress)
 		{
-			var customer = Visma.GetCustomerByAssociateNo(galbemexAddress.CustomerAssociateNo);
+			var customer = Visma.GetCustomerByAssociateNo(vismaAddress.CustomerAssociateNo);
 			if (customer != null)
 			{
 				var account = Dalveren.GetAccountByGuid(customer.Guid);
@@ -654,26 +654,26 @@ namespace ElbeDor.Integration
 				{
 					var dalverenAddress = new Address();
 					dalverenAddress.CompanyGUID = account.CompanyGUID;
-					CopyMembers(galbemexAddress, dalverenAddress);
+					CopyMembers(vismaAddress, dalverenAddress);
 
 					LogAddingItem("address", dalverenAddress.Addressline, TransferParty.Dalveren3,
 						EventID.DalverenAdd_Address);
 					var newAddress = Dalveren.AddNewAddress(dalverenAddress);
 
 					// Remember to update the guid of the address, so it is not added more than once accidentally.
-					galbemexAddress.Guid = newAddress.GUID;
+					vismaAddress.Guid = newAddress.GUID;
 					LogUpdatingItem("guid of address", dalverenAddress.Addressline, TransferParty.BelnoRa,
 						EventID.BusinessUpdate_AddressGUID);
-					Visma.UpdateAddress(galbemexAddress);
+					Visma.UpdateAddress(vismaAddress);
 
 					return newAddress;
 				}
 			}
 			return null;
 		}
-		private Address UpdateAddressInDalveren3(Entities.Address galbemexAddress, Address dalverenAddress)
+		private Address UpdateAddressInDalveren3(Entities.Address vismaAddress, Address dalverenAddress)
 		{
-			CopyMembers(galbemexAddress, dalverenAddress);
+			CopyMembers(vismaAddress, dalverenAddress);
 
 			LogUpdatingItem("address", dalverenAddress.Addressline, TransferParty.Dalveren3,
 				EventID.DalverenUpdate_Address);

@@ -134,7 +134,7 @@ namespace ElbeDor.Integration
                 }
             }
 
-            if (!string.IsNullOrEmpty(source.MainUserGUID)) // Employee keys don't match, convert sender contact (employee) to Galbemex Business string
+            if (!string.IsNullOrEmpty(source.MainUserGUID)) // Employee keys don't match, convert sender contact (employee) to Visma Business string
             {
                 if (ShouldTransferInvoiceRowBusinessUnitFromUser)
                 {
@@ -303,7 +303,7 @@ namespace ElbeDor.Integration
             var mu = GetMeasurementUnitFromCacheByUnitName(unitName);
             if (mu == null)
             {
-                // Not found, try from Galbemex
+                // Not found, try from Business
                 mu = Visma.GetMeasurementUnitByName(unitName);
                 if (mu == null)
                     return 0; // cannot do anything
@@ -321,7 +321,7 @@ namespace ElbeDor.Integration
             var mu = GetMeasurementUnitFromCacheByMeasurementUnitNo(measurementUnitNo);
             if (mu == null)
             {
-                // Not found, try from Galbemex
+                // Not found, try from Business
                 mu = Visma.GetMeasurementUnitByNo(measurementUnitNo);
                 if (mu == null)
                     return string.Empty; // cannot do anything
@@ -415,7 +415,7 @@ namespace ElbeDor.Integration
                 var paymentTerm = GetPaymentTermFromCacheByPaymentTermDays(days.Value);
                 if (paymentTerm == null)
                 {
-                    // Not found, try from Galbemex
+                    // Not found, try from Business
                     paymentTerm = Visma.GetPaymentTermByDays(days.Value);
                     if (paymentTerm == null)
                     {
@@ -437,7 +437,7 @@ namespace ElbeDor.Integration
             var paymentTerm = GetPaymentTermFromCacheByPaymentTermNo(paymentTermNo);
             if (paymentTerm == null)
             {
-                // Not found, try from Galbemex
+                // Not found, try from Business
                 paymentTerm = Visma.GetPaymentTermByNo(paymentTermNo);
                 if (paymentTerm == null)
                     throw new Dalveren3ToBelnoRaException(string.Format("Payment terms number {0} could not be found from Business.", paymentTermNo)); // cannot do anything
@@ -470,7 +470,7 @@ namespace ElbeDor.Integration
             return invoice;
         }
 
-        private Order GetGalbemexOrderForHour(string invoiceGuid, bool useCache = false)
+        private Order GetVismaOrderForHour(string invoiceGuid, bool useCache = false)
         {
             if (useCache && _OrdersForHoursCache.ContainsKey(invoiceGuid))
                 return _OrdersForHoursCache[invoiceGuid];
@@ -552,14 +552,14 @@ namespace ElbeDor.Integration
         private Entities.Workhour TransferApprovedWorkhourToBelnoRa(Dalveren3Api.HourEntry dalverenHour)
         {
             // Does the hour exist in Business?
-            var galbemexHour = Visma.GetWorkhourByGuid(dalverenHour.GUID);
+            var vismaHour = Visma.GetWorkhourByGuid(dalverenHour.GUID);
 
-            if (galbemexHour == null) // hour does not exist yet
+            if (vismaHour == null) // hour does not exist yet
             {
-                galbemexHour = AddNewWorkhourToBelnoRa(dalverenHour);
+                vismaHour = AddNewWorkhourToBelnoRa(dalverenHour);
             }
 
-            return galbemexHour;
+            return vismaHour;
         }
 
         private Entities.Workhour AddNewWorkhourToBelnoRa(Dalveren3Api.HourEntry dalverenHour)
@@ -567,37 +567,37 @@ namespace ElbeDor.Integration
             if (dalverenHour.IsApproved != true)
                 return null; // Not approved yet -> ignore
 
-            var galbemexHour = new Workhour { OrderNo = 0 };
+            var vismaHour = new Workhour { OrderNo = 0 };
             Dalveren3Api.Invoice invoice = null;
 
             if (dalverenHour.InvoiceGUID != null)
             {
-                var galbemexOrder = GetGalbemexOrderForHour(dalverenHour.InvoiceGUID, true);
-                if (galbemexOrder != null)
+                var vismaOrder = GetVismaOrderForHour(dalverenHour.InvoiceGUID, true);
+                if (vismaOrder != null)
                 {
                     invoice = GetDalverenInvoiceForHour(dalverenHour.InvoiceGUID, true);
-                    galbemexHour.OrderNo = galbemexOrder.No;
+                    vismaHour.OrderNo = vismaOrder.No;
                 }
             }
 
-            MapDalverenHourToGalbemexHour(dalverenHour, galbemexHour, invoice);
+            MapDalverenHourToVismaHour(dalverenHour, vismaHour, invoice);
 
-            LogAddingItem("work hour", BuildLogTextForWorkhour(galbemexHour), TransferParty.BelnoRa,
+            LogAddingItem("work hour", BuildLogTextForWorkhour(vismaHour), TransferParty.BelnoRa,
                 EventID.BusinessAdd_Workhour);
 
-            //Save new Workhour into GALBEMEX Business
-            return Visma.AddWorkhour(galbemexHour);
+            //Save new Workhour into Visma Business
+            return Visma.AddWorkhour(vismaHour);
         }
 
-        private Entities.Workhour UpdateWorkhourInBelnoRa(Dalveren3Api.HourEntry dalverenHour, Entities.Workhour galbemexHour, Dalveren3Api.Invoice invoice)
+        private Entities.Workhour UpdateWorkhourInBelnoRa(Dalveren3Api.HourEntry dalverenHour, Entities.Workhour vismaHour, Dalveren3Api.Invoice invoice)
         {
-            MapDalverenHourToGalbemexHour(dalverenHour, galbemexHour, invoice);
-            return UpdateWorkhourInBelnoRa(galbemexHour);
+            MapDalverenHourToVismaHour(dalverenHour, vismaHour, invoice);
+            return UpdateWorkhourInBelnoRa(vismaHour);
         }
-        private Entities.Workhour UpdateWorkhourInBelnoRa(Workhour galbemexHour)
+        private Entities.Workhour UpdateWorkhourInBelnoRa(Workhour vismaHour)
         {
-            LogUpdatingItem("work hour", BuildLogTextForWorkhour(galbemexHour), TransferParty.BelnoRa, EventID.BusinessUpdate_Workhour);
-            return Visma.UpdateWorkhour(galbemexHour);
+            LogUpdatingItem("work hour", BuildLogTextForWorkhour(vismaHour), TransferParty.BelnoRa, EventID.BusinessUpdate_Workhour);
+            return Visma.UpdateWorkhour(vismaHour);
         }
 
         private string BuildLogTextForWorkhour(Entities.Workhour workhour)
@@ -608,7 +608,7 @@ namespace ElbeDor.Integration
                 workhour.EmployeeNo, Math.Round(workhour.Quantity, 2), workhour.Description);
         }
 
-        private void MapDalverenHourToGalbemexHour(Dalveren3Api.HourEntry source, Entities.Workhour target, Dalveren3Api.Invoice invoice)
+        private void MapDalverenHourToVismaHour(Dalveren3Api.HourEntry source, Entities.Workhour target, Dalveren3Api.Invoice invoice)
         {
             target.Guid = source.GUID;
             target.Description = source.Description;
@@ -685,62 +685,62 @@ namespace ElbeDor.Integration
         }
 
         /// <summary>
-        /// Transfers product defined in Galbemex Business to Dalveren, the place it is (product, travel expense or work type) 
+        /// Transfers product defined in Visma Business to Dalveren, the place it is (product, travel expense or work type) 
         /// depends on product's data, product configurations etc. 
         /// </summary>
-        /// <param name="galbemexProduct">Product</param>
-        private void TransferProductToDalveren3(Product galbemexProduct)
+        /// <param name="vismaProduct">Product</param>
+        private void TransferProductToDalveren3(Product vismaProduct)
         {
             // 1. check within Products (or services)
-            var dalverenProduct = TryGetProductFromDalveren(galbemexProduct);
+            var dalverenProduct = TryGetProductFromDalveren(vismaProduct);
             if (dalverenProduct != null) 
             {
-                UpdateProductInDalveren3(galbemexProduct, dalverenProduct);
+                UpdateProductInDalveren3(vismaProduct, dalverenProduct);
                 return;
             }
 
             // 2. check within Travel Expenses
-            var dalverenTravelExpense = TryGetTravelExpenseFromDalveren(galbemexProduct);
+            var dalverenTravelExpense = TryGetTravelExpenseFromDalveren(vismaProduct);
             if (dalverenTravelExpense != null)
             {
-                UpdateTravelExpenseInDalveren3(galbemexProduct, dalverenTravelExpense);
+                UpdateTravelExpenseInDalveren3(vismaProduct, dalverenTravelExpense);
                 return;
             }
 
             // 3. check within Work Types
-            var dalverenWorkType = TryGetWorkTypeFromDalveren(galbemexProduct);
+            var dalverenWorkType = TryGetWorkTypeFromDalveren(vismaProduct);
             if (dalverenWorkType != null)
             {
-                UpdateWorkTypeInDalveren(galbemexProduct, dalverenWorkType);
+                UpdateWorkTypeInDalveren(vismaProduct, dalverenWorkType);
                 return;
             }
 
-            if (!string.IsNullOrEmpty(galbemexProduct.Guid))
+            if (!string.IsNullOrEmpty(vismaProduct.Guid))
             {
-                throw new Dalveren3ToBelnoRaException(string.Format("Product '{0}' has a GUID, but could not find matching product, travel expense or work type from Dalveren.",galbemexProduct.No));
+                throw new Dalveren3ToBelnoRaException(string.Format("Product '{0}' has a GUID, but could not find matching product, travel expense or work type from Dalveren.",vismaProduct.No));
             }
 
-            if (IsDefaultWorkTypeProduct(galbemexProduct, false))
+            if (IsDefaultWorkTypeProduct(vismaProduct, false))
             {
-                AddNewWorkTypeToDalveren(galbemexProduct);
+                AddNewWorkTypeToDalveren(vismaProduct);
             }
-            else if (IsDefaultTravelExpenseProduct(galbemexProduct, false))
+            else if (IsDefaultTravelExpenseProduct(vismaProduct, false))
             {
-                AddNewTravelExpenseToDalveren3(galbemexProduct);
+                AddNewTravelExpenseToDalveren3(vismaProduct);
             }
             else
             {
-                AddNewProductToDalveren3(galbemexProduct);
+                AddNewProductToDalveren3(vismaProduct);
             }
         }
 
-        private Dalveren3Api.Product TryGetProductFromDalveren(Product galbemexProduct)
+        private Dalveren3Api.Product TryGetProductFromDalveren(Product vismaProduct)
         {
             // Get product from Dalveren
             Dalveren3Api.Product dalverenProduct;
             try
             {
-                dalverenProduct = Dalveren.GetProductByGuid(galbemexProduct.Guid);
+                dalverenProduct = Dalveren.GetProductByGuid(vismaProduct.Guid);
             }
             catch (Exception ex)
             {
@@ -754,7 +754,7 @@ namespace ElbeDor.Integration
             {
                 try
                 {
-                    dalverenProduct = Dalveren.GetProductByCode(galbemexProduct.No);
+                    dalverenProduct = Dalveren.GetProductByCode(vismaProduct.No);
                 }
                 catch (Exception ex)
                 {
@@ -768,12 +768,12 @@ namespace ElbeDor.Integration
             return dalverenProduct;
         }
 
-        private Dalveren3Api.TravelExpense TryGetTravelExpenseFromDalveren(Product galbemexProduct)
+        private Dalveren3Api.TravelExpense TryGetTravelExpenseFromDalveren(Product vismaProduct)
         {
             Dalveren3Api.TravelExpense dalverenTravelExpense;
             try
             {
-                dalverenTravelExpense = Dalveren.GetTravelExpenseByGuid(galbemexProduct.Guid);
+                dalverenTravelExpense = Dalveren.GetTravelExpenseByGuid(vismaProduct.Guid);
             }
             catch (Exception ex)
             {
@@ -787,7 +787,7 @@ namespace ElbeDor.Integration
             {
                 try
                 {
-                    dalverenTravelExpense = Dalveren.GetTravelExpenseByCode(galbemexProduct.No);
+                    dalverenTravelExpense = Dalveren.GetTravelExpenseByCode(vismaProduct.No);
                 }
                 catch (Exception ex)
                 {
