@@ -207,8 +207,8 @@ namespace ElbeDor.Integration
                     if( String.IsNullOrEmpty( voucher.ProjectNoString ) || String.IsNullOrEmpty( voucher.ProjectGuid ) )
                         continue;
 
-                    bool isCreditNoteVoucherType = allVoucherTypes.BinarySearch( voucher.VoucherType ) > -1;
-                    if( !isCreditNoteVoucherType )
+                    bool isTransferVoucherType = allVoucherTypes.BinarySearch( voucher.VoucherType ) > -1;
+                    if( !isTransferVoucherType )
                         continue;
 
                     bool hasAccountNumberMatch = accountNumbers.BinarySearch( voucher.DebitAccountNo ) > -1 || accountNumbers.BinarySearch( voucher.CreditAccountNo ) > -1;

@@ -60,10 +60,10 @@ namespace ElbeDor.Integration
             {
                 if (string.IsNullOrEmpty(param)) return default(T);
                 if (_cache.ContainsKey(param)) return _cache[param];
-                var object1 = _getFromApi(param);
-                if (object1 != null)
-                    _cache[param] = object1;
-                return object1;
+                var result = _getFromApi(param);
+                if (result != null)
+                    _cache[param] = result;
+                return result;
             }
 
             public void AddObject(string key, T obj)
@@ -96,20 +96,20 @@ namespace ElbeDor.Integration
             {
                 if (string.IsNullOrEmpty(guid)) return default(T1);
                 if (_dalverenCache.ContainsKey(guid)) return _dalverenCache[guid];
-                var object1 = _getFromDalveren(guid);
-                if (object1 != null && addIfNotExist)
-                    _dalverenCache[guid] = object1;
-                return object1;
+                var result = _getFromDalveren(guid);
+                if (result != null && addIfNotExist)
+                    _dalverenCache[guid] = result;
+                return result;
             }
 
             public T2 GetVismaObjectByGuid(string guid, bool addIfNotExist = true)
             {
                 if (string.IsNullOrEmpty(guid)) return default(T2);
                 if (_belnoRaCache.ContainsKey(guid)) return _belnoRaCache[guid];
-                var object1 = _getFromBelnoRa(guid);
-                if (object1 != null && addIfNotExist)
-                    _belnoRaCache[guid] = object1;
-                return object1;
+                var result = _getFromBelnoRa(guid);
+                if (result != null && addIfNotExist)
+                    _belnoRaCache[guid] = result;
+                return result;
             }
 
             public void AddObject(string key, T1 obj)

@@ -375,17 +375,17 @@ namespace ElbeDor.Integration
             if (_paymentTermCache.Count != 0 || Configuration.PaymentTermMappings == null)
                 return;
 
-            foreach (var periodKeyMapping in Configuration.PaymentTermMappings)
+            foreach (var paymentTermMapping in Configuration.PaymentTermMappings)
             {
                 // Convert mapping to integer keys
-                if (!int.TryParse(periodKeyMapping.PaymentTermPrimaryKeyInBelnoRa, out int belnoRaPeriodKeyNo))
+                if (!int.TryParse(paymentTermMapping.PaymentTermPrimaryKeyInBelnoRa, out int belnoRaPaymentTermNo))
                 {
                     continue;
                 }
-                var belnoRaPeriodKey = Visma.GetPaymentTermByNo(belnoRaPeriodKeyNo);
-                if (belnoRaPeriodKey != null)
+                var belnoRaPaymentTerm = Visma.GetPaymentTermByNo(belnoRaPaymentTermNo);
+                if (belnoRaPaymentTerm != null)
                 {
-                    _paymentTermCache.Add(belnoRaPeriodKey);
+                    _paymentTermCache.Add(belnoRaPaymentTerm);
                 }
             }
         }
