@@ -155,7 +155,7 @@ namespace ElbeDor.Integration
                 description += source.AdditionalText + ", ";
             }
 
-            return description.Length > 0 ? description.Substring(0, description.Length - 2).ToString() : description;
+            return description.Length > 0 ? description.Substring(0, description.Length - 2) : description;
         }
 
         private string GetItemDescription(GeneralLedger source, List<bool> itemDescriptionFields)
@@ -192,7 +192,7 @@ namespace ElbeDor.Integration
                 description += source.AdditionalText + ", ";
             }
 
-            return description.Length > 0 ? description.Substring(0, description.Length - 2).ToString() : description;
+            return description.Length > 0 ? description.Substring(0, description.Length - 2) : description;
         }
 
         private CountryMap GetCountryMapFromCacheByGuid(string guid)
