@@ -303,7 +303,7 @@ namespace ElbeDor.Integration
             var mu = GetMeasurementUnitFromCacheByUnitName(unitName);
             if (mu == null)
             {
-                // Not found, try from Business
+                // Not found, try from Visma Business
                 mu = Visma.GetMeasurementUnitByName(unitName);
                 if (mu == null)
                     return 0; // cannot do anything
@@ -321,7 +321,7 @@ namespace ElbeDor.Integration
             var mu = GetMeasurementUnitFromCacheByMeasurementUnitNo(measurementUnitNo);
             if (mu == null)
             {
-                // Not found, try from Business
+                // Not found, try from Visma Business
                 mu = Visma.GetMeasurementUnitByNo(measurementUnitNo);
                 if (mu == null)
                     return string.Empty; // cannot do anything
@@ -415,7 +415,7 @@ namespace ElbeDor.Integration
                 var paymentTerm = GetPaymentTermFromCacheByPaymentTermDays(days.Value);
                 if (paymentTerm == null)
                 {
-                    // Not found, try from Business
+                    // Not found, try from Visma Business
                     paymentTerm = Visma.GetPaymentTermByDays(days.Value);
                     if (paymentTerm == null)
                     {
@@ -437,7 +437,7 @@ namespace ElbeDor.Integration
             var paymentTerm = GetPaymentTermFromCacheByPaymentTermNo(paymentTermNo);
             if (paymentTerm == null)
             {
-                // Not found, try from Business
+                // Not found, try from Visma Business
                 paymentTerm = Visma.GetPaymentTermByNo(paymentTermNo);
                 if (paymentTerm == null)
                     throw new Dalveren3ToBelnoRaException(string.Format("Payment terms number {0} could not be found from Business.", paymentTermNo)); // cannot do anything
