@@ -15,7 +15,7 @@ namespace ElbeDor.Connector.BelnoRa
 {
     public partial class BelnoRaClient : VismaClient, IBelnoRaClient
     {
-        #region Customer
+        #region Address
 
         private Address NewAddressFrom(ResultRow resultRow)
         {
@@ -462,15 +462,15 @@ namespace ElbeDor.Connector.BelnoRa
                 }
             }
         }
-        private long? GetCustomerBillingAddressline1ColumnNumber(int index, Associate defaultColumn)
+        private long? GetCustomerBillingAddresslineColumnNumber(int index, Associate defaultColumn)
         {
             string fieldNames = Configuration.BelnoRaApiCustomerBillingAddresslineFieldNames;
             if (string.IsNullOrEmpty(fieldNames))
                 return (long)defaultColumn;
 
-            string[] ss = fieldNames.Split(new [] { ',', ';' }, 4, StringSplitOptions.RemoveEmptyEntries);
-            return index <=  ss.Length - 1
-                ? (long)(Associate)Enum.Parse(typeof(Associate), ss[index].Trim())
+            string[] columnNames = fieldNames.Split(new [] { ',', ';' }, 4, StringSplitOptions.RemoveEmptyEntries);
+            return index <=  columnNames.Length - 1
+                ? (long)(Associate)Enum.Parse(typeof(Associate), columnNames[index].Trim())
                 : (long?)null;
         }
 

@@ -198,10 +198,10 @@ namespace ElbeDor.Connector.BelnoRa
             if (AssociateDoNotTransferColumnNumber != null) projection.AddColumn((long)AssociateDoNotTransferColumnNumber);
         }
 
-        private long? CustomerBillingAddressline1ColumnNumber { get { return GetCustomerBillingAddressline1ColumnNumber(0, Associate.AddressLine1); } }
-        private long? CustomerBillingAddressline2ColumnNumber { get { return GetCustomerBillingAddressline1ColumnNumber(1, Associate.AddressLine2); } }
-        private long? CustomerBillingAddressline3ColumnNumber { get { return GetCustomerBillingAddressline1ColumnNumber(2, Associate.AddressLine3); } }
-        private long? CustomerBillingAddressline4ColumnNumber { get { return GetCustomerBillingAddressline1ColumnNumber(3, Associate.AddressLine4); } }
+        private long? CustomerBillingAddressline1ColumnNumber { get { return GetCustomerBillingAddresslineColumnNumber(0, Associate.AddressLine1); } }
+        private long? CustomerBillingAddressline2ColumnNumber { get { return GetCustomerBillingAddresslineColumnNumber(1, Associate.AddressLine2); } }
+        private long? CustomerBillingAddressline3ColumnNumber { get { return GetCustomerBillingAddresslineColumnNumber(2, Associate.AddressLine3); } }
+        private long? CustomerBillingAddressline4ColumnNumber { get { return GetCustomerBillingAddresslineColumnNumber(3, Associate.AddressLine4); } }
 
         #endregion
 
@@ -340,12 +340,12 @@ namespace ElbeDor.Connector.BelnoRa
                 BillingFax = resultRow.GetStringValue((long)Associate.PostAdrPhoneFax),
             };
 
-            var doNotTransfer = AssociateDoNotTransferColumnNumber;
+            var doNotTransferColumnNumber = AssociateDoNotTransferColumnNumber;
             customer.SyncToDalveren = true; // default value
-            if (doNotTransfer != null)
+            if (doNotTransferColumnNumber != null)
             {
-                bool dotTransfer = resultRow.GetIntegerValue((long)doNotTransfer) == AssociateDoNotTransferValue;
-                customer.SyncToDalveren = !dotTransfer;
+                bool doNotTransfer = resultRow.GetIntegerValue((long)doNotTransferColumnNumber) == AssociateDoNotTransferValue;
+                customer.SyncToDalveren = !doNotTransfer;
             }
             return customer;
         }

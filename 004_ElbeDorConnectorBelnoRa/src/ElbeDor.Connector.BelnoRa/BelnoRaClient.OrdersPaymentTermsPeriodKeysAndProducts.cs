@@ -582,8 +582,8 @@ namespace ElbeDor.Connector.BelnoRa
             {
                 var value = Configuration.BelnoRaApiProductDoNotTransferValue;
 
-                if (!string.IsNullOrEmpty(value) && long.TryParse(value, out long intValue))
-                    return intValue;
+                if (!string.IsNullOrEmpty(value) && long.TryParse(value, out long doNotTransferValue))
+                    return doNotTransferValue;
 
                 if (ProductDoNotTransferColumnNumber.HasValue)
                     throw new BelnoRaConnectorException("Please, add value for BelnoRaApiProductDoNotTransferValue with correct value (e.g. 1) to configuration.");

@@ -157,20 +157,20 @@ namespace ElbeDor.Connector.BelnoRa
 
             var productProjection = productRow.ProjectColumns();
             AddProductResultColumnsInternal(productProjection);
-            int productNo = connection.Request.LastOperationNo;
+            int productOperationNo = connection.Request.LastOperationNo;
 
             AddProductPriceResultColumns(priceRow, productProjection);
-            int priceNo = connection.Request.LastOperationNo;
+            int priceOperationNo = connection.Request.LastOperationNo;
 
             Product product = null;
             var response = connection.Dispatch();
-            var productResultRows = FindProjectionResultRows(response, productNo);
+            var productResultRows = FindProjectionResultRows(response, productOperationNo);
 
             if (productResultRows.Count == 1)
             {
                 product = NewProductFrom(productResultRows[0]);
 
-                var priceResultRows = FindProjectionResultRows(response, priceNo);
+                var priceResultRows = FindProjectionResultRows(response, priceOperationNo);
 
                 if (priceResultRows.Count == 1)
                     ReadProductPriceFrom(priceResultRows[0], product);

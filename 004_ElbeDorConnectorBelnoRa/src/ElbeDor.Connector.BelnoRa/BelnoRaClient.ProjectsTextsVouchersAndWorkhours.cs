@@ -337,17 +337,17 @@ namespace ElbeDor.Connector.BelnoRa
                     rowSetSelection.And();
                     rowSetSelection.LeftParenthesis();
 
-                    bool first = false;
+                    bool hasPrevious = false;
                     foreach (long voucherTypeNo in allVoucherTypes)
                     {
-                        if (first)
+                        if (hasPrevious)
                         {
                             rowSetSelection.Or();
                         }
 
                         rowSetSelection.IntegerColumnValue((long)C.UpdatedVoucher.VoucherType, ComparisonOperator.Equal, (int)voucherTypeNo);
 
-                        first = true;
+                        hasPrevious = true;
                     }
 
                     rowSetSelection.RightParenthesis();
@@ -448,8 +448,8 @@ namespace ElbeDor.Connector.BelnoRa
             {
                 try
                 {
-                    string tabeName = Configuration.BelnoRaApiWorkHoursTable;
-                    return (T)Enum.Parse(typeof(T), tabeName, true);
+                    string tableName = Configuration.BelnoRaApiWorkHoursTable;
+                    return (T)Enum.Parse(typeof(T), tableName, true);
                 }
                 catch (Exception e)
                 {

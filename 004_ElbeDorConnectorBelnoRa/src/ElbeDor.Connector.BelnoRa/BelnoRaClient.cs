@@ -217,14 +217,14 @@ namespace ElbeDor.Connector.BelnoRa
             foreach (ResultRow resultRow in resultRows)
             {
                 TYPE entity = entityFrom(resultRow);
-                var ceDateTime = entity.ChangedDateTime;
-                if (ceDateTime >= workFromUtc)
+                var changedDateTime = entity.ChangedDateTime;
+                if (changedDateTime >= workFromUtc)
                 {
                     if (toUtc != null)
                     {
                         var workToUtc = toUtc.Value;
                         workToUtc = new DateTime(workToUtc.Year, workToUtc.Month, workToUtc.Day, workToUtc.Hour, workToUtc.Minute, 0);
-                        if (ceDateTime > workToUtc)
+                        if (changedDateTime > workToUtc)
                         {
                             continue;
                         }
@@ -291,9 +291,9 @@ namespace ElbeDor.Connector.BelnoRa
                 }
             }
 
-            var loopOperationResults = responseReader.GetOperationsWithErrors();
+            var operationsWithErrors = responseReader.GetOperationsWithErrors();
 
-            foreach (OperationResult or in loopOperationResults)
+            foreach (OperationResult or in operationsWithErrors)
             {
                 if (reason.Length > 0) reason += "; ";
                 reason += or.StatusObject.ToString();
