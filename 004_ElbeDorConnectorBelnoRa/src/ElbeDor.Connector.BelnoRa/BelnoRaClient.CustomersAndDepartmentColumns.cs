@@ -178,7 +178,7 @@ namespace ElbeDor.Connector.BelnoRa
             projection.AddColumn((long)Associate.EMailAdress);
             projection.AddColumn((long)Associate.NoOfEmployees);
             projection.AddColumn((long)Associate.WebSite);
-            projection.AddColumn((long)AssociateInactiveColumnNumber);
+            projection.AddColumn(AssociateInactiveColumnNumber);
             projection.AddColumn((long)Associate.ExtInvoiceOperID);
             projection.AddColumn((long)Associate.EANLocationCode);
             projection.AddColumn((long)Associate.IntRate);

@@ -488,7 +488,7 @@ namespace ElbeDor.Connector.BelnoRa
             {
                 if (!_OrderLineDescriptionColumnLength.HasValue)
                 {
-                    _OrderLineDescriptionColumnLength = (int)BelnoRaModel.GetColumnLength((long)OrderLine.Description);
+                    _OrderLineDescriptionColumnLength = BelnoRaModel.GetColumnLength((long)OrderLine.Description);
                 }
                 return _OrderLineDescriptionColumnLength.Value;
             }

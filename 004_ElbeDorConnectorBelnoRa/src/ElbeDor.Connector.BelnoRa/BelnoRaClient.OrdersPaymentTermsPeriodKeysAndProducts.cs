@@ -141,7 +141,7 @@ namespace ElbeDor.Connector.BelnoRa
 
         private void AddOrderLines(Row row, Order order)
         {
-            var orderLineTable = row.JoinTable((Visma.BusinessModel.T)(T)Enum.Parse(typeof(T), "OrderRow"));
+            var orderLineTable = row.JoinTable(T.OrderRow);
 
             Product orderProduct = null;
             if (ShouldTransferInvoiceNotes && ProductNoForInvoiceNotes.Length > 0)

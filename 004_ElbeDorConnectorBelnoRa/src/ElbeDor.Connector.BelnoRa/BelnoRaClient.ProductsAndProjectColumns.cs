@@ -665,9 +665,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = ProjectTable + "No";
-                return (int)Enum.Parse(ProjectColumnType, fieldName, true);
+                return (int)Enum.Parse(ProjectColumnType, ProjectTable + "No", true);
             }
         }
 
@@ -693,9 +691,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = "Name";
-                return (int)Enum.Parse(ProjectColumnType, fieldName);
+                return (int)Enum.Parse(ProjectColumnType, "Name");
             }
         }
 
@@ -703,9 +699,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = "CustomerNo";
-                return (int)Enum.Parse(ProjectColumnType, fieldName);
+                return (int)Enum.Parse(ProjectColumnType, "CustomerNo");
             }
         }
 
@@ -713,9 +707,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = DepartmentTable.ToString();
-                return (int)Enum.Parse(ProjectColumnType, fieldName);
+                return (int)Enum.Parse(ProjectColumnType, DepartmentTable.ToString());
             }
         }
 
@@ -723,9 +715,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = "Official";
-                return (int)Enum.Parse(ProjectColumnType, fieldName);
+                return (int)Enum.Parse(ProjectColumnType, "Official");
             }
         }
 
@@ -733,9 +723,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = "Contact";
-                return (int)Enum.Parse(ProjectColumnType, fieldName);
+                return (int)Enum.Parse(ProjectColumnType, "Contact");
             }
         }
 
@@ -743,9 +731,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = "CurrencyNo";
-                return (int)Enum.Parse(ProjectColumnType, fieldName);
+                return (int)Enum.Parse(ProjectColumnType, "CurrencyNo");
             }
         }
 
@@ -753,9 +739,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = "ChangedDate";
-                return (int)Enum.Parse(ProjectColumnType, fieldName);
+                return (int)Enum.Parse(ProjectColumnType, "ChangedDate");
             }
         }
 
@@ -763,9 +747,7 @@ namespace ElbeDor.Connector.BelnoRa
         {
             get
             {
-                string fieldName;
-                fieldName = "ChangedTime";
-                return (int)Enum.Parse(ProjectColumnType, fieldName);
+                return (int)Enum.Parse(ProjectColumnType, "ChangedTime");
             }
         }
 

@@ -174,7 +174,7 @@ namespace ElbeDor.Connector.BelnoRa
             }
             else
             {
-                project.DepartmentNo = resultRow.GetIntegerValue(ProjectDepartmentNoColumnNumber); ;
+                project.DepartmentNo = resultRow.GetIntegerValue(ProjectDepartmentNoColumnNumber);
             }
             project.ResponsibleEmployeeNo = resultRow.GetIntegerValue(ProjectOfficialNoColumnNumber);
             project.ContactNo = resultRow.GetIntegerValue(ProjectContactNoColumnNumber);
@@ -212,7 +212,7 @@ namespace ElbeDor.Connector.BelnoRa
                 {
                     if (project.NoAsInt64.HasValue)
                     {
-                        row.SetIntegerValue(ProjectNoColumnNumber, (long)project.NoAsInt64.Value);
+                        row.SetIntegerValue(ProjectNoColumnNumber, project.NoAsInt64.Value);
                     }
                     else
                     {
@@ -248,7 +248,7 @@ namespace ElbeDor.Connector.BelnoRa
                 else
                 {
                     // No department, set 0
-                    row.SetIntegerValue(ProjectDepartmentNoColumnNumber, (int)0);
+                    row.SetIntegerValue(ProjectDepartmentNoColumnNumber, 0);
                 }
             }
             row.SetIntegerValue(ProjectOfficialNoColumnNumber, project.ResponsibleEmployeeNo);
