@@ -495,7 +495,7 @@ namespace ElbeDor.Connector.BelnoRa
 
                 selection.
                     And().
-                    IntegerColumnValue(AssociateInactiveColumnNumber, Visma.BusinessServices.Generic.ComparisonOperator.Equal, 0);
+                    IntegerColumnValue(AssociateInactiveColumnNumber, Visma.BusinessServices.Generic.ComparisonOperator.Equal, AssociateActiveValue);
 
                 ICollection<Employee> employees =
                     GetCollection(connection, selection, AddEmployeeResultColumns, NewEmployeeFrom);
