@@ -41,7 +41,7 @@ namespace Visma.BusinessServices.Generic
 
     public enum ComparisonOperator
     {
-        Equal, Eq = Equal, NotEqual, GreaterThan, GreaterThanOrEqual, GreaterThanOrEqualTo = GreaterThanOrEqual, GreaterOrEqual = GreaterThanOrEqual
+        Equal, NotEqual, GreaterThan, GreaterThanOrEqual
     }
 
     public class GenericServiceClient

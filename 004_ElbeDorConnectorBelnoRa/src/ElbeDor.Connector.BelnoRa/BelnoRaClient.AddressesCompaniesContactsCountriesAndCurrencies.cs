@@ -155,7 +155,7 @@ namespace ElbeDor.Connector.BelnoRa
                 AddContactFilter(selection);
                 if (customerAssociateNo != null)
                     selection.And().IntegerColumnValue((long)Associate.RelatedAssociateNo, ComparisonOperator.Equal, (int)customerAssociateNo);
-                selection.And().IntegerColumnValue(Associate.ChangedDate, ComparisonOperator.GreaterOrEqual, (int)BelnoRaUtil.ToLocalDateLong(fromUtc));
+                selection.And().IntegerColumnValue(Associate.ChangedDate, ComparisonOperator.GreaterThanOrEqual, (int)BelnoRaUtil.ToLocalDateLong(fromUtc));
 
                 return GetChangesSince(connection, selection, fromUtc, AddContactResultColumns, NewContactFrom);
             }

@@ -176,7 +176,7 @@ namespace ElbeDor.Connector.BelnoRa
             {
                 var rowsSelect = connection.UseTable(T.GeneralLedgerTransaction)
                     .SelectRows();
-                rowsSelect.IntegerColumnValue((int)GeneralLedgerTransaction.ChangedDateLong, ComparisonOperator.GreaterThanOrEqualTo, (int)fromUtc.ToLocalDateLong());
+                rowsSelect.IntegerColumnValue((int)GeneralLedgerTransaction.ChangedDateLong, ComparisonOperator.GreaterThanOrEqual, (int)fromUtc.ToLocalDateLong());
                 rowsSelect.And();
                 if (ProjectNoColumnDataType == typeof(string))
                 {
@@ -526,7 +526,7 @@ namespace ElbeDor.Connector.BelnoRa
             {
                 var rowsSelect = connection.UseTable(T.Order)
                     .SelectRows()
-                    .IntegerColumnValue((int)Order.ChangedDateLong, ComparisonOperator.GreaterThanOrEqualTo, (int)fromUtc.ToLocalDateLong())
+                    .IntegerColumnValue((int)Order.ChangedDateLong, ComparisonOperator.GreaterThanOrEqual, (int)fromUtc.ToLocalDateLong())
                     .And()
                     .StringColumnValue(OrderGuidColumnNumber, ComparisonOperator.NotEqual, string.Empty);
 

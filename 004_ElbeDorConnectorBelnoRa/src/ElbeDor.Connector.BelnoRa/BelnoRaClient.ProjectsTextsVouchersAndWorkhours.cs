@@ -24,7 +24,7 @@ namespace ElbeDor.Connector.BelnoRa
                 RowsSelection rowSetSelection = connection.UseTable(ProjectTable).SelectRows();
 
                 // Get rows changed after the client's last uploaded date (in local time).
-                rowSetSelection.IntegerColumnValue(ProjectChangedDateColumnNumber, ComparisonOperator.GreaterOrEqual, (int)fromUtc.ToLocalDateLong());
+                rowSetSelection.IntegerColumnValue(ProjectChangedDateColumnNumber, ComparisonOperator.GreaterThanOrEqual, (int)fromUtc.ToLocalDateLong());
 
                 AddProjectFilters(rowSetSelection);
 
@@ -317,7 +317,7 @@ namespace ElbeDor.Connector.BelnoRa
                 RowsSelection rowSetSelection = connection.UseTable(T.UpdatedVoucher).SelectRows();
 
                 // Get rows changed after the client's last uploaded date (in local time).
-                rowSetSelection.IntegerColumnValue((long)C.UpdatedVoucher.ChangedDate, ComparisonOperator.GreaterOrEqual, (int)fromUtc.ToLocalDateLong());
+                rowSetSelection.IntegerColumnValue((long)C.UpdatedVoucher.ChangedDate, ComparisonOperator.GreaterThanOrEqual, (int)fromUtc.ToLocalDateLong());
 
                 // Find only rows to which project has been added
                 rowSetSelection.And();

@@ -49,7 +49,7 @@ namespace ElbeDor.Connector.BelnoRa
 
         private void SetPrimaryKeyDataForUpdate(RowSelection rowSelection, Entities.Workhour workhour)
         {
-            rowSelection.StringColumnValue(WorkhourGuidColumnNumber, Visma.BusinessServices.Generic.ComparisonOperator.Eq, workhour.Guid);
+            rowSelection.StringColumnValue(WorkhourGuidColumnNumber, Visma.BusinessServices.Generic.ComparisonOperator.Equal, workhour.Guid);
         }
 
         private void AddWorkhourResultColumns(RowSet workhourRow)
