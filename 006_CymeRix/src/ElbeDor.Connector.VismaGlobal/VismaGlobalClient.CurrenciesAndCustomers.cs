@@ -253,7 +253,7 @@ namespace ElbeDor.Connector.VismaGlobal
             entity.DalverenGUID = globalComponent.GetStr(9312);
 
         }
-        private void UpdateGalbemexCustomer(GlobalComponent globalComponent, Entities.Customer entity, bool updateAll)
+        private void UpdateVismaCustomer(GlobalComponent globalComponent, Entities.Customer entity, bool updateAll)
         {
             globalComponent.UpdateStr(1449, entity.Name);
             globalComponent.UpdateStr(2779, entity.NameContactNoInvoice);
@@ -512,7 +512,7 @@ namespace ElbeDor.Connector.VismaGlobal
 
                     globalComponent.SetDefaultValuesActive(1);
                     
-                    UpdateGalbemexCustomer(globalComponent, customer, true);
+                    UpdateVismaCustomer(globalComponent, customer, true);
 
                     globalComponent.IncrementPrimaryKey();
 
@@ -540,7 +540,7 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 if (GetCustomer(globalComponent, customer, true))
                 {
-                    UpdateGalbemexCustomer(globalComponent, customer, false);
+                    UpdateVismaCustomer(globalComponent, customer, false);
 
                     globalComponent.SaveRecord();
                 }
@@ -549,7 +549,7 @@ namespace ElbeDor.Connector.VismaGlobal
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
 
-                    UpdateGalbemexCustomer(globalComponent, customer, true);
+                    UpdateVismaCustomer(globalComponent, customer, true);
 
                     globalComponent.IncrementPrimaryKey();
 

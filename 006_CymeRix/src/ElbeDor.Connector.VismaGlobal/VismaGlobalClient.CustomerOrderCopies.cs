@@ -7,7 +7,7 @@ namespace ElbeDor.Connector.VismaGlobal
 {
     public partial class VismaGlobalClient
     {
-        private void UpdateGalbemexCustomerOrderCopy(GlobalComponent globalComponent, Entities.CustomerOrderCopy entity, bool updateAll)
+        private void UpdateVismaCustomerOrderCopy(GlobalComponent globalComponent, Entities.CustomerOrderCopy entity, bool updateAll)
         {
             if (!updateAll)
             {
@@ -421,7 +421,7 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 globalComponent.InitData();
                 globalComponent.SetInitialValues();
-                UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, true);
+                UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, true);
                 globalComponent.IncrementPrimaryKey();
                 globalComponent.AddNew();
                 ReadCustomerOrderCopy(globalComponent, customerOrderCopy);
@@ -443,14 +443,14 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 if (exists)
                 {
-                    UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, false);
+                    UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, false);
                     globalComponent.SaveRecord();
                     return;
                 }
 
                 globalComponent.InitData();
                 globalComponent.SetInitialValues();
-                UpdateGalbemexCustomerOrderCopy(globalComponent, customerOrderCopy, true);
+                UpdateVismaCustomerOrderCopy(globalComponent, customerOrderCopy, true);
                 globalComponent.IncrementPrimaryKey();
                 globalComponent.AddNew();
                 ReadCustomerOrderCopy(globalComponent, customerOrderCopy);

@@ -114,7 +114,7 @@ namespace ElbeDor.Connector.VismaGlobal
             entity.DalverenGUID = globalComponent.GetStr(9313);
         }
 
-        private void UpdateGalbemexCustomerDeliveryAddress(GlobalComponent globalComponent, CustomerDeliveryAddress entity, bool updateAll)
+        private void UpdateVismaCustomerDeliveryAddress(GlobalComponent globalComponent, CustomerDeliveryAddress entity, bool updateAll)
         {
             globalComponent.UpdateStr(2929, entity.DeliveryName);
             globalComponent.UpdateStr(2926, entity.DeliveryAddress1);
@@ -270,7 +270,7 @@ namespace ElbeDor.Connector.VismaGlobal
                         globalComponent.UpdateInt(2930, customerDeliveryAddress.CustomerNo.Value);
                     }
                     globalComponent.SetInitialValues();
-                    UpdateGalbemexCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true);
+                    UpdateVismaCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true);
                     globalComponent.IncrementPrimaryKey();
                     globalComponent.AddNew();
                     ReadCustomerDeliveryAddress(globalComponent, customerDeliveryAddress);
@@ -292,7 +292,7 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 if (GetCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true))
                 {
-                    UpdateGalbemexCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, false);
+                    UpdateVismaCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, false);
 
                     globalComponent.SaveRecord();
                 }
@@ -301,7 +301,7 @@ namespace ElbeDor.Connector.VismaGlobal
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
 
-                    UpdateGalbemexCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true);
+                    UpdateVismaCustomerDeliveryAddress(globalComponent, customerDeliveryAddress, true);
                     globalComponent.IncrementPrimaryKey();
                     globalComponent.AddNew();
                     ReadCustomerDeliveryAddress(globalComponent, customerDeliveryAddress);
@@ -434,7 +434,7 @@ namespace ElbeDor.Connector.VismaGlobal
             entity.DalverenGUID = globalComponent.GetStr(9314);
         }
 
-        private void UpdateGalbemexCustomerInvoiceAddress(GlobalComponent globalComponent, CustomerInvoiceAddress entity, bool updateAll)
+        private void UpdateVismaCustomerInvoiceAddress(GlobalComponent globalComponent, CustomerInvoiceAddress entity, bool updateAll)
         {
             globalComponent.UpdateStr(6210, entity.InvoiceAdressName);
             globalComponent.UpdateStr(6204, entity.InvoiceAdress1);
@@ -640,7 +640,7 @@ namespace ElbeDor.Connector.VismaGlobal
                     }
                     globalComponent.SetInitialValues();
 
-                    UpdateGalbemexCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true);
+                    UpdateVismaCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true);
                     globalComponent.IncrementPrimaryKey();
                     globalComponent.AddNew();
                     ReadCustomerInvoiceAddress(globalComponent, customerInvoiceAddress);
@@ -662,7 +662,7 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 if (GetCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true))
                 {
-                    UpdateGalbemexCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, false);
+                    UpdateVismaCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, false);
                     
                     globalComponent.SaveRecord();
                 }
@@ -671,7 +671,7 @@ namespace ElbeDor.Connector.VismaGlobal
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
 
-                    UpdateGalbemexCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true);
+                    UpdateVismaCustomerInvoiceAddress(globalComponent, customerInvoiceAddress, true);
 
                     globalComponent.IncrementPrimaryKey();
                     globalComponent.AddNew();

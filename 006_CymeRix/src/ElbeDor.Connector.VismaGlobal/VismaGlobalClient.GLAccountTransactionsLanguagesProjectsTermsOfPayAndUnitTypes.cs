@@ -152,7 +152,7 @@ namespace ElbeDor.Connector.VismaGlobal {
             entity.LanguageCode = globalComponent.GetStr(6311);
         }
 
-        void UpdateGalbemexLanguage(GlobalComponent globalComponent, Language entity, bool updateAll)
+        void UpdateVismaLanguage(GlobalComponent globalComponent, Language entity, bool updateAll)
         {
             globalComponent.UpdateStr(1678, entity.Name);
             globalComponent.UpdateStr(6311, entity.LanguageCode);
@@ -291,7 +291,7 @@ namespace ElbeDor.Connector.VismaGlobal {
             entity.DalverenGUID = globalComponent.GetStr(9321);
         }
 
-        void UpdateGalbemexProject(GlobalComponent globalComponent, Project entity, bool updateCustomerNo, bool updateProjectNo)
+        void UpdateVismaProject(GlobalComponent globalComponent, Project entity, bool updateCustomerNo, bool updateProjectNo)
         {
             if (updateProjectNo) {
                 globalComponent.SetInt(1766, entity.ProjectNo ?? 0);
@@ -431,14 +431,14 @@ namespace ElbeDor.Connector.VismaGlobal {
 
                 if(GetProject(globalComponent, project, true))
                 {
-                    UpdateGalbemexProject(globalComponent, project, true, false);
+                    UpdateVismaProject(globalComponent, project, true, false);
                     globalComponent.SaveRecord();
                 }
                 else
                 {
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
-                    UpdateGalbemexProject(globalComponent, project, true, !asMaster);
+                    UpdateVismaProject(globalComponent, project, true, !asMaster);
                     if(asMaster) {
                         globalComponent.IncrementPrimaryKey();
                     }
@@ -467,7 +467,7 @@ namespace ElbeDor.Connector.VismaGlobal {
                 else {
                     globalComponent.InitData();
                     globalComponent.SetInitialValues();
-                    UpdateGalbemexProject(globalComponent, project, true, !asMaster);
+                    UpdateVismaProject(globalComponent, project, true, !asMaster);
                     if(asMaster) {
                         globalComponent.IncrementPrimaryKey();
                     }
@@ -560,7 +560,7 @@ namespace ElbeDor.Connector.VismaGlobal {
             entity.RentefriaDagar = globalComponent.GetInt(10010073);
         }
 
-        void UpdateGalbemexTermsOfPayCustomer(GlobalComponent globalComponent, TermsOfPayCustomer entity, bool updateAll)
+        void UpdateVismaTermsOfPayCustomer(GlobalComponent globalComponent, TermsOfPayCustomer entity, bool updateAll)
         {
             globalComponent.UpdateStr(1899, entity.Name);
             globalComponent.UpdateInt(1900, entity.NumberOfDays ?? 0);
