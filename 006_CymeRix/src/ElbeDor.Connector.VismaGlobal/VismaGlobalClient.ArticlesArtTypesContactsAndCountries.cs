@@ -32,21 +32,21 @@ namespace ElbeDor.Connector.VismaGlobal
                 if (!unitCreated)
                 {
                     var vismaUnit = GetOrSaveUnit(article.UnitToSet);
-                    using (var GlobalComponent = new GlobalComponent(Server, 280))
+                    using (var globalComponent = new GlobalComponent(Server, 280))
                     {
-                        GlobalComponent.EstablishData();
-                        GlobalComponent.BindData();
-                        GlobalComponent.InitData();
-                        GlobalComponent.SetInitialValues();
+                        globalComponent.EstablishData();
+                        globalComponent.BindData();
+                        globalComponent.InitData();
+                        globalComponent.SetInitialValues();
 
-                        GlobalComponent.UpdateStr(4152, vismaUnit.Name);
-                        GlobalComponent.UpdateInt(7527, vismaUnit.UnitNo.Value);
-                        GlobalComponent.UpdateStr(4149, article.ArticleNo);
+                        globalComponent.UpdateStr(4152, vismaUnit.Name);
+                        globalComponent.UpdateInt(7527, vismaUnit.UnitNo.Value);
+                        globalComponent.UpdateStr(4149, article.ArticleNo);
 
-                        GlobalComponent.IncrementPrimaryKey();
-                        GlobalComponent.AddNew();
+                        globalComponent.IncrementPrimaryKey();
+                        globalComponent.AddNew();
 
-                        article.UnitTypes.Add(new Article.UnitType(GlobalComponent.GetInt(4150), GlobalComponent.GetStr(4152), GlobalComponent.GetInt(7527)));
+                        article.UnitTypes.Add(new Article.UnitType(globalComponent.GetInt(4150), globalComponent.GetStr(4152), globalComponent.GetInt(7527)));
                     }
                 }
             }
@@ -208,15 +208,15 @@ namespace ElbeDor.Connector.VismaGlobal
         private static void InitArticleNavigator(GlobalComponent globalComponent)
         {
             globalComponent.EstablishData();
-            var mastarChild = new[]
+            var masterChild = new[]
             {
                 2540 
             };
-            var mastarParnet = new[]
+            var masterParent = new[]
             {
                 2541 
             };
-            globalComponent.AddMoreColumns(mastarChild, mastarParnet);
+            globalComponent.AddMoreColumns(masterChild, masterParent);
             globalComponent.BindData();
         }
 
@@ -297,11 +297,11 @@ namespace ElbeDor.Connector.VismaGlobal
         }
         public ArtType GetArtTypeByNo(int artTypeNo)
         {
-            ArtType vg = new ArtType();
-            vg.ArtTypeNo = artTypeNo;
-            if (GetArtType(vg))
+            ArtType artType = new ArtType();
+            artType.ArtTypeNo = artTypeNo;
+            if (GetArtType(artType))
             {
-                return vg;
+                return artType;
             }
             return null;
         }

@@ -188,11 +188,11 @@ namespace ElbeDor.Connector.VismaGlobal
                 globalComponent.EstablishData();
                 globalComponent.BindData();
 
-                string DalverenGUID = department.DalverenGUID;
+                string dalverenGUID = department.DalverenGUID;
 
                 if (GetDepartment(globalComponent, department, true))
                 {
-                    globalComponent.UpdateStr(FieldConstants.DEP_SEVERAGUID, DalverenGUID);
+                    globalComponent.UpdateStr(FieldConstants.DEP_SEVERAGUID, dalverenGUID);
                     globalComponent.SaveRecord();
                 }
             }

@@ -293,11 +293,11 @@ namespace ElbeDor.Connector.VismaGlobal
                 globalComponent.EstablishData();
                 globalComponent.BindData();
 
-                string DalverenGUID = employee.DalverenGUID;
+                string dalverenGUID = employee.DalverenGUID;
 
                 if (GetEmployee(globalComponent, employee, true))
                 {
-                    globalComponent.UpdateStr(FieldConstants.EMP_SEVERAGUID, DalverenGUID);
+                    globalComponent.UpdateStr(FieldConstants.EMP_SEVERAGUID, dalverenGUID);
                     globalComponent.SaveRecord();
                 }
             }

@@ -29,18 +29,18 @@ namespace ElbeDor.Connector.VismaGlobal
 
                 globalComponent.SetFilterRequeryStr(filter);
 
-                var temps = new List<CustomerOrderCopy>();
+                var customerOrderCopies = new List<CustomerOrderCopy>();
                 if (globalComponent.FetchFirst(false))
                 {
                     do
                     {
                         var copy = new CustomerOrderCopy();
                         ReadCustomerOrderCopy(globalComponent, copy);
-                        temps.Add(copy);
+                        customerOrderCopies.Add(copy);
                     } while (globalComponent.FetchNext(false));
                 }
 
-                return temps;
+                return customerOrderCopies;
             }
         }
 
