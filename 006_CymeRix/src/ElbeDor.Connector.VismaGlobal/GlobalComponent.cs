@@ -67,9 +67,9 @@ namespace ElbeDor.Connector.VismaGlobal
             vismaNavigate.bcSetTimeStamp(columnId, value);
         }
 
-        internal void SetOrderStr(string orderId)
+        internal void SetOrderStr(string orderBy)
         {
-            vismaNavigate.bcSetOrderStr(orderId);
+            vismaNavigate.bcSetOrderStr(orderBy);
         }
 
         internal void SetDouble(int columnId, double value)
@@ -111,14 +111,14 @@ namespace ElbeDor.Connector.VismaGlobal
             return vismaNavigate.bcGetNoteKeyStr();
         }
 
-        internal string GetTableObjectName(int tableId)
+        internal string GetTableObjectName(int columnId)
         {
-            return vismaNavigate.bcGetTableObjectName(tableId);
+            return vismaNavigate.bcGetTableObjectName(columnId);
         }
 
-        internal string GetObjectName(int tableId)
+        internal string GetObjectName(int columnId)
         {
-            return vismaNavigate.bcGetObjectName(tableId);
+            return vismaNavigate.bcGetObjectName(columnId);
         }
 
         internal void AddMoreColumns(int[] columnIDs, int[] foreignKeyIDs)

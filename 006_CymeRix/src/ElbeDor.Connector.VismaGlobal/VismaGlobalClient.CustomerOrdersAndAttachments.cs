@@ -50,9 +50,9 @@ namespace ElbeDor.Connector.VismaGlobal
                         for (; i >= 0; --i)
                         {
                             vismaNavigate.bcChangeLine(i);
-                            string origTableId = global.GetStr(9324);
+                            string dalverenGUID = global.GetStr(9324);
 
-                            var customerOrderLine = GetCustomerOrderLine(updatedCustomerOrderLines, origTableId);
+                            var customerOrderLine = GetCustomerOrderLine(updatedCustomerOrderLines, dalverenGUID);
 
                             if (customerOrderLine == null)
                             {
