@@ -568,7 +568,7 @@ namespace ElbeDor.Integration
 			if (accountSet == null)
 			{
 				throw new Dalveren3ToBelnoRaException(
-					string.Format("Account set '{0}' could not be found from Galbemex Business.",
+					string.Format("Account set '{0}' could not be found from Visma Business.",
 					accountGroup.Name));
 			}
 			return accountSet.No;

@@ -523,7 +523,7 @@ namespace ElbeDor.Integration
                     }
                     catch (Exception ex)
                     {
-                        HandleException(ex, string.Format("Could not add work hour ('Date: {0}, Qty: {1}, Desc: {2}') in Galbemex Business", dalverenHour.EventDate, dalverenHour.Quantity, dalverenHour.Description
+                        HandleException(ex, string.Format("Could not add work hour ('Date: {0}, Qty: {1}, Desc: {2}') in Visma Business", dalverenHour.EventDate, dalverenHour.Quantity, dalverenHour.Description
  ));
                     }
                 }
